@@ -257,7 +257,7 @@ private class TimedClient : WebClient {
 
 private partial class Window : Form {
   private GXLauncher a;
-  private System.Windows.Forms.Timer timer; private int pressed; private string pressedName;
+  private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 }; private int pressed; private string pressedName;
   /// <summary>
   /// Call this whenever busy, playing, visibility or the window state changes. The timer runs only
   /// while busy, not playing, and shown unminimized.
