@@ -112,3 +112,161 @@ public class InstallationTests
     internal static Delegate MakeChange(Action<object> set)
     { return Delegate.CreateDelegate(typeof(Action<>).MakeGenericType(Gx.Type.GetNestedType("GraphicsPrefs")), set.Target, set.Method); }
 }
+
+public class ToolsTests
+{
+    const string Vsh1 = "VSH1\0\0\0\0\x04\0\0\0DXBC\0\0\0\0";
+
+    [Fact]
+    public void ShaderSizesCountOnlyVerifiedEntries()
+    {
+        string root; object app = Gx.Located(out root);
+        Gx.Write(root, "Larp-AMD/cache/shaders/ab/" + new string('c', 62), Vsh1);
+        Gx.Write(root, "Larp-AMD/cache/shaders/ab/" + new string('d', 62), "otro");
+        Gx.Set(app, "supported", new[] { false, false, true });
+        Gx.Call(app, "RefreshSizes");
+        for (int i = 0; i < 100 && Gx.Get(app, "measuring") != null; i++) Thread.Sleep(50);
+        Assert.Equal("20 B", ((string[])Gx.Get(app, "sizes"))[2]);
+        Assert.Equal(new[] { false, false, true }, (bool[])Gx.Get(app, "hasShaders"));
+    }
+
+    [Fact]
+    public void CleaningDeletesListedEntriesAndKeepsSaves()
+    {
+        string root; Gx.Located(out root); string dir = Path.Combine(root, "Larp-AMD");
+        string entry = Gx.Write(dir, "cache/shaders/ab/" + new string('c', 62), Vsh1), save = Gx.Write(dir, "data/save.dat", "partida");
+        long bytes = 0; object[] args = { dir, CancellationToken.None, bytes, null };
+        var list = (List<string>)Gx.Type.GetMethod("Entries", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        int last = 0;
+        Gx.Call(null, "Clean", dir, list, CancellationToken.None, (Action<int>)(p => last = p), (Action)delegate { });
+        Assert.Equal(100, last); Assert.False(File.Exists(entry)); Assert.True(File.Exists(save));
+        // A path outside the engine's shader cache is refused.
+        Assert.ThrowsAny<Exception>(() => Gx.Call(null, "Clean", dir, new List<string> { save }, CancellationToken.None, (Action<int>)(p => { }), (Action)delegate { }));
+    }
+
+    [Fact]
+    public void SaveBackupCopiesTheVodkaSaveFolder()
+    {
+        string root; object app = Gx.Located(out root);
+        Gx.Write((string)Gx.Call(app, "Save7"), "saves/slot.dat", "GX7");
+        string copy = (string)Gx.Call(app, "Snapshot7");
+        Assert.StartsWith(Path.Combine(root, "GX-Partidas", "Vodka-"), copy);
+        Assert.Equal("GX7", File.ReadAllText(Path.Combine(copy, "saves", "slot.dat")));
+    }
+
+    [Fact]
+    public void SelfTestSwitchWritesItsReport()
+    {
+        string exe = Gx.Type.Assembly.Location, report = Path.Combine(Path.GetDirectoryName(exe), "GX_SELFTEST.txt");
+        File.Delete(report);
+        using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --self-test") { UseShellExecute = false }))
+            Assert.True(p.WaitForExit(300000));
+        Assert.Contains("OK  English", File.ReadAllText(report));
+    }
+}
+
+public class UpdateTests
+{
+    [Fact]
+    public void SelfUpdateManifestWithABadSignatureIsRefused()
+    {
+        var manifest = new Dictionary<string, object> { { "version", "4.5.0" }, { "url", "https://portal.example/gx/GXLauncher.exe" }, { "sha256", new string('a', 64) }, { "signature", Convert.ToBase64String(new byte[256]) } };
+        Exception e = Assert.ThrowsAny<Exception>(() => Gx.Call(null, "ParseSelf", manifest));
+        Assert.Contains("Firma", e.Message);
+    }
+}
+
+public class MemoryTests
+{
+    [Fact]
+    public void TrimmedSettingsAreWrittenWithBackups()
+    {
+        string root; object app = Gx.Located(out root);
+        Gx.Set(app, "gpu", "VODKA"); ((bool[])Gx.Get(app, "supported"))[0] = true; ((string[])Gx.Get(app, "versions"))[0] = "0.7.6";
+        string ini = Gx.Write((string)Gx.Call(app, "Save7"), "settings.ini", "[picture]\r\nneural_rendering = on\r\nframe_warp = on\r\nray_reconstruction = on\r\n");
+        object prefs = Gx.Call(app, "Extra"); Gx.Field(prefs, "Resolution", "2560x1440"); Gx.Field(prefs, "Upscaler", "dlss"); Gx.Field(prefs, "FG", "2x");
+        object before = Gx.Call(app, "ReadFit076"), video = Gx.Make("Video076");
+        Gx.Field(video, "Vendor", 0x10DEu); Gx.Field(video, "Bytes", 8589934592UL);
+        object after = Gx.Call(null, "Trim076", before, video);
+        Assert.Contains("DLSS 5 → OFF", (string)Gx.Call(null, "FitChanges076", before, after));
+        Gx.Call(app, "WriteFit076", before, after, false);
+        Assert.Equal("off", Gx.Call(null, "Val7", File.ReadAllText(ini), "neural_rendering"));
+        Assert.True(File.Exists(ini + ".gx-vram-backup"));
+    }
+}
+
+public class RuleTests
+{
+    [Fact]
+    public void VersionsCompareWithCandidatesBeforeReleases()
+    {
+        Assert.True((int)Gx.Call(null, "CompareVersions", "v1.3.2", "1.3.1") > 0);
+        Assert.True((int)Gx.Call(null, "CompareVersions", "1.3.1-rc.2", "1.3.1") < 0);
+        Assert.Equal(0, Gx.Call(null, "CompareVersions", "1.3.1-amd", "1.3.1"));
+        Assert.ThrowsAny<Exception>(() => Gx.Call(null, "CompareVersions", "1.3", "1.3.1"));
+        Assert.False((bool)Gx.Call(null, "Higher", "1.3.2", "?"));
+        Assert.False((bool)Gx.Call(null, "Future", "0.07.0"));
+    }
+
+    [Fact]
+    public void DownloadUrlsMustBeHttpsReleaseAssets()
+    {
+        Assert.True((bool)Gx.Call(null, "GitHubAssetUrl", "https://github.com/larpcity/larp/releases/download/v1.3.2/a.zip"));
+        Assert.False((bool)Gx.Call(null, "GitHubAssetUrl", "https://github.com/larpcity/larp/releases/download/v1.3.2/a.zip?x=1"));
+        Assert.False((bool)Gx.Call(null, "GitHubAssetUrl", "https://github.com:8443/larpcity/larp/releases/download/v1.3.2/a.zip"));
+        Assert.False((bool)Gx.Call(null, "GitHubAssetUrl", "https://github.com/other/larp/releases/download/v1.3.2/a.zip"));
+        Assert.True((bool)Gx.Call(null, "OwnAssetUrl", "https://portal.example/gx/new.exe"));
+        Assert.False((bool)Gx.Call(null, "OwnAssetUrl", "http://portal.example/gx/new.exe"));
+    }
+
+    [Fact]
+    public void LengthHashAndRangeChecksRefuseIncompleteData()
+    {
+        Assert.ThrowsAny<Exception>(() => Gx.Call(null, "CheckLength", 500L, 600L));
+        Assert.ThrowsAny<Exception>(() => Gx.Call(null, "CheckLength", 0L, -1L));
+        Gx.Call(null, "CheckLength", 500L, -1L);
+        string file = Path.GetTempFileName(); File.WriteAllText(file, "abc");
+        Assert.ThrowsAny<IOException>(() => Gx.Call(null, "CheckHash", file, new string('0', 64)));
+        Gx.Call(null, "CheckHash", file, "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad");
+        Assert.Equal(1024L, Gx.Call(null, "Rango4", "bytes 512-1023/1024", 512L, 512L));
+        Assert.ThrowsAny<IOException>(() => Gx.Call(null, "Rango4", "bytes 0-511/1024", 0L, -1L));
+    }
+
+    [Fact]
+    public void ZipExtractionRefusesEscapingAndDuplicateEntries()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "gx zip " + Guid.NewGuid().ToString("N")), zip = dir + ".zip"; Directory.CreateDirectory(dir);
+        foreach (string[] names in new[] { new[] { "../escape.txt" }, new[] { "nul.txt" }, new[] { "a.txt", "A.TXT" } }) {
+            using (var z = new ZipArchive(File.Create(zip), ZipArchiveMode.Create)) foreach (string n in names) z.CreateEntry(n);
+            Assert.ThrowsAny<Exception>(() => Gx.Call(null, "ExtractPackage", zip, dir, CancellationToken.None, null));
+        }
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(dir), "escape.txt")));
+        using (var z = new ZipArchive(File.Create(zip), ZipArchiveMode.Create)) using (var w = new StreamWriter(z.CreateEntry("Larp/bin/x.txt").Open())) w.Write("x");
+        string ok = dir + " ok"; Directory.CreateDirectory(ok);
+        Gx.Call(null, "ExtractPackage", zip, ok, CancellationToken.None, null);
+        Assert.Equal("x", File.ReadAllText(Path.Combine(ok, "Larp", "bin", "x.txt")));
+    }
+
+    [Fact]
+    public void SwapRestoresTheOldFolderWhenTheMoveFails()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "gx swap " + Guid.NewGuid().ToString("N"));
+        string dest = Path.Combine(dir, "dest"), stage = Path.Combine(dir, "stage"), old = Path.Combine(dir, "old");
+        Gx.Write(dest, "a.dll", "old"); Gx.Write(stage, "b.dll", "new");
+        Assert.ThrowsAny<IOException>(() => Gx.Call(null, "Swap", dest, stage, old, (Action)delegate { throw new IOException("motor activo"); }));
+        Assert.True(File.Exists(Path.Combine(dest, "a.dll"))); Assert.False(Directory.Exists(old));
+        Gx.Call(null, "Swap", dest, stage, old, (Action)delegate { });
+        Assert.True(File.Exists(Path.Combine(dest, "b.dll"))); Assert.True(File.Exists(Path.Combine(old, "a.dll")));
+    }
+
+    [Fact]
+    public void IniPatchingReplacesOneKeyAndKeepsTheRest()
+    {
+        string text = (string)Gx.Call(null, "Patch7", "[picture]\r\nother = keep\r\nframe_warp = off\r\n", "frame_warp", "on");
+        Assert.Equal("on", Gx.Call(null, "Val7", text, "frame_warp")); Assert.Equal("keep", Gx.Call(null, "Val7", text, "other"));
+        Assert.Equal("", Gx.Call(null, "Val7", (string)Gx.Call(null, "Patch7", text, "frame_warp", "default"), "frame_warp"));
+        string ini = Path.GetTempFileName(); File.WriteAllText(ini, "# keep\r\nframe_rate=40\r\nframe_rate=30\r\n");
+        Gx.Call(null, "SetConfigValue", ini, "frame_rate", "60");
+        Assert.Equal("# keep\r\nframe_rate=60\r\n", File.ReadAllText(ini));
+    }
+}
