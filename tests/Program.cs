@@ -270,3 +270,52 @@ public class RuleTests
         Assert.Equal("# keep\r\nframe_rate=60\r\n", File.ReadAllText(ini));
     }
 }
+
+public class OnlineTests
+{
+    static readonly string Out = Environment.GetEnvironmentVariable("GX_STUB_OUT");
+
+    /// <summary>The steps of RunPayload for one engine: download, verify and install with a backup.</summary>
+    static object Payload(object app, string k, object package, string zip)
+    {
+        object work = Gx.Make("UpdateWork"), job = Gx.Make("PayloadWork");
+        int i = Array.IndexOf(new[] { "VODKA", "NVIDIA", "AMD" }, k);
+        Gx.Field(work, "k", k); Gx.Field(work, "i", i); Gx.Field(work, "p", package); Gx.Field(work, "mn", app);
+        Gx.Field(work, "token", CancellationToken.None); Gx.Field(work, "dest", Gx.Call(app, "MotorDir31", k));
+        Gx.Field(work, "meter", Activator.CreateInstance(Gx.Type.GetNestedType("UpdateMeter", BindingFlags.NonPublic), app, k));
+        Gx.Field(work, "zip", zip ?? Gx.Call(app, "CacheZip073", Gx.Field(package, "Digest")));
+        if (zip == null) work.GetType().GetMethod("DownloadCached").Invoke(work, null);
+        string temp = Path.Combine((string)Gx.Get(app, "root"), ".gx-test" + k);
+        Gx.Field(job, "mq", work); Gx.Field(job, "unpack", Path.Combine(temp, "u")); Directory.CreateDirectory(Path.Combine(temp, "u"));
+        Gx.Field(job, "old", Path.Combine(temp, "old"));
+        job.GetType().GetMethod("Verify").Invoke(job, null); job.GetType().GetMethod("Install").Invoke(job, null);
+        return Gx.Field(job, "version");
+    }
+
+    [Fact]
+    public void UpdateCheckListsTheReleasesAndVodkaInstallsVerified()
+    {
+        string root; object app = Gx.Located(out root);
+        object vodka = Gx.Call(app, "RecentVodka"), larp = ((Array)Gx.Call(app, "RecentLarp")).GetValue(0);
+        Assert.Equal("0.7.7", Gx.Field(vodka, "Version")); Assert.Equal("1.3.2", Gx.Field(larp, "Version"));
+        Assert.True((bool)Gx.Call(null, "StableVodka", vodka));
+        Assert.Equal("0.7.7", Payload(app, "VODKA", vodka, null));
+        object[] args = { "VODKA", Gx.Call(app, "VodkaDir"), null };
+        Assert.True((bool)Gx.Type.GetMethod("Verified", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
+        Assert.Equal("0.7.7", args[2]);
+    }
+
+    [Fact]
+    public void LocalLarpZipInstallsButStaysUnverified()
+    {
+        string root; object app = Gx.Located(out root);
+        object larp = ((Array)Gx.Call(app, "RecentLarp")).GetValue(0);
+        string zip = Path.Combine(Out, "releases", "larpcity", "larp", "v1.3.2", "larp-v1.3.2-windows-nvidia-full.zip");
+        Gx.Write(root, "Larp-NVIDIA/data/save.dat", "partida");
+        Assert.Equal("1.3.2", Payload(app, "NVIDIA", larp, zip));
+        Assert.Equal("partida", File.ReadAllText(Path.Combine(root, "Larp-NVIDIA", "data", "save.dat")));
+        Assert.True(File.Exists(Path.Combine(root, "Larp-NVIDIA", "bin", "larp.exe")));
+        object[] args = { "NVIDIA", Path.Combine(root, "Larp-NVIDIA"), null };
+        Assert.False((bool)Gx.Type.GetMethod("Verified", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
+    }
+}
