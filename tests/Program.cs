@@ -319,3 +319,28 @@ public class OnlineTests
         Assert.False((bool)Gx.Type.GetMethod("Verified", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
     }
 }
+
+public class PlayTests
+{
+    [Fact]
+    public void LarpCityStandInRunsWithTheProfileAndItsLogIsRead()
+    {
+        string root; object app = Gx.Located(out root);
+        string zip = Path.Combine(Environment.GetEnvironmentVariable("GX_STUB_OUT"), "releases", "larpcity", "larp", "v1.3.2", "larp-v1.3.2-windows-nvidia-full.zip");
+        Gx.Call(null, "ExtractPackage", zip, root, CancellationToken.None, null);
+        Directory.Move(Path.Combine(root, "Larp"), Path.Combine(root, "Larp-NVIDIA"));
+        Gx.Call(app, "LoadExtra"); Gx.Call(app, "Select", "NVIDIA");
+        Gx.Call(app, "Change", InstallationTests.MakeChange(p => Gx.Field(p, "Fps", "60")));
+        // The pinned-digest check refuses this build before anything is started ...
+        Assert.ThrowsAny<IOException>(() => Gx.Call(app, "PrepareMotor", "NVIDIA", false));
+        // ... while the rest of the path builds the start and runs the stand-in engine.
+        var psi = (ProcessStartInfo)Gx.Call(app, "MotorStartInfo", "NVIDIA", false);
+        Assert.Equal("60", psi.EnvironmentVariables["LARP_FRAME_RATE"]);
+        string logs = Path.Combine(root, "Larp-NVIDIA", "logs");
+        int code = (int)Gx.Call(app, "RunMotor", "NVIDIA", false, psi, Path.Combine(logs, "gx-start.log"), Path.Combine(logs, "play.log"), CancellationToken.None);
+        Assert.Equal(0, code);
+        Assert.Contains("LARP_FRAME_RATE=60", File.ReadAllText(Path.Combine(logs, "play.log")));
+        Assert.Contains("Cola inicial", (string)Gx.Get(app, "summary"));
+        Assert.Contains("frame_rate=60", File.ReadAllText(Path.Combine(root, "Larp-NVIDIA", "options.ini")));
+    }
+}

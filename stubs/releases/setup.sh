@@ -16,7 +16,7 @@ make_ca() {
     if [ ! -f "$CA/ca.crt" ]; then
         openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 \
             -keyout "$CA/ca.key" -out "$CA/ca.crt" \
-            -subj "/CN=Local releases stub CA (not GitHub)" \
+            -subj "/CN=Local releases stub CA (not GitHub) $(date +%s%N)" \
             -addext "basicConstraints=critical,CA:TRUE" \
             -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
     fi
