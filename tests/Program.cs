@@ -72,7 +72,10 @@ public class WindowTests
             Assert.Equal("Downloading · 0.7.3", lang.GetMethod("Display").Invoke(null, new object[] { "Descargando · 0.7.3" }));
             id.SetValue(null, 2);
             Assert.Equal("Início", lang.GetMethod("T").Invoke(null, new object[] { "Inicio" }));
-        } finally { id.SetValue(null, before); }
+            // The chosen language is saved for the next start.
+            lang.GetMethod("Change").Invoke(null, new object[] { 1 });
+            Assert.Equal(1, lang.GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+        } finally { lang.GetMethod("Change").Invoke(null, new object[] { before }); }
     }
 }
 
@@ -173,6 +176,22 @@ public class UpdateTests
         var manifest = new Dictionary<string, object> { { "version", "4.5.0" }, { "url", "https://portal.example/gx/GXLauncher.exe" }, { "sha256", new string('a', 64) }, { "signature", Convert.ToBase64String(new byte[256]) } };
         Exception e = Assert.ThrowsAny<Exception>(() => Gx.Call(null, "ParseSelf", manifest));
         Assert.Contains("Firma", e.Message);
+    }
+}
+
+public class AutoUpdateTests
+{
+    [Fact]
+    public void AutoTogglesAreSavedAndReadBack()
+    {
+        string root; object app = Gx.Located(out root);
+        Gx.Set(app, "auto", true); Gx.Set(app, "vodkaAuto", true);
+        Gx.Call(app, "ToggleAuto");
+        Assert.Equal("vodka-auto", File.ReadAllText(Path.Combine(root, "GXUpdates.ini")));
+        Gx.Call(app, "ChangeVodkaAuto");
+        Assert.Equal("vodka-manual", File.ReadAllText(Path.Combine(root, "GXUpdates.ini")));
+        Gx.Call(app, "LoadMode", "vodka-manual+larp");
+        Assert.False((bool)Gx.Get(app, "vodkaAuto")); Assert.True((bool)Gx.Get(app, "auto"));
     }
 }
 
