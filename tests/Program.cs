@@ -339,6 +339,12 @@ public class OnlineTests
     }
 }
 
+static class OnlineTestsAccess
+{
+    public static void Install(object app)
+    { typeof(OnlineTests).GetMethod("Payload", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { app, "VODKA", Gx.Call(app, "RecentVodka"), null }); }
+}
+
 public class PlayTests
 {
     [Fact]
@@ -361,5 +367,27 @@ public class PlayTests
         Assert.Contains("LARP_FRAME_RATE=60", File.ReadAllText(Path.Combine(logs, "play.log")));
         Assert.Contains("Cola inicial", (string)Gx.Get(app, "summary"));
         Assert.Contains("frame_rate=60", File.ReadAllText(Path.Combine(root, "Larp-NVIDIA", "options.ini")));
+    }
+}
+
+public class DiagnosisTests
+{
+    [Fact]
+    public void DiagnosisIsSavedAndShownAndShaderCreationNeedsTheSdk()
+    {
+        string root; object app = Gx.Located(out root);
+        OnlineTestsAccess.Install(app);
+        int shown = 0;
+        using (var closer = new System.Windows.Forms.Timer { Interval = 300 }) {
+            closer.Tick += delegate { foreach (System.Windows.Forms.Form f in new ArrayList(System.Windows.Forms.Application.OpenForms)) { shown++; f.Close(); } };
+            closer.Start();
+            Gx.Call(app, "Diagnose", "VODKA");
+        }
+        Assert.Equal(1, shown);
+        string report = File.ReadAllText(Path.Combine(root, "vodka-win64", "logs", "GALLERA-diagnostico.txt"));
+        Assert.Contains("0.7.7   ·   Coincide con la referencia", report);
+        Assert.Contains("D3D12 1.620.2: archivo ausente", report);
+        // Creating shaders needs the pinned Agility SDK, which this stand-in build lacks.
+        Assert.Contains("Agility SDK", Assert.ThrowsAny<IOException>(() => Gx.Call(app, "MotorStartInfo", "VODKA", true)).Message);
     }
 }
