@@ -127,7 +127,7 @@ partial class GXLauncher {
    /// engine folder does not exist yet.
    /// </summary>
    void SavePortableProfiles(){GraphicsPrefs g=Extra();if(gpu=="AMD"){g.Fps=amdFps;g.Overlay=amdOverlay;g.NoTearing=amdNoTearing;}if(gpu=="NVIDIA"){g.Fps=nvFps;g.Overlay=nvOverlay;g.NoTearing=nvNoTearing;}string dir=MotorDir31(gpu);Guard(dir);if(!Directory.Exists(dir))return;EnsureEngineFolders(dir);AtomicText(Profile31(gpu),new JavaScriptSerializer().Serialize(g));}
-   string LegacyVodka(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"app.skuza.vodka");}
+   static string LegacyVodka(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"app.skuza.vodka");}
    string VodkaDir(){return Path.Combine(root,"vodka-win64");}
    bool VodkaReady(){return File.Exists(Path.Combine(VodkaDir(),"vodka-launcher.exe"))&&File.Exists(Path.Combine(VodkaDir(),"vodka.exe"));}
    /// <summary>

@@ -198,7 +198,7 @@ internal partial class GXLauncher
     { token.ThrowIfCancellationRequested(); if (Compare073(from, to) != 0) throw new IOException("La copia de los datos de VODKA no coincide con el original."); }
     /// <summary>Copies VODKA's per-user data from AppData into the portable folder under root.</summary>
     static void Migrate(string root)
-    { Copy(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "app.skuza.vodka", "data"), Path.Combine(root, "vodka-win64", "data"), CancellationToken.None); }
+    { Copy(Path.Combine(LegacyVodka(), "data"), Path.Combine(root, "vodka-win64", "data"), CancellationToken.None); }
 
     /// <summary>
     /// Checks that an unpacked package holds its engine executables and, for LarpCity, that

@@ -35,6 +35,12 @@ static class Gx
     }
     public static string Write(string dir, string file, string text)
     { string p = Path.Combine(dir, file); Directory.CreateDirectory(Path.GetDirectoryName(p)); File.WriteAllText(p, text); return p; }
+    /// <summary>The engine check that the scan and the installers run; label gets the version it reached.</summary>
+    public static bool Verified(string k, string dir, out string label)
+    {
+        object[] args = { k, dir, null };
+        bool ok = (bool)Type.GetMethod("Verified", All).Invoke(null, args); label = (string)args[2]; return ok;
+    }
     public static void Draw(object app) { using (var bmp = new Bitmap(1440, 810)) using (var g = Graphics.FromImage(bmp)) Call(app, "Draw", g, 1440, 810); }
     public static IList Hits(object app) { return (IList)Get(app, "hits"); }
     public static void Fire(object app, string name)
@@ -91,9 +97,9 @@ public class InstallationTests
         // A LarpCity build that matches its own BUILD.txt is read, but only the pinned 1.3.1 engine passes.
         string exe = Gx.Write(root, "Larp-NVIDIA/bin/larp.exe", "engine");
         Gx.Write(root, "Larp-NVIDIA/BUILD.txt", "LarpCity v1.3.1 Windows NVIDIA\nlarp.exe SHA-256: " + Gx.Call(null, "Hash", exe));
-        object[] args = { "NVIDIA", Path.Combine(root, "Larp-NVIDIA"), null };
-        Assert.False((bool)Gx.Type.GetMethod("Verified", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
-        Assert.Equal("1.3.1", args[2]);
+        string label;
+        Assert.False(Gx.Verified("NVIDIA", Path.Combine(root, "Larp-NVIDIA"), out label));
+        Assert.Equal("1.3.1", label);
     }
 
     [Fact]
@@ -295,7 +301,7 @@ public class OnlineTests
     static readonly string Out = Environment.GetEnvironmentVariable("GX_STUB_OUT");
 
     /// <summary>The steps of RunPayload for one engine: download, verify and install with a backup.</summary>
-    static object Payload(object app, string k, object package, string zip)
+    internal static object Payload(object app, string k, object package, string zip)
     {
         object work = Gx.Make("UpdateWork"), job = Gx.Make("PayloadWork");
         int i = Array.IndexOf(new[] { "VODKA", "NVIDIA", "AMD" }, k);
@@ -319,9 +325,9 @@ public class OnlineTests
         Assert.Equal("0.7.7", Gx.Field(vodka, "Version")); Assert.Equal("1.3.2", Gx.Field(larp, "Version"));
         Assert.True((bool)Gx.Call(null, "StableVodka", vodka));
         Assert.Equal("0.7.7", Payload(app, "VODKA", vodka, null));
-        object[] args = { "VODKA", Gx.Call(app, "VodkaDir"), null };
-        Assert.True((bool)Gx.Type.GetMethod("Verified", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
-        Assert.Equal("0.7.7", args[2]);
+        string label;
+        Assert.True(Gx.Verified("VODKA", (string)Gx.Call(app, "VodkaDir"), out label));
+        Assert.Equal("0.7.7", label);
     }
 
     [Fact]
@@ -334,15 +340,9 @@ public class OnlineTests
         Assert.Equal("1.3.2", Payload(app, "NVIDIA", larp, zip));
         Assert.Equal("partida", File.ReadAllText(Path.Combine(root, "Larp-NVIDIA", "data", "save.dat")));
         Assert.True(File.Exists(Path.Combine(root, "Larp-NVIDIA", "bin", "larp.exe")));
-        object[] args = { "NVIDIA", Path.Combine(root, "Larp-NVIDIA"), null };
-        Assert.False((bool)Gx.Type.GetMethod("Verified", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
+        string label;
+        Assert.False(Gx.Verified("NVIDIA", Path.Combine(root, "Larp-NVIDIA"), out label));
     }
-}
-
-static class OnlineTestsAccess
-{
-    public static void Install(object app)
-    { typeof(OnlineTests).GetMethod("Payload", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { app, "VODKA", Gx.Call(app, "RecentVodka"), null }); }
 }
 
 public class PlayTests
@@ -376,7 +376,7 @@ public class DiagnosisTests
     public void DiagnosisIsSavedAndShownAndShaderCreationNeedsTheSdk()
     {
         string root; object app = Gx.Located(out root);
-        OnlineTestsAccess.Install(app);
+        OnlineTests.Payload(app, "VODKA", Gx.Call(app, "RecentVodka"), null);
         int shown = 0;
         using (var closer = new System.Windows.Forms.Timer { Interval = 300 }) {
             closer.Tick += delegate { foreach (System.Windows.Forms.Form f in new ArrayList(System.Windows.Forms.Application.OpenForms)) { shown++; f.Close(); } };
