@@ -179,9 +179,8 @@ public class UpdateTests
     [Fact]
     public void SelfUpdateManifestWithABadSignatureIsRefused()
     {
-        var manifest = new Dictionary<string, object> { { "version", "4.5.0" }, { "url", "https://portal.example/gx/GXLauncher.exe" }, { "sha256", new string('a', 64) }, { "signature", Convert.ToBase64String(new byte[256]) } };
-        Exception e = Assert.ThrowsAny<Exception>(() => Gx.Call(null, "ParseSelf", manifest));
-        Assert.Contains("Firma", e.Message);
+        // The stand-in portal serves a 4.5.0 manifest signed with a key that is not the launcher's.
+        Assert.Equal("Firma GALLERA no válida.", Gx.Call(null, "OwnCheck"));
     }
 }
 

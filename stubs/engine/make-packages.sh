@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Stand-in for the engine executables (not the real engine): builds the stub and lays out fake VODKA / LarpCity packages.
+# Stand-in for the engine executables (not the real engine): builds the stub and lays out fake VODKA / LarpCity packages and a launcher update manifest signed with a throwaway key.
 # usage: stubs/engine/make-packages.sh [OUT]   (default OUT = stubs/out)
 set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
@@ -79,4 +79,12 @@ for VARIANT in NVIDIA AMD; do
   printf 'LarpCity v1.3.2 Windows %s\nStand-in build (not the real engine).\nlarp.exe SHA-256: %s\n' "$VARIANT" "$sha" > "$B/Larp/BUILD.txt"
   zip_tree "$B" Larp "$OUT/releases/larpcity/larp/v1.3.2/larp-v1.3.2-windows-$lower-full.zip"
 done
+# 4. launcher update manifest: version 4.5.0 signed with a throwaway key, not the launcher's, so
+#    the launcher refuses it ("Firma ... no válida").
+P="$OUT/releases/portal.example/gx"; mkdir -p "$P" "$OUT/releases/launcher-portal.example"
+cp "$EXE" "$P/GXLauncher.exe"
+url="https://portal.example/gx/GXLauncher.exe"; sha="$(sha256sum "$P/GXLauncher.exe" | cut -d' ' -f1)"
+[ -f "$OUT/build/throwaway.pem" ] || openssl genrsa -out "$OUT/build/throwaway.pem" 2048 2>/dev/null
+sig="$(printf 'IXNOMEX-LAUNCHER-V1\n4.5.0\n%s\n%s\n' "$url" "$sha" | openssl dgst -sha256 -sign "$OUT/build/throwaway.pem" | base64 -w0)"
+printf '{"version":"4.5.0","url":"%s","sha256":"%s","signature":"%s"}\n' "$url" "$sha" "$sig" > "$OUT/releases/launcher-portal.example/updates.json"
 echo "packages in $OUT/releases"
