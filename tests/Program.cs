@@ -154,13 +154,27 @@ public class ToolsTests
     }
 
     [Fact]
-    public void SaveBackupCopiesTheVodkaSaveFolder()
+    public void SaveBackupIsRestoredAndTheReplacedSavesKept()
     {
         string root; object app = Gx.Located(out root);
-        Gx.Write((string)Gx.Call(app, "Save7"), "saves/slot.dat", "GX7");
+        string slot = Gx.Write((string)Gx.Call(app, "Save7"), "saves/slot.dat", "GX7");
         string copy = (string)Gx.Call(app, "Snapshot7");
         Assert.StartsWith(Path.Combine(root, "GX-Partidas", "Vodka-"), copy);
-        Assert.Equal("GX7", File.ReadAllText(Path.Combine(copy, "saves", "slot.dat")));
+        File.WriteAllText(slot, "later");
+        // The user picks the backup in the folder dialog and answers yes.
+        using (var answer = new System.Windows.Forms.Timer { Interval = 300 }) {
+            answer.Tick += delegate {
+                foreach (System.Windows.Forms.Form f in new ArrayList(System.Windows.Forms.Application.OpenForms)) {
+                    FieldInfo owner = f.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
+                    if (owner != null) ((System.Windows.Forms.FolderBrowserDialog)owner.GetValue(f)).SelectedPath = copy;
+                    f.DialogResult = owner != null ? System.Windows.Forms.DialogResult.OK : System.Windows.Forms.DialogResult.Yes;
+                }
+            };
+            answer.Start();
+            Gx.Call(app, "Restore7");
+        }
+        Assert.Equal("GX7", File.ReadAllText(slot));
+        Assert.Contains(Directory.GetDirectories(Path.Combine(root, "GX-Partidas")), d => File.Exists(Path.Combine(d, "saves", "slot.dat")) && File.ReadAllText(Path.Combine(d, "saves", "slot.dat")) == "later");
     }
 
     [Fact]
