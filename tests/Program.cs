@@ -49,6 +49,25 @@ static class Gx
         for (int i = 0; i < hits.Count; i++) if ((string)Field(hits[i], "name") == name) { Call(app, "Fire", i); return; }
         throw new Exception("No button " + name);
     }
+    /// <summary>
+    /// Runs act while a timer answers each dialog it opens as the user would: a folder dialog picks
+    /// folder and OK, a message box Yes. Returns how many dialogs were answered.
+    /// </summary>
+    public static int Answering(Action act, string folder = null)
+    {
+        int answered = 0;
+        using (var timer = new System.Windows.Forms.Timer { Interval = 300 }) {
+            timer.Tick += delegate {
+                foreach (System.Windows.Forms.Form f in new ArrayList(System.Windows.Forms.Application.OpenForms)) {
+                    FieldInfo owner = f.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
+                    if (owner != null) ((System.Windows.Forms.FolderBrowserDialog)owner.GetValue(f)).SelectedPath = folder;
+                    f.DialogResult = owner != null ? System.Windows.Forms.DialogResult.OK : System.Windows.Forms.DialogResult.Yes; answered++;
+                }
+            };
+            timer.Start(); act();
+        }
+        return answered;
+    }
 }
 
 public class WindowTests
@@ -162,17 +181,7 @@ public class ToolsTests
         Assert.StartsWith(Path.Combine(root, "GX-Partidas", "Vodka-"), copy);
         File.WriteAllText(slot, "later");
         // The user picks the backup in the folder dialog and answers yes.
-        using (var answer = new System.Windows.Forms.Timer { Interval = 300 }) {
-            answer.Tick += delegate {
-                foreach (System.Windows.Forms.Form f in new ArrayList(System.Windows.Forms.Application.OpenForms)) {
-                    FieldInfo owner = f.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
-                    if (owner != null) ((System.Windows.Forms.FolderBrowserDialog)owner.GetValue(f)).SelectedPath = copy;
-                    f.DialogResult = owner != null ? System.Windows.Forms.DialogResult.OK : System.Windows.Forms.DialogResult.Yes;
-                }
-            };
-            answer.Start();
-            Gx.Call(app, "Restore7");
-        }
+        Gx.Answering(() => Gx.Call(app, "Restore7"), copy);
         Assert.Equal("GX7", File.ReadAllText(slot));
         Assert.Contains(Directory.GetDirectories(Path.Combine(root, "GX-Partidas")), d => File.Exists(Path.Combine(d, "saves", "slot.dat")) && File.ReadAllText(Path.Combine(d, "saves", "slot.dat")) == "later");
     }
@@ -390,13 +399,7 @@ public class DiagnosisTests
     {
         string root; object app = Gx.Located(out root);
         OnlineTests.Payload(app, "VODKA", Gx.Call(app, "RecentVodka"), null);
-        int shown = 0;
-        using (var closer = new System.Windows.Forms.Timer { Interval = 300 }) {
-            closer.Tick += delegate { foreach (System.Windows.Forms.Form f in new ArrayList(System.Windows.Forms.Application.OpenForms)) { shown++; f.Close(); } };
-            closer.Start();
-            Gx.Call(app, "Diagnose", "VODKA");
-        }
-        Assert.Equal(1, shown);
+        Assert.Equal(1, Gx.Answering(() => Gx.Call(app, "Diagnose", "VODKA")));
         string report = File.ReadAllText(Path.Combine(root, "vodka-win64", "logs", "GALLERA-diagnostico.txt"));
         Assert.Contains("0.7.7   ·   Coincide con la referencia", report);
         Assert.Contains("D3D12 1.620.2: archivo ausente", report);
