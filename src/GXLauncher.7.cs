@@ -113,9 +113,9 @@ static int SelfTest() {
         // may change.
         Deny(delegate { Migrate(temp); },"Migración con conflicto"); Assert(File.ReadAllText(legacy)=="original" && File.ReadAllText(Path.Combine(migrated,"save"))=="original","Migración conserva ambas copias");
         TestMigration(temp);
-        app.LoadExtra(); app.Change(delegate(GraphicsPrefs x) { x.Fps=""; x.VSync=false; x.CoreLock=false; x.Overlay=false; x.Resolution="2560x1440"; }); app.Select("AMD");
-        app.Change(delegate(GraphicsPrefs x) { x.Fps="60"; x.VSync=true; x.CoreLock=true; x.Overlay=false; x.Resolution="-"; }); app.Select("VODKA");
-        app.Change(delegate(GraphicsPrefs x) { x.Fps=""; x.VSync=false; x.CoreLock=false; x.Overlay=false; x.Resolution="disabled"; });
+        app.LoadExtra(); app.Change(hr); app.Select("AMD");
+        app.Change(hs); app.Select("VODKA");
+        app.Change(ht);
         // Clearing extras and reloading proves each variant profile was written to disk and read
         // back independently of the other two.
         app.extras.Clear(); app.LoadPrefs(); app.LoadExtra(); Assert(app.extras["NVIDIA"].Fps=="40" && app.extras["NVIDIA"].Overlay && app.extras["AMD"].Fps=="60" && app.Extra().Resolution=="2560x1440","Tres perfiles persistentes independientes");

@@ -181,12 +181,13 @@ internal partial class GXLauncher
     /// </summary>
     static string Preserve(string from, string to, bool vodka, UpdateMeter meter)
     {
+        // The caches go first, so the meter ends on the data copy that the user waits on.
+        int shaders = ReuseShaders(from, to, meter), pipelines = ReusePipelines(from, to, meter);
         foreach (string part in new[] { "data", "profiles" }) {
             string source = Path.Combine(from, part), target = Path.Combine(to, part);
             if (Directory.Exists(source) && Directory.GetFileSystemEntries(source).Length > 0)
                 MigrateTree(source, target, CancellationToken.None, delegate { }, delegate { }, meter, part == "data" ? "partidas y datos" : "perfiles");
         }
-        int shaders = ReuseShaders(from, to, meter), pipelines = ReusePipelines(from, to, meter);
         if (vodka) {
             foreach (string folder in new[] { "dlss", "streamline" }) ReuseGroup(from, to, folder, NvFiles);
             string version; Verified("VODKA", to, out version); KeepNR(from, to, version); KeepLate(from, to);

@@ -137,6 +137,21 @@ public class InstallationTests
         Assert.True(File.Exists(Path.Combine(root, "Larp-AMD", "profiles", "gx-graphics.json")));
     }
 
+    [Fact]
+    public void CarriedDataIsWhatTheMeterEndsOn()
+    {
+        string root; object app = Gx.Located(out root);
+        string from = Path.Combine(root, "Larp-AMD"), to = Path.Combine(root, "nuevo");
+        Gx.Write(from, "data/a", "uno"); Gx.Write(from, "data/b", "dos"); Directory.CreateDirectory(to);
+        Gx.Write(from, "cache/shaders/ab/" + new string('c', 62), "VSH1\0\0\0\0\x04\0\0\0DXBC\0\0\0\0");
+        object meter = Activator.CreateInstance(Gx.Type.GetNestedType("UpdateMeter", BindingFlags.NonPublic), app, "AMD");
+        Assert.Contains("1 shaders", (string)Gx.Call(null, "Preserve", from, to, false, meter));
+        object reading = Gx.Get(app, "reading");
+        Assert.StartsWith("Copiando partidas y datos", (string)Gx.Field(reading, "Title"));
+        Assert.Equal(100, Gx.Field(reading, "Percent"));
+        Assert.Contains("2 de 2 archivos", (string)Gx.Field(reading, "Detail"));
+    }
+
     internal static Delegate MakeChange(Action<object> set)
     { return Delegate.CreateDelegate(typeof(Action<>).MakeGenericType(Gx.Type.GetNestedType("GraphicsPrefs")), set.Target, set.Method); }
 }
@@ -193,7 +208,9 @@ public class ToolsTests
         File.Delete(report);
         using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --self-test") { UseShellExecute = false }))
             Assert.True(p.WaitForExit(300000));
-        Assert.Contains("OK  English", File.ReadAllText(report));
+        // Under Mono the self-test stops at its Windows-only long-path check, and only there.
+        string[] errors = Array.FindAll(File.ReadAllLines(report), l => l.StartsWith("ERROR"));
+        Assert.Equal("ERROR System.Exception: Ruta larga rechazada", Assert.Single(errors));
     }
 }
 
