@@ -238,6 +238,8 @@ partial class GXLauncher
             Label status = Head("", 370, 34);
 
             Button install = Button(GXLang.S("Instalar / actualizar runtime", "Install / update runtime", "Instalar / atualizar runtime"), 18, 405);
+            // Guardar sets nextDred, which Prepare passes to VODKA's next game as LARP_D3D12_DRED.
+            CheckBox dred = Toggle(GXLang.S("Diagnóstico de GPU · próxima partida", "GPU diagnostics · next game", "Diagnóstico da GPU · próxima partida"), 415, nextDred); dred.Left = 294;
             Button cancel = Button(GXLang.T("Cancelar"), 18, 510);
             Button save = Button(GXLang.T("Guardar"), 294, 510); save.BackColor = Color.FromArgb(119, 49, 192);
             Head(GXLang.S("Guardar aplica este panel por separado al próximo inicio.", "Save applies this panel separately on the next launch.", "Salvar aplica este painel separadamente na próxima inicialização."), 457, 46);
@@ -311,6 +313,7 @@ partial class GXLauncher
                             // from disk.
                             if (task != "" && profile != current) AtomicText(ini, profile, false, generation);
                             if (task != "" && preferences != prefCurrent) AtomicText(File75(), preferences, false, prefGeneration);
+                            nextDred = dred.Checked;
                             if (probe != null) { probe(dialog); return; }
                             notice = ""; dialog.DialogResult = DialogResult.OK; dialog.Close();
                             break;

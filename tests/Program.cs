@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -199,6 +200,26 @@ public class ToolsTests
         Gx.Answering(() => Gx.Call(app, "Restore7"), copy);
         Assert.Equal("GX7", File.ReadAllText(slot));
         Assert.Contains(Directory.GetDirectories(Path.Combine(root, "GX-Partidas")), d => File.Exists(Path.Combine(d, "saves", "slot.dat")) && File.ReadAllText(Path.Combine(d, "saves", "slot.dat")) == "later");
+    }
+
+    [Fact]
+    public void GpuDiagnosisIsSetForTheNextGameFromTheVodkaPlusPanel()
+    {
+        string root; object app = Gx.Located(out root);
+        Directory.CreateDirectory((string)Gx.Call(app, "Save7"));
+        foreach (bool tick in new[] { true, false }) {
+            bool shown = false, saved = false;
+            // The panel's lowest toggle is the GPU diagnosis; Guardar is the right-hand button at the bottom.
+            Gx.Call(app, "Menu75", new System.Windows.Forms.Form(), (Action<System.Windows.Forms.Form>)(dialog => {
+                if (saved) return;
+                var dred = dialog.Controls.OfType<System.Windows.Forms.CheckBox>().OrderBy(c => c.Top).Last();
+                shown = dred.Checked; dred.Checked = tick; saved = true;
+                dialog.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Left == 294 && b.Top == 510).PerformClick();
+                dialog.Close();
+            }));
+            Assert.Equal(!tick, shown);
+            Assert.Equal(tick, Gx.Get(app, "nextDred"));
+        }
     }
 
     [Fact]
