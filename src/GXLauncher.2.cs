@@ -191,5 +191,5 @@ partial class GXLauncher {
  /// Limits the launcher's own update to a query-free .exe path on its portal host. CR and LF in the
  /// raw string are rejected.
  /// </summary>
- static bool OwnAssetUrl(string url){Uri u;return Uri.TryCreate(url,UriKind.Absolute,out u)&&SafeUri(u)&&u.Host=="portal.example"&&string.IsNullOrEmpty(u.Query)&&u.AbsolutePath.StartsWith("/",StringComparison.Ordinal)&&u.AbsolutePath.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)&&!url.Contains("\n")&&!url.Contains("\r");}
+ static bool OwnAssetUrl(string url){Uri u;return Uri.TryCreate(url,UriKind.Absolute,out u)&&SafeUri(u)&&u.Host=="ixnomex.example"&&string.IsNullOrEmpty(u.Query)&&u.AbsolutePath.StartsWith("/",StringComparison.Ordinal)&&u.AbsolutePath.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)&&!url.Contains("\n")&&!url.Contains("\r");}
 }

@@ -13,7 +13,7 @@ using Xunit;
 
 static class Gx
 {
-    public static readonly Type Type = Type.GetType("GXLauncher, GXLauncher", true);
+    public static readonly Type Type = Type.GetType("GXLauncher, GALLERA PORTS Launcher", true);
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     public static object New() { return Activator.CreateInstance(Type, true); }
     public static object Call(object o, string name, params object[] args)
@@ -237,11 +237,38 @@ public class ToolsTests
 
 public class UpdateTests
 {
+    static readonly string Out = Environment.GetEnvironmentVariable("GX_STUB_OUT");
+
     [Fact]
-    public void SelfUpdateManifestWithABadSignatureIsRefused()
+    public void SelfUpdateCheckFindsTheSignedReleaseAndRefusesAChangedManifest()
     {
-        // The stand-in portal serves a 4.5.0 manifest signed with a key that is not the launcher's.
-        Assert.Equal("Firma GALLERA no válida.", Gx.Call(null, "OwnCheck"));
+        // The stand-in portal serves a 4.5.0 manifest signed with the key of res/GXUpdatePublicKey.xml.
+        Assert.Equal("Actualización disponible · v4.5.0 · firma válida", Gx.Call(null, "OwnCheck"));
+        var manifest = (Dictionary<string, object>)Gx.Call(null, "Fetch", "https://launcher-portal.example/api/launcher/updates");
+        manifest["version"] = "4.5.1";
+        Assert.Equal("Firma GALLERA no válida.", Assert.ThrowsAny<Exception>(() => Gx.Call(null, "ParseSelf", manifest)).Message);
+    }
+
+    [Fact]
+    public void HelperReplacesTheLauncherAndKeepsTheOldOne()
+    {
+        string id = Guid.NewGuid().ToString("N"), dir = Path.Combine(Path.GetTempPath(), "gx self " + id), install = Path.Combine(dir, "launcher");
+        string launcher = Path.Combine(install, "GALLERA PORTS Launcher.exe"), helper = Path.Combine(install, ".gx-self-" + id);
+        Directory.CreateDirectory(helper);
+        File.Copy(Gx.Type.Assembly.Location, launcher); File.Copy(launcher, Path.Combine(helper, "helper.exe"));
+        File.Copy(Path.Combine(Out, "releases", "ixnomex.example", "gx", "GALLERA-PORTS-Launcher-4.5.0.exe"), Path.Combine(helper, "new.exe"));
+        File.Copy(Path.Combine(Out, "releases", "launcher-portal.example", "updates.json"), Path.Combine(helper, "manifest.json"));
+        string next = (string)Gx.Call(null, "Hash", Path.Combine(helper, "new.exe")), old = (string)Gx.Call(null, "Hash", launcher);
+        int gone; using (Process p = Process.Start("true")) { p.WaitForExit(); gone = p.Id; }
+        // The helper is started as SelfUpdate starts it, for a launcher that has already exited.
+        using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(helper, "helper.exe") + "\" --gx-self-update " + gone + " 0") { UseShellExecute = false })) {
+            string backups = Path.Combine(dir, "GALLERA-Launcher-Backups");
+            try {
+                for (int i = 0; i < 600 && (string)Gx.Call(null, "Hash", launcher) != next; i++) Thread.Sleep(100);
+                Assert.Equal(next, Gx.Call(null, "Hash", launcher));
+                Assert.Equal(old, Gx.Call(null, "Hash", Assert.Single(Directory.GetFiles(backups, "GALLERA-4.4.1-*.exe"))));
+            } finally { using (Process.Start("pkill", "-f " + id)) { } }
+        }
     }
 }
 
@@ -300,8 +327,8 @@ public class RuleTests
         Assert.False((bool)Gx.Call(null, "GitHubAssetUrl", "https://github.com/larpcity/larp/releases/download/v1.3.2/a.zip?x=1"));
         Assert.False((bool)Gx.Call(null, "GitHubAssetUrl", "https://github.com:8443/larpcity/larp/releases/download/v1.3.2/a.zip"));
         Assert.False((bool)Gx.Call(null, "GitHubAssetUrl", "https://github.com/other/larp/releases/download/v1.3.2/a.zip"));
-        Assert.True((bool)Gx.Call(null, "OwnAssetUrl", "https://portal.example/gx/new.exe"));
-        Assert.False((bool)Gx.Call(null, "OwnAssetUrl", "http://portal.example/gx/new.exe"));
+        Assert.True((bool)Gx.Call(null, "OwnAssetUrl", "https://ixnomex.example/gx/new.exe"));
+        Assert.False((bool)Gx.Call(null, "OwnAssetUrl", "http://ixnomex.example/gx/new.exe"));
     }
 
     [Fact]

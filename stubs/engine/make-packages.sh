@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Stand-in for the engine executables (not the real engine): builds the stub and lays out fake VODKA / LarpCity packages and a launcher update manifest signed with a throwaway key.
+# Stand-in for the engine executables (not the real engine): builds the stub and lays out fake VODKA / LarpCity packages and a 4.5.0 launcher update with a manifest signed by the stand-in portal's key.
 # usage: stubs/engine/make-packages.sh [OUT]   (default OUT = stubs/out)
 set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
@@ -79,12 +79,15 @@ for VARIANT in NVIDIA AMD; do
   printf 'LarpCity v1.3.2 Windows %s\nStand-in build (not the real engine).\nlarp.exe SHA-256: %s\n' "$VARIANT" "$sha" > "$B/Larp/BUILD.txt"
   zip_tree "$B" Larp "$OUT/releases/larpcity/larp/v1.3.2/larp-v1.3.2-windows-$lower-full.zip"
 done
-# 4. launcher update manifest: version 4.5.0 signed with a throwaway key, not the launcher's, so
-#    the launcher refuses it ("Firma ... no válida").
-P="$OUT/releases/portal.example/gx"; mkdir -p "$P" "$OUT/releases/launcher-portal.example"
-cp "$EXE" "$P/GXLauncher.exe"
-url="https://portal.example/gx/GXLauncher.exe"; sha="$(sha256sum "$P/GXLauncher.exe" | cut -d' ' -f1)"
-[ -f "$OUT/build/throwaway.pem" ] || openssl genrsa -out "$OUT/build/throwaway.pem" 2048 2>/dev/null
-sig="$(printf 'IXNOMEX-LAUNCHER-V1\n4.5.0\n%s\n%s\n' "$url" "$sha" | openssl dgst -sha256 -sign "$OUT/build/throwaway.pem" | base64 -w0)"
+# 4. launcher update: this launcher's own source built again as 4.5.0, served by the stand-in
+#    download host with a manifest signed by the stand-in portal's key (stubs/releases/signing-key.pem),
+#    whose public half is res/GXUpdatePublicKey.xml.
+L="$OUT/build/launcher-4.5.0"
+dotnet build "$HERE/../../GXLauncher.csproj" -c Release -nologo -v q -p:Version=4.5.0 -p:AssemblyVersion=4.5.0.0 \
+  -p:FileVersion=4.5.0.0 -p:IntermediateOutputPath="$OUT/build/launcher-obj/" -p:OutputPath="$L/"
+P="$OUT/releases/ixnomex.example/gx"; mkdir -p "$P" "$OUT/releases/launcher-portal.example"
+cp "$L/GALLERA PORTS Launcher.exe" "$P/GALLERA-PORTS-Launcher-4.5.0.exe"
+url="https://ixnomex.example/gx/GALLERA-PORTS-Launcher-4.5.0.exe"; sha="$(sha256sum "$P/GALLERA-PORTS-Launcher-4.5.0.exe" | cut -d' ' -f1)"
+sig="$(printf 'IXNOMEX-LAUNCHER-V1\n4.5.0\n%s\n%s\n' "$url" "$sha" | openssl dgst -sha256 -sign "$HERE/../releases/signing-key.pem" | base64 -w0)"
 printf '{"version":"4.5.0","url":"%s","sha256":"%s","signature":"%s"}\n' "$url" "$sha" "$sig" > "$OUT/releases/launcher-portal.example/updates.json"
 echo "packages in $OUT/releases"

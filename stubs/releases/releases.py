@@ -30,7 +30,7 @@ API = "api.github.com"
 WEB = "github.com"
 OBJECTS = ("objects.githubusercontent.com", "release-assets.githubusercontent.com",
            "github-releases.githubusercontent.com")
-PORTALS = ("launcher-portal.example", "portal.example")
+PORTALS = ("launcher-portal.example", "portal.example", "ixnomex.example")
 HOSTS = {API, WEB} | set(OBJECTS) | set(PORTALS)
 NAME = re.compile(r"^[A-Za-z0-9._-]+$")
 

@@ -4,12 +4,12 @@
 #   setup.sh start DIR [PORT]    ca, then run releases.py in the background (default port 8443)
 #   setup.sh stop                stop the background releases.py by its pid file
 #   setup.sh status
-# Then start the launcher with:  http_proxy=http://127.0.0.1:PORT mono GXLauncher.exe
+# Then start the launcher with:  http_proxy=http://127.0.0.1:PORT mono "GALLERA PORTS Launcher.exe"
 set -eu
 HERE=$(cd "$(dirname "$0")" && pwd)
 CA="$HERE/ca"
 PIDFILE="$CA/releases.pid"
-HOSTS="api.github.com github.com objects.githubusercontent.com release-assets.githubusercontent.com github-releases.githubusercontent.com launcher-portal.example portal.example"
+HOSTS="api.github.com github.com objects.githubusercontent.com release-assets.githubusercontent.com github-releases.githubusercontent.com launcher-portal.example portal.example ixnomex.example"
 
 make_ca() {
     mkdir -p "$CA"
@@ -20,8 +20,9 @@ make_ca() {
             -addext "basicConstraints=critical,CA:TRUE" \
             -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
     fi
-    if [ ! -f "$CA/server.crt" ]; then
-        SAN=$(for h in $HOSTS; do printf 'DNS:%s,' "$h"; done | sed 's/,$//')
+    SAN=$(for h in $HOSTS; do printf 'DNS:%s,' "$h"; done | sed 's/,$//')
+    # A certificate made for another host list is made again.
+    if [ ! -f "$CA/server.crt" ] || ! grep -qxF "subjectAltName=$SAN" "$CA/server.ext"; then
         openssl req -newkey rsa:2048 -nodes -sha256 -keyout "$CA/server.key" \
             -out "$CA/server.csr" -subj "/CN=api.github.com" 2>/dev/null
         printf 'subjectAltName=%s\nbasicConstraints=CA:FALSE\nkeyUsage=digitalSignature,keyEncipherment\nextendedKeyUsage=serverAuth\n' \
