@@ -153,7 +153,7 @@ internal partial class GXLauncher
   }
   public class GraphicsPrefs {
     public string Profile="X",Fps="30",Resolution="Auto",Display="windowed";
-    public bool Mfg,VSync,Overlay,NoTearing=true,CoreLock;
+    public bool Mfg,VSync,Overlay,NoTearing=true;
     public string Upscaler="auto",Quality="quality",FG="off",Generator="auto";
   }
   class NvFile {
