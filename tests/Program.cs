@@ -24,7 +24,7 @@ static class Gx
     }
     public static object Get(object o, string name) { return Type.GetField(name, All).GetValue(o); }
     public static void Set(object o, string name, object v) { Type.GetField(name, All).SetValue(o, v); }
-    public static object Make(string nested) { return Activator.CreateInstance(Type.GetNestedType(nested, All), true); }
+    public static object Make(string nested, params object[] args) { return Activator.CreateInstance(Type.GetNestedType(nested, All), All, null, args, null); }
     public static object Field(object o, string name) { return o.GetType().GetField(name, All).GetValue(o); }
     public static void Field(object o, string name, object v) { o.GetType().GetField(name, All).SetValue(o, v); }
     /// <summary>A launcher whose install root is a new temp folder holding the game executable.</summary>
@@ -144,8 +144,8 @@ public class InstallationTests
         string root; object app = Gx.Located(out root);
         string from = Path.Combine(root, "Larp-AMD"), to = Path.Combine(root, "nuevo");
         Gx.Write(from, "data/a", "uno"); Gx.Write(from, "data/b", "dos"); Directory.CreateDirectory(to);
-        Gx.Write(from, "cache/shaders/ab/" + new string('c', 62), "VSH1\0\0\0\0\x04\0\0\0DXBC\0\0\0\0");
-        object meter = Activator.CreateInstance(Gx.Type.GetNestedType("UpdateMeter", BindingFlags.NonPublic), app, "AMD");
+        Gx.Write(from, "cache/shaders/ab/" + new string('c', 62), ToolsTests.Vsh1);
+        object meter = Gx.Make("UpdateMeter", app, "AMD");
         Assert.Contains("1 shaders", (string)Gx.Call(null, "Preserve", from, to, false, meter));
         object reading = Gx.Get(app, "reading");
         Assert.StartsWith("Copiando partidas y datos", (string)Gx.Field(reading, "Title"));
@@ -159,7 +159,7 @@ public class InstallationTests
 
 public class ToolsTests
 {
-    const string Vsh1 = "VSH1\0\0\0\0\x04\0\0\0DXBC\0\0\0\0";
+    internal const string Vsh1 = "VSH1\0\0\0\0\x04\0\0\0DXBC\0\0\0\0";
 
     [Fact]
     public void ShaderSizesCountOnlyVerifiedEntries()
@@ -237,8 +237,6 @@ public class ToolsTests
 
 public class UpdateTests
 {
-    static readonly string Out = Environment.GetEnvironmentVariable("GX_STUB_OUT");
-
     [Fact]
     public void SelfUpdateCheckFindsTheSignedReleaseAndRefusesAChangedManifest()
     {
@@ -256,8 +254,8 @@ public class UpdateTests
         string launcher = Path.Combine(install, "GALLERA PORTS Launcher.exe"), helper = Path.Combine(install, ".gx-self-" + id);
         Directory.CreateDirectory(helper);
         File.Copy(Gx.Type.Assembly.Location, launcher); File.Copy(launcher, Path.Combine(helper, "helper.exe"));
-        File.Copy(Path.Combine(Out, "releases", "ixnomex.example", "gx", "GALLERA-PORTS-Launcher-4.5.0.exe"), Path.Combine(helper, "new.exe"));
-        File.Copy(Path.Combine(Out, "releases", "launcher-portal.example", "updates.json"), Path.Combine(helper, "manifest.json"));
+        File.Copy(Path.Combine(OnlineTests.Out, "releases", "ixnomex.example", "gx", "GALLERA-PORTS-Launcher-4.5.0.exe"), Path.Combine(helper, "new.exe"));
+        File.Copy(Path.Combine(OnlineTests.Out, "releases", "launcher-portal.example", "updates.json"), Path.Combine(helper, "manifest.json"));
         string next = (string)Gx.Call(null, "Hash", Path.Combine(helper, "new.exe")), old = (string)Gx.Call(null, "Hash", launcher);
         int gone; using (Process p = Process.Start("true")) { p.WaitForExit(); gone = p.Id; }
         // The helper is started as SelfUpdate starts it, for a launcher that has already exited.
@@ -385,7 +383,7 @@ public class RuleTests
 
 public class OnlineTests
 {
-    static readonly string Out = Environment.GetEnvironmentVariable("GX_STUB_OUT");
+    internal static readonly string Out = Environment.GetEnvironmentVariable("GX_STUB_OUT");
 
     /// <summary>The steps of RunPayload for one engine: download, verify and install with a backup.</summary>
     internal static object Payload(object app, string k, object package, string zip)
@@ -394,7 +392,7 @@ public class OnlineTests
         int i = Array.IndexOf(new[] { "VODKA", "NVIDIA", "AMD" }, k);
         Gx.Field(work, "k", k); Gx.Field(work, "i", i); Gx.Field(work, "p", package); Gx.Field(work, "mn", app);
         Gx.Field(work, "token", CancellationToken.None); Gx.Field(work, "dest", Gx.Call(app, "MotorDir31", k));
-        Gx.Field(work, "meter", Activator.CreateInstance(Gx.Type.GetNestedType("UpdateMeter", BindingFlags.NonPublic), app, k));
+        Gx.Field(work, "meter", Gx.Make("UpdateMeter", app, k));
         Gx.Field(work, "zip", zip ?? Gx.Call(app, "CacheZip073", Gx.Field(package, "Digest")));
         if (zip == null) work.GetType().GetMethod("DownloadCached").Invoke(work, null);
         string temp = Path.Combine((string)Gx.Get(app, "root"), ".gx-test" + k);
@@ -438,7 +436,7 @@ public class PlayTests
     public void LarpCityStandInRunsWithTheProfileAndItsLogIsRead()
     {
         string root; object app = Gx.Located(out root);
-        string zip = Path.Combine(Environment.GetEnvironmentVariable("GX_STUB_OUT"), "releases", "larpcity", "larp", "v1.3.2", "larp-v1.3.2-windows-nvidia-full.zip");
+        string zip = Path.Combine(OnlineTests.Out, "releases", "larpcity", "larp", "v1.3.2", "larp-v1.3.2-windows-nvidia-full.zip");
         Gx.Call(null, "ExtractPackage", zip, root, CancellationToken.None, null);
         Directory.Move(Path.Combine(root, "Larp"), Path.Combine(root, "Larp-NVIDIA"));
         Gx.Call(app, "LoadExtra"); Gx.Call(app, "Select", "NVIDIA");
