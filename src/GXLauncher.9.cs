@@ -171,7 +171,8 @@ partial class GXLauncher
     /// Modal panel over the same profile and prefs as the quick row. Both texts are read once when
     /// it opens (before, prefs) and compared again on Save. Controls are built by four local
     /// factory lambdas, and Save writes only the text that changed. probe, when given, is called
-    /// once the dialog is shown, which is how Dialog430 drives the panel.
+    /// once the dialog is shown, which is how Dialog430 drives the panel; a successful Save then
+    /// closes the dialog.
     /// </summary>
     void Menu75(Form owner, Action<Form> probe = null)
     {
@@ -274,17 +275,17 @@ partial class GXLauncher
                     if (busy) return;
                     // An empty task means nothing is written; Save then only closes the dialog.
                     string task = workers.Enabled ? "VODKA" : "";
-                    bool lit = warp.Checked || ProfileWarp75(Extra());
-                    // Keeps the exact original text when reflex, frame_warp and frame_warp_reach
-                    // all equal what was read, so an untouched panel writes nothing. Otherwise all
-                    // three keys are passed through Patch7, even if only the reach changed.
-                    string profile = task == "" ? "" : (Val7(before, "reflex") == modes[reflex.SelectedIndex] && Val7(before, "frame_warp") == (warp.Checked ? "on" : "off") && Val7(before, "frame_warp_reach") == Reach75[reach.SelectedIndex] ? before : Patch7(Patch7(Patch7(before, "reflex", modes[reflex.SelectedIndex]), "frame_warp", warp.Checked ? "on" : "off"), "frame_warp_reach", Reach75[reach.SelectedIndex]));
+                    bool lit = warp.Checked;
                     string fix = Val7(before, "rain_fix");
-                    // A checked rain box writes "on" into prefs unless the profile already says
-                    // "off"; an unchecked box writes "off". SetPrefOn then receives the plain
+                    // Keeps the exact original text when reflex, frame_warp, frame_warp_reach and
+                    // rain_fix all equal what was read, so an untouched panel writes nothing.
+                    // Otherwise all four keys are passed through Patch7, even if only the reach changed.
+                    string profile = task == "" ? "" : (Val7(before, "reflex") == modes[reflex.SelectedIndex] && Val7(before, "frame_warp") == (warp.Checked ? "on" : "off") && Val7(before, "frame_warp_reach") == Reach75[reach.SelectedIndex] && fix == (rain.Checked ? "on" : "off") ? before : Patch7(Patch7(Patch7(Patch7(before, "reflex", modes[reflex.SelectedIndex]), "frame_warp", warp.Checked ? "on" : "off"), "frame_warp_reach", Reach75[reach.SelectedIndex]), "rain_fix", rain.Checked ? "on" : "off"));
+                    // The rain box writes its state into prefs, as into the profile above, so the
+                    // profile's old value no longer wins. SetPrefOn then receives the plain
                     // checkbox state for rain_fix.
                     string preferences = !workers.Enabled ? ""
-                        : SetPrefOn(Toggle7(Toggle7(Toggle7(prefs, "rain_fix", rain.Checked ? (fix == "off" ? "off" : "on") : "off"), "heap_direct", heap.Checked ? "on" : "off"), "subrender_workers", Workers75[workers.SelectedIndex]), "rain_fix", rain.Checked);
+                        : SetPrefOn(Toggle7(Toggle7(Toggle7(prefs, "rain_fix", rain.Checked ? "on" : "off"), "heap_direct", heap.Checked ? "on" : "off"), "subrender_workers", Workers75[workers.SelectedIndex]), "rain_fix", rain.Checked);
                     // Retries IO and access errors every 100 ms for up to 5 seconds. The warp and
                     // changed-settings checks below also throw IOException, so they are retried as
                     // well. When the deadline passes, its own message reaches notice through the
@@ -314,7 +315,7 @@ partial class GXLauncher
                             if (task != "" && profile != current) AtomicText(ini, profile, false, generation);
                             if (task != "" && preferences != prefCurrent) AtomicText(File75(), preferences, false, prefGeneration);
                             nextDred = dred.Checked;
-                            if (probe != null) { probe(dialog); return; }
+                            if (probe != null) { dialog.Close(); return; }
                             notice = ""; dialog.DialogResult = DialogResult.OK; dialog.Close();
                             break;
                         }
@@ -575,6 +576,7 @@ partial class GXLauncher
     }
 
     /// <summary>
+    /// A runtime that is not verified is installed after ChooseExe, as the panel's button does.
     /// Redraws only when the stamp changed. On a read error it clears the stamp and redraws, so
     /// DrawQuick retries and shows its error state.
     /// </summary>
@@ -582,7 +584,7 @@ partial class GXLauncher
     {
         if (!QuickRTX || busy || scanning) return;
         string keyBefore = quickStamp;
-        try { ReadQuick(); if (keyBefore != quickStamp || quickStamp == null) Refresh(); return; }
+        try { ReadQuick(); if (!quickInstalled && ChooseExe(win)) { TaskCompletionSource<bool> done = new TaskCompletionSource<bool>(); Enqueue(Tip, done, false); await done.Task; } if (keyBefore != quickStamp || quickStamp == null) Refresh(); return; }
         catch { quickStamp = null; Refresh(); }
     }
 

@@ -206,19 +206,26 @@ public class ToolsTests
     public void GpuDiagnosisIsSetForTheNextGameFromTheVodkaPlusPanel()
     {
         string root; object app = Gx.Located(out root);
-        Directory.CreateDirectory((string)Gx.Call(app, "Save7"));
+        string ini = Gx.Write((string)Gx.Call(app, "Save7"), "settings.ini", "[picture]\r\nrain_fix = off\r\n");
+        // A profile that allows Frame Warp, with warp left off and no runtime: saving other settings needs no warp.
+        Gx.Set(app, "gpu", "VODKA"); Gx.Field(Gx.Call(app, "Extra"), "Upscaler", "dlss");
         foreach (bool tick in new[] { true, false }) {
-            bool shown = false, saved = false;
-            // The panel's lowest toggle is the GPU diagnosis; Guardar is the right-hand button at the bottom.
+            bool shown = false; int calls = 0;
+            // Toggles by height: rain first, the GPU diagnosis last; the first list is the workers; Guardar is the right-hand button at the bottom.
             Gx.Call(app, "Menu75", new System.Windows.Forms.Form(), (Action<System.Windows.Forms.Form>)(dialog => {
-                if (saved) return;
-                var dred = dialog.Controls.OfType<System.Windows.Forms.CheckBox>().OrderBy(c => c.Top).Last();
-                shown = dred.Checked; dred.Checked = tick; saved = true;
+                if (calls++ > 0) return;
+                var boxes = dialog.Controls.OfType<System.Windows.Forms.CheckBox>().OrderBy(c => c.Top).ToArray();
+                shown = boxes.Last().Checked; boxes.Last().Checked = tick; boxes[0].Checked = tick;
+                dialog.Controls.OfType<System.Windows.Forms.ComboBox>().OrderBy(c => c.Top).First().SelectedIndex = 2;
                 dialog.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Left == 294 && b.Top == 510).PerformClick();
                 dialog.Close();
             }));
+            Assert.Equal(1, calls);
             Assert.Equal(!tick, shown);
             Assert.Equal(tick, Gx.Get(app, "nextDred"));
+            string rain = tick ? "on" : "off", prefs = File.ReadAllText((string)Gx.Call(app, "File75"));
+            Assert.Contains("rain_fix = " + rain, File.ReadAllText(ini));
+            Assert.Contains("rain_fix=" + rain, prefs); Assert.Contains("subrender_workers=6", prefs);
         }
     }
 
