@@ -275,7 +275,6 @@ partial class GXLauncher
                     if (busy) return;
                     // An empty task means nothing is written; Save then only closes the dialog.
                     string task = workers.Enabled ? "VODKA" : "";
-                    bool lit = warp.Checked;
                     string fix = Val7(before, "rain_fix");
                     // Keeps the exact original text when reflex, frame_warp, frame_warp_reach and
                     // rain_fix all equal what was read, so an untouched panel writes nothing.
@@ -305,7 +304,7 @@ partial class GXLauncher
                             long prefGeneration;
                             string prefCurrent = Solid7(File75(), out prefGeneration);
                             SameText7(prefs, prefCurrent);
-                            if (task != "" && lit && !WarpReady75()) throw new IOException(WarpHint75());
+                            if (task != "" && warp.Checked && !WarpReady75()) throw new IOException(WarpHint75());
                             // The disk text is accepted if it is still the original or already
                             // equals the new profile, so a retry after the profile write succeeded
                             // but the prefs write failed goes on.
