@@ -30,13 +30,13 @@ internal partial class GXLauncher {
     await Task.Run(() => PrepareMotor(k, offline));
     token.ThrowIfCancellationRequested();
     if (k == "VODKA") {
-     if (!await RepairSdk(token, false)) return;
+     if (!await InstallDirectX(token, false)) return;
      if (Radeon7 && Extra().FG == "off") RadeonProfile();
      if (!offline) Check41(Extra());
      token.ThrowIfCancellationRequested();
-     // NvRepair runs only when the DLSS upscaler or DLSS frame generation is selected. A false
+     // InstallNv runs only when the DLSS upscaler or DLSS frame generation is selected. A false
      // result ends the launch, and Finish still runs.
-     if (!offline && (Extra().Upscaler == "dlss" || DlssFG(Extra())) && !await NvRepair(DlssFG(Extra()), true)) return;
+     if (!offline && (Extra().Upscaler == "dlss" || DlssFG(Extra())) && !await InstallNv(DlssFG(Extra()), true)) return;
      // If the chosen upscaler is not allowed by what is available, or frame generation is on but
      // its generator is missing, the user must pick a stability option or the launch stops.
      if (!offline && (!Allowed(Available(), Extra().Upscaler) || Extra().FG != "off" && !HasFG(Generator(Extra())))) {
@@ -147,7 +147,7 @@ internal partial class GXLauncher {
   profile = Extra().Profile;
   if (located && !supported[Array.IndexOf(keys, gpu)]) notice = "Sin motores compatibles. Consulta Detalles avanzados.";
   Refresh();
-  if (page == 2) Measure();
+  if (page == 2) RefreshSizes();
   if (located) {
    // intentos4 limits Preparar4 to one automatic attempt per root, and only when nothing else is
    // busy.
@@ -161,7 +161,7 @@ internal partial class GXLauncher {
    // Without an install, only the launcher's own update status is checked, after TLS 1.2 is
    // forced.
    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-   own = await Task.Run(new Func<string>(OwnUpdateStatus));
+   own = await Task.Run(new Func<string>(RecentOwn));
    ownReady = own.StartsWith("Actualización disponible · v");
    Refresh();
   }
@@ -174,15 +174,15 @@ internal partial class GXLauncher {
   if (!Modern || !Rtx || fluid && !RtxFG(hardware) || !Start("Comprobando VODKA", false)) return;
   try {
    try {
-    await Task.Run(new Action(ProbeNvidia));
+    await Task.Run(() => RequireEngine("VODKA"));
     GraphicsPrefs target = new GraphicsPrefs();
     target.Resolution = Extra().Resolution;
     target.Profile = "S";
     // DLAA needs a native output size. Declining the switch to 1440p aborts, and Finish still
     // runs.
     if (!fluid && !NativeSize(target) && !Confirm("DLAA en Series S requiere una salida compatible. ¿Cambiar a 2560 × 1440?")) return;
-    if (await NvRepair(fluid, false)) {
-     // The preset is applied only after NvRepair succeeds.
+    if (await InstallNv(fluid, false)) {
+     // The preset is applied only after InstallNv succeeds.
      Change(x => Preset(x, fluid));
      notice = fluid ? "Serie S · 30 FPS base con generación 2×. Puede añadir latencia." : "DLAA experimental · VODKA puede volver a Calidad si falta memoria de vídeo.";
     }

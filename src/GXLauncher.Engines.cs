@@ -138,7 +138,7 @@ internal partial class GXLauncher
         while (!IsDisposed)
         {
             if (!located || !RootOK(root))
-                try { LoadRoot(SaveRoot()); Safe(() => { BuildHome(); LoadCurrent(); }); }
+                try { LoadRoot(SaveRoot()); Safe(() => { LoadCurrent(); }); }
                 catch { safeSavedRoot = true; }
             // Once safeSavedRoot is true it stays true, and CheckSavedRoot is not called again.
             safeSavedRoot = safeSavedRoot ? true : CheckSavedRoot();
@@ -151,7 +151,7 @@ internal partial class GXLauncher
         var g = await PublishRoot(path);
         // UI work is posted after the await. LoadCurrent and the message run only if root still
         // equals path, so a stale result cannot overwrite a newer root.
-        if (!IsDisposed) Post(() => { BuildHome(); if (root == path) { LoadCurrent(); Show(g.Message); } });
+        if (!IsDisposed) Post(() => { if (root == path) { LoadCurrent(); Show(g.Message); } });
     }
 
     void gpuSync(string k)
@@ -466,7 +466,7 @@ internal partial class GXLauncher
         // so the form shows the new values, and saving is left to Guardar.
         try { await Task.Run(()=>Preset(extras[gpu],fluid)); sel=-1; gpuSync(gpu); LoadCurrent();
           Show("Perfil de "+gpu+" listo. Pulsa Guardar para aplicarlo y jugar."); }
-        catch(Exception e) { Fail(e); } finally { Lock(false); }
+        catch(Exception e) { Info(e.Message); } finally { Lock(false); }
     }
     string LocalBindings()
     {

@@ -297,7 +297,7 @@ internal partial class GXLauncher
         var found=new bool[3];
         sizes=new []{"Midiendo…","Midiendo…","Midiendo…"};
         Refresh();
-        var dirs=Array.ConvertAll(keys,new Converter<string,string>(ShaderDir));
+        var dirs=Array.ConvertAll(keys,new Converter<string,string>(MotorDir31));
         var results=new string[3];
         // The supported array is read once before the worker starts, so all three entries come
         // from the same array.
@@ -315,7 +315,7 @@ internal partial class GXLauncher
                     long bytes;
                     Entries(dirs[i],cts.Token,out bytes,null);
                     found[i]=bytes>0;
-                    results[i]=bytes==0?"Sin shaders":Space(bytes);
+                    results[i]=bytes==0?"Sin shaders":Volume(bytes);
                 }catch{results[i]="Error de lectura";}
             }
         });
@@ -353,7 +353,7 @@ internal partial class GXLauncher
                 notice="No hay shaders regenerables identificados en "+k+".";
                 return;
             }
-            if(!Confirm("¿Eliminar "+list.Count+" shaders verificados ("+Space(bytes)+") de "+k+"?\n"+
+            if(!Confirm("¿Eliminar "+list.Count+" shaders verificados ("+Volume(bytes)+") de "+k+"?\n"+
                     Path.Combine(d,"cache","shaders")+"\nSi cancelas, se conservarán los pendientes."))
                 return;
             stage="Borrando shaders · "+k;

@@ -348,7 +348,7 @@ private bool gc(string z){return HasFG(z);}
 private void gd(){Launch(gpu,false);}
 private void ge(){Go(1);}
 private void gf(){Log(gpu,false);}
-private void gm(){if(located&&supported[0])ConfigureNativePortable();else Info("Falta una instalación compatible.");}
+private void gm(){if(located&&supported[0])MigratePaths();else Info("Falta una instalación compatible.");}
 private void gx(){RequireEngine("VODKA");}
 private void hc(){RequireEngine("VODKA");}
 /// <summary>

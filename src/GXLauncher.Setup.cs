@@ -1,8 +1,7 @@
 /*
  * Install root discovery and memory (RootOK, ResolveRoot411, PublishRoot, SaveRoot), the update
  * check against GitHub and the launcher portal (Check), the engine and tool installers
- * (UpdateWork, Preparar4, InstallNR, Audit073), the signed-key check and the forwarders to
- * RunPayload, SelfUpdate, InstallDirectX and InstallNv.
+ * (UpdateWork, Preparar4, InstallNR, Audit073), and the signed-key check.
  */
 using System;
 using System.Collections.Generic;
@@ -34,12 +33,6 @@ internal partial class GXLauncher
         return Task.FromResult(new RootNote { Message = notice });
     }
 
-    string OwnUpdateStatus() { return RecentOwn(); }
-    void Install(string k, bool local, bool unattended) { RunPayload(k, local, unattended); }
-    void UpdateSelf() { SelfUpdate(); }
-    Task<bool> RepairSdk(CancellationToken token, bool firstInstall) { return InstallDirectX(token, firstInstall); }
-    Task<bool> NvRepair(bool fg, bool playing) { return InstallNv(fg, playing); }
-    void ProbeNvidia() { RequireEngine("VODKA"); }
     string Preloaded(int i) { string f = Path.Combine(root, "GX-Descargas", packages[i].Digest.ToUpperInvariant() + ".zip"); Guard(f); return f; }
 
     static string Published(Package p) { return p == null ? "Sin publicación compatible" : "Publicada   " + p.Version + (p.Experimental ? " · experimental" : "") + (IsSha(p.Digest) ? "" : " · sin SHA-256"); }

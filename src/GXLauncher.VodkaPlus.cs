@@ -264,7 +264,7 @@ partial class GXLauncher
             refresh(); install.Click += delegate
             {
                 if (busy || !ChooseExe(dialog)) return;
-                try { dialog.Close(); GX.Enqueue(Tip, new TaskCompletionSource<bool>(), false); }
+                try { dialog.Close(); Enqueue(Tip, new TaskCompletionSource<bool>(), false); }
                 catch (Exception ex) { Tip("⚠ " + Short(ex.Message)); }
             };
             cancel.Click += delegate { dialog.DialogResult = DialogResult.Cancel; };
@@ -284,7 +284,7 @@ partial class GXLauncher
                     // profile's old value no longer wins. SetPrefOn then receives the plain
                     // checkbox state for rain_fix.
                     string preferences = !workers.Enabled ? ""
-                        : SetPrefOn(Toggle7(Toggle7(Toggle7(prefs, "rain_fix", rain.Checked ? "on" : "off"), "heap_direct", heap.Checked ? "on" : "off"), "subrender_workers", Workers75[workers.SelectedIndex]), "rain_fix", rain.Checked);
+                        : SetPrefOn(SetQuickPref(SetQuickPref(SetQuickPref(prefs, "rain_fix", rain.Checked ? "on" : "off"), "heap_direct", heap.Checked ? "on" : "off"), "subrender_workers", Workers75[workers.SelectedIndex]), "rain_fix", rain.Checked);
                     // Retries IO and access errors every 100 ms for up to 5 seconds. The warp and
                     // changed-settings checks below also throw IOException, so they are retried as
                     // well. When the deadline passes, its own message reaches notice through the

@@ -31,7 +31,6 @@ internal partial class GXLauncher
         GXLauncher app = new GXLauncher(); app.win = new Window(app); app.DetectGpuAsync();
         Application.Run(app.win); return 0;
     }
-    void Fail(Exception e) { Info(e.Message); }
 
     /// <summary>Refuses a path that Windows could not open without the long-path prefix (MAX_PATH).</summary>
     static void Guard(string path)
@@ -40,7 +39,6 @@ internal partial class GXLauncher
     }
     string GameExe() { return Path.Combine(root, "Game", "game_scarlett_master.exe"); }
     string VodkaSDK() { return Path.Combine(VodkaDir(), "D3D12", "D3D12Core.dll"); }
-    string ShaderDir(string k) { return MotorDir31(k); }
 
     /// <summary>
     /// A cache entry lives in cache/shaders/xx/ with a 62-digit name. VSH1 entries are a 16-byte
@@ -225,14 +223,11 @@ internal partial class GXLauncher
     async void SetupNvidia()
     {
         if (!Start("Preparando DLSS y 2×", true)) return;
-        try { if (await NvRepair(true, false)) Change(hd); }
+        try { if (await InstallNv(true, false)) Change(hd); }
         catch (OperationCanceledException) { notice = "Descarga cancelada."; }
         catch (Exception e) { Info(e.Message); }
         finally { Finish(); }
     }
-    void Measure() { RefreshSizes(); }
-    void DeleteShaders(string k) { CleanShaders(k); }
-    void ConfigureNativePortable() { MigratePaths(); }
 
     /// <summary>A file's write time and length, or -1 when it is absent.</summary>
     static long Generation7(string path) { FileInfo f = new FileInfo(path); return f.Exists ? f.LastWriteTimeUtc.Ticks + f.Length : -1; }
@@ -247,7 +242,6 @@ internal partial class GXLauncher
     { if (content.IndexOf('\0') >= 0) throw new IOException("settings.ini dañado (" + generation + "). Restaura una copia en VODKA +."); return content; }
     static void SameText7(string expected, string current)
     { if (expected != current) throw new IOException(GXLang.S("Los ajustes cambiaron. Vuelve a abrir VODKA +.", "Settings changed. Reopen VODKA +.", "As configurações mudaram. Reabra o VODKA +.")); }
-    static string Toggle7(string text, string key, string value) { return SetQuickPref(text, key, value); }
     static string SetPrefOn(string text, string key, bool on) { return on && Val7(text, key) == "" ? SetQuickPref(text, key, "on") : text; }
     /// <summary>Writes only while the file is still at the generation it was read at.</summary>
     void AtomicText(string file, string text, bool bom, long generation)
