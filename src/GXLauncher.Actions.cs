@@ -32,7 +32,7 @@ internal partial class GXLauncher {
     if (k == "VODKA") {
      if (!await InstallDirectX(token, false)) return;
      if (Radeon7 && Extra().FG == "off") RadeonProfile();
-     if (!offline) Check41(Extra());
+     if (!offline) CheckGenerator(Extra());
      token.ThrowIfCancellationRequested();
      // InstallNv runs only when the DLSS upscaler or DLSS frame generation is selected. A false
      // result ends the launch, and Finish still runs.
@@ -48,7 +48,7 @@ internal partial class GXLauncher {
     ProcessStartInfo psi = await Task.Run(() => MotorStartInfo(k, offline));
     token.ThrowIfCancellationRequested();
     IdleMotors();
-    string logs = Path.Combine(MotorDir31(k), "logs");
+    string logs = Path.Combine(EngineDir(k), "logs");
     string log = Path.Combine(logs, offline ? "GALLERA-shaders.log" : k == "VODKA" ? "GALLERA-vodka.log" : "gx-start.log");
     string native = Path.Combine(logs, "play.log");
     stage = offline ? "Preparando shaders · VODKA" : warm ? "LarpCity " + k + " · preparación dentro del juego" : "En ejecución · " + k;
@@ -100,7 +100,7 @@ internal partial class GXLauncher {
  /// </summary>
  async void LoadPaths(string path) {
   quickStamp = null;
-  root = ResolveRoot411(path);
+  root = ResolveRoot(path);
   located = RootOK(root);
   migrationSeen = false;
   gpu = "NVIDIA";
@@ -132,7 +132,7 @@ internal partial class GXLauncher {
    for (int i = 0; i < 3; i++) {
     try {
      // An exception from Verified leaves valid[i] false and labels the entry "No verificable".
-     valid[i] = located && Verified(keys[i], MotorDir31(keys[i]), out local[i]);
+     valid[i] = located && Verified(keys[i], EngineDir(keys[i]), out local[i]);
      if (local[i] == null) local[i] = "Sin instalación";
     } catch { local[i] = "No verificable"; }
    }
@@ -149,11 +149,11 @@ internal partial class GXLauncher {
   Refresh();
   if (page == 2) RefreshSizes();
   if (located) {
-   // intentos4 limits Preparar4 to one automatic attempt per root, and only when nothing else is
+   // installAttempts limits CompleteInstall to one automatic attempt per root, and only when nothing else is
    // busy.
-   if (!busy && Faltan4() && !intentos4.Contains(root)) {
-    intentos4.Add(root);
-    await Preparar4(false);
+   if (!busy && AnyEngineAbsent() && !installAttempts.Contains(root)) {
+    installAttempts.Add(root);
+    await CompleteInstall(false);
     if (win.IsDisposed) return;
    }
    Check();

@@ -20,8 +20,8 @@ using Microsoft.Win32;
 
 internal partial class GXLauncher {
     bool Advanced { get { return gpu=="VODKA" && Ready7; } }
-    static bool Fps41(string k, string f) { return ValidFps(f) || (k == "VODKA" && (f == "auto" || f == "20")); }
-    static bool Valid41(string k, GraphicsPrefs p) { return Allowed(k == "VODKA" ? mult41 : generations, p.FG) && (k != "VODKA" || Allowed(engines41, p.Generator)); }
+    static bool SavedFps(string k, string f) { return ValidFps(f) || (k == "VODKA" && (f == "auto" || f == "20")); }
+    static bool SavedGeneration(string k, GraphicsPrefs p) { return Allowed(k == "VODKA" ? multipliers : generations, p.FG) && (k != "VODKA" || Allowed(generatorEngines, p.Generator)); }
     string Generator(GraphicsPrefs p) { return Advanced && p.Generator != "auto" ? p.Generator : p.Upscaler; }
     bool DlssFG(GraphicsPrefs p) { return p.FG != "off" && Generator(p) == "dlss"; }
     bool NeedsMfg(GraphicsPrefs p) { return DlssFG(p) && (!RtxFG(hardware) || (p.FG != "2x" && !Regex.IsMatch(hardware ?? "", @"\bRTX\s*5\d{3}\b", RegexOptions.IgnoreCase))); }
@@ -30,7 +30,7 @@ internal partial class GXLauncher {
         if(!File.Exists(f) || Reparse(f) || !string.Equals(Hash(f), MfgHash, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Instala MFG-Unlocker 1.7.3 en VODKA original → Componentes. No se encontró la DLL verificada en mfg.");
         return f; }
-    void Check41(GraphicsPrefs p) {
+    void CheckGenerator(GraphicsPrefs p) {
         if(!Advanced || p.FG=="off") return;
         string engine=Generator(p);
         if(engine=="dlss") {
@@ -39,16 +39,16 @@ internal partial class GXLauncher {
             if(p.Mfg) VerifiedMfg();
         } else if(p.FG!="2x" && !(engine=="xess" && Regex.IsMatch(hardware ?? "", @"\bArc\b", RegexOptions.IgnoreCase))) throw new IOException("FSR admite 2×. XeSS admite hasta 4× en Intel Arc. En RTX elige DLSS para 3× o 4×.");
     }
-    void Max41(GraphicsPrefs p) { p.Profile="S"; p.Resolution="Auto"; p.Upscaler="dlss"; p.Quality="balanced"; p.FG="3x"; p.Generator="dlss"; p.Fps="60"; p.Mfg=NeedsMfg(p); }
-    void Profiles41(string name) {
+    void MaxSmoothness(GraphicsPrefs p) { p.Profile="S"; p.Resolution="Auto"; p.Upscaler="dlss"; p.Quality="balanced"; p.FG="3x"; p.Generator="dlss"; p.Fps="60"; p.Mfg=NeedsMfg(p); }
+    void ApplyProfile(string name) {
         if(name=="VODKA original") Original("VODKA"); else if(name=="Estabilidad") Stable();
         else if(name=="Calidad · DLAA") ApplyNvidia(false);
         else if(name=="Fluidez · 2×") ApplyNvidia(true);
-        else if(name=="Máxima fluidez · 3×") { Change(Max41); if(Extra().Mfg && !File.Exists(MfgPath())){Change(delegate(GraphicsPrefs x){x.Mfg=false;});Info("Perfil guardado. Pulsa MFG · Instalar y, después de instalarlo en Componentes, activa MFG en GX.");} else if(Extra().Mfg) Check41(Extra()); }
+        else if(name=="Máxima fluidez · 3×") { Change(MaxSmoothness); if(Extra().Mfg && !File.Exists(MfgPath())){Change(delegate(GraphicsPrefs x){x.Mfg=false;});Info("Perfil guardado. Pulsa MFG · Instalar y, después de instalarlo en Componentes, activa MFG en GX.");} else if(Extra().Mfg) CheckGenerator(Extra()); }
     }
-    void Buttons41(GraphicsPrefs p, bool ok, bool quick) {
+    void AdvancedButtons(GraphicsPrefs p, bool ok, bool quick) {
         int y=quick ? 460 : 558;
-        Button("Generador · "+ES(p.Generator)+" ▾", quick ? 887 : 731, y, quick ? 260 : 212, 40, ok ? new Action(delegate() { Menu(Rtx ? engines41 : new string[]{"auto", "fsr", "xess"}, delegate(string v){ p.Generator=v; if(!Allowed(ModesFG75(p), p.FG)) p.FG="off"; }, quick ? 887 : 731, y + 40, false, false); }) : null, false);
+        Button("Generador · "+ES(p.Generator)+" ▾", quick ? 887 : 731, y, quick ? 260 : 212, 40, ok ? new Action(delegate() { Menu(Rtx ? generatorEngines : new string[]{"auto", "fsr", "xess"}, delegate(string v){ p.Generator=v; if(!Allowed(GenerationModes(p), p.FG)) p.FG="off"; }, quick ? 887 : 731, y + 40, false, false); }) : null, false);
         bool found=File.Exists(MfgPath());
         Button(!found ? "MFG · Instalar" : p.Mfg ? "MFG 1.7.3 · Sí" : "MFG · No", quick ? 1155 : 952, y, quick ? 245 : 193, 40,
             ok && Rtx ? new Action(delegate(){ if(found && p.Mfg) Change(delegate(GraphicsPrefs x){x.Mfg=false;}); else { if(!File.Exists(MfgPath())) { Info("En Componentes instala MFG-Unlocker 1.7.3. Cierra VODKA y vuelve a activar MFG en GX."); Original("VODKA"); return; } VerifiedMfg(); Change(delegate(GraphicsPrefs x){x.Mfg=true;}); } }) : null, p.Mfg && found != false);
@@ -57,11 +57,11 @@ internal partial class GXLauncher {
         if(RtxFG(hardware)) list.Add("Fluidez · 2×");
         if(Rtx) list.Add("Calidad · DLAA");
         list.Add("Estabilidad"); list.Add("VODKA original");
-        int px=quick ? 1192 : 1154; Button("Perfiles · VODKA ▾", px, 558, 1400-px, 40, ok ? new Action(delegate(){ Menu(list.ToArray(), Profiles41, px, 598, false, false); }) : null, true, 16);
+        int px=quick ? 1192 : 1154; Button("Perfiles · VODKA ▾", px, 558, 1400-px, 40, ok ? new Action(delegate(){ Menu(list.ToArray(), ApplyProfile, px, 598, false, false); }) : null, true, 16);
     }
-    void Colocar4(int i, Package p, string zip, bool reparar, System.Threading.CancellationToken token) {
+    void PlaceEngine(int i, Package p, string zip, bool reparar, System.Threading.CancellationToken token) {
     string variant=keys[i];
-    string old=MotorDir31(variant); string id=Guid.NewGuid().ToString("N");
+    string old=EngineDir(variant); string id=Guid.NewGuid().ToString("N");
     string tmp=Path.Combine(root, ".gx4-"+id.Substring(0,10));
     Guard(zip);Guard(tmp);Guard(old);
     if(!RootOK(root)||p.Experimental||p.Variant!=variant||!IsSha(p.Digest)
@@ -85,10 +85,10 @@ internal partial class GXLauncher {
         string pending=Inspect(variant, src, p.Version); string installed;
         if(!Verified(variant, src, out installed) || pending!=installed) throw new IOException("Motor incompatible.");
         IdleMotors(); token.ThrowIfCancellationRequested();
-        bool existing=Ausente4(i);
+        bool existing=EngineAbsent(i);
         if(!existing) {
             if(!reparar || Verified(variant, old, out installed)) throw new IOException("Se conservó la instalación existente.");
-            if(i==0 && Directory.Exists(Save7()))Snapshot7();
+            if(i==0 && Directory.Exists(VodkaSaveDir()))BackupSaves();
             Preserve(old, src, i==0, meter);
         }
         EnsureEngineFolders(src);
@@ -96,7 +96,7 @@ internal partial class GXLauncher {
             if(!File.Exists(Path.Combine(src, "options.ini"))) SetConfigValue(Path.Combine(src, "options.ini"), "frame_rate", i==1 ? nvFps : amdFps); }
         string backup=Path.Combine(BackupFolder(root, "GX-Motor-Backups"), variant+"-"+id);
         token.ThrowIfCancellationRequested(); IdleMotors();
-        if(!reparar && !Ausente4(i))throw new IOException("El destino cambió.");
+        if(!reparar && !EngineAbsent(i))throw new IOException("El destino cambió.");
         meter.Begin("Instalando", "");
         if(i==0)SwapChecked(old,src,backup,pending,new Action(IdleMotors));else Swap(old,src,backup,new Action(IdleMotors));
     } finally { if(Directory.Exists(tmp))Directory.Delete(LocalTree(tmp),true); }
@@ -187,21 +187,21 @@ internal partial class GXLauncher {
     string PerfFile() { return Path.Combine(root, "GX-VodkaPerformance.ini"); }
     static void SetPerf(ProcessStartInfo ps, string v, string cfg) {
         for(int i=0;i<PerfCount(v);i++)
-            if(Val7(cfg, PerfKeys[i])==PerfValue(i)) ps.EnvironmentVariables[PerfKeys[i]]=PerfValue(i);
+            if(IniValue(cfg, PerfKeys[i])==PerfValue(i)) ps.EnvironmentVariables[PerfKeys[i]]=PerfValue(i);
     }
-    void Advanced073() {
+    void AdvancedDialog() {
         IdleMotors();
         string version=versions[0]; string folder=NrFolder(hardware, version);
-        string file=Path.Combine(Save7(), "settings.ini");
-        string before=Read7(file), perf=Read7(PerfFile());
+        string file=Path.Combine(VodkaSaveDir(), "settings.ini");
+        string before=ReadText(file), perf=ReadText(PerfFile());
         using(var form=new Form{Text="GX PORTS   /   VODKA "+version, BackColor=bg, ForeColor=white, Font=new Font("Segoe UI", 10f), ClientSize=new Size(570, 610),
             FormBorderStyle=FormBorderStyle.FixedDialog, MaximizeBox=false, MinimizeBox=false, StartPosition=FormStartPosition.CenterParent}) {
             Action<string,int,int> label=delegate(string t, int y, int h){ form.Controls.Add(new Label{Left=18, Top=y, Width=534, Height=h, Text=t, ForeColor=white}); };
             label(hardware+"  ·  "+(folder ?? "NR —"), 12, 25);
-            var nr=new CheckBox{Text="DLSS 5 Neural Rendering · "+GXLang.T("Experimental"), Left=18, Top=42, Width=343, Height=32, Checked=Val7(before, "neural_rendering")=="on"};
+            var nr=new CheckBox{Text="DLSS 5 Neural Rendering · "+GXLang.T("Experimental"), Left=18, Top=42, Width=343, Height=32, Checked=IniValue(before, "neural_rendering")=="on"};
             var scale=new ComboBox{Left=390, Top=45, Width=154, DropDownStyle=ComboBoxStyle.DropDownList, BackColor=tile, ForeColor=white, FlatStyle=FlatStyle.Flat};
-            scale.Items.AddRange(Scales75(version));
-            scale.SelectedIndex=Math.Max(0, scale.Items.IndexOf(Scale75(before)));
+            scale.Items.AddRange(NrScales(version));
+            scale.SelectedIndex=Math.Max(0, scale.Items.IndexOf(NrScaleText(before)));
             nr.Enabled=folder!=null || nr.Checked;
             scale.Enabled=folder!=null && nr.Checked;
             nr.CheckedChanged+=delegate(object s, EventArgs e){ scale.Enabled=folder!=null && nr.Checked; };
@@ -212,7 +212,7 @@ internal partial class GXLauncher {
             var choices=new List<CheckBox>();
             for(int i=0;i<PerfCount(version);i++) {
                 string key=PerfKeys[i];
-                var box=new CheckBox{Text=GXLang.T(labels[i]), Left=18, Top=201+i*34, Width=280, Height=30, Checked=Val7(perf, key)==PerfValue(i)};
+                var box=new CheckBox{Text=GXLang.T(labels[i]), Left=18, Top=201+i*34, Width=280, Height=30, Checked=IniValue(perf, key)==PerfValue(i)};
                 choices.Add(box); form.Controls.Add(box);
                 form.Controls.Add(new Label{Text=key+"="+PerfValue(i), Left=300, Top=207+i*34, Width=264, Height=24, ForeColor=dim, Font=new Font("Segoe UI", 8f)});
             }
@@ -225,33 +225,33 @@ internal partial class GXLauncher {
                 };
                 form.Controls.Add(control);
             };
-            button("Verificar shaders", 18, 450, delegate(){ form.Close(); Audit073(); });
+            button("Verificar shaders", 18, 450, delegate(){ form.Close(); AuditShaders(); });
             if(NR73(version) && folder!=null) button("Instalar DLSS 5", 290, 450, delegate(){ form.Close(); InstallNR(folder); });
             else button("Componentes originales", 290, 450, delegate(){ form.Close(); Original("VODKA"); });
             button("Restaurar ajustes", 18, 500, delegate(){
-                string saved=Read7(file+".gx-backup");
-                if(saved=="" || Read7(file)!=before) throw new IOException(GXLang.T("Sin copia válida o ajustes modificados."));
+                string saved=ReadText(file+".gx-backup");
+                if(saved=="" || ReadText(file)!=before) throw new IOException(GXLang.T("Sin copia válida o ajustes modificados."));
                 if(!Confirm(GXLang.T("¿Restaurar settings.ini sin tocar las partidas?"))) return;
                 AtomicText(file+".gx-previous", before, false);
                 AtomicText(file, saved, false);
                 form.Close();
             });
             button("Guardar", 290, 500, delegate(){
-                if(Read7(file)!=before || Read7(PerfFile())!=perf) throw new IOException("Los ajustes cambiaron. Vuelve a abrir VODKA +.");
-                bool changed=nr.Checked!=(Val7(before, "neural_rendering")=="on");
+                if(ReadText(file)!=before || ReadText(PerfFile())!=perf) throw new IOException("Los ajustes cambiaron. Vuelve a abrir VODKA +.");
+                bool changed=nr.Checked!=(IniValue(before, "neural_rendering")=="on");
                 string chosen=scale.SelectedItem.ToString();
                 GraphicsPrefs prefs;
-                if(nr.Checked && (changed || (scale.Enabled && chosen!=Scale75(before)))) {
+                if(nr.Checked && (changed || (scale.Enabled && chosen!=NrScaleText(before)))) {
                     if(folder==null || !extras.TryGetValue("VODKA", out prefs) || !new[]{"dlss", "fsr", "xess"}.Contains(prefs.Upscaler))
                         throw new IOException(GXLang.T("Comprueba la RTX y selecciona DLSS, FSR o XeSS en Inicio."));
                     if(!Match(Path.Combine(VodkaDir(), folder, NrFile), NrHash(folder)))
                         throw new IOException(GXLang.T("Instala el componente DLSS 5 en VODKA original → Get Runtimes.")+"\n"+folder+"\\nvngx_dlssnr.dll");
                 }
-                string after=changed ? Patch7(before, "neural_rendering", nr.Checked ? "on" : "off") : before;
-                if(nr.Checked && scale.Enabled && chosen!=Scale75(before)) after=Patch7(after, "neural_rendering_scale", chosen);
+                string after=changed ? SetIniValue(before, "neural_rendering", nr.Checked ? "on" : "off") : before;
+                if(nr.Checked && scale.Enabled && chosen!=NrScaleText(before)) after=SetIniValue(after, "neural_rendering_scale", chosen);
                 string perfText="";
                 for(int n=0;n<choices.Count;n++) if(choices[n].Checked) perfText+=PerfKeys[n]+"="+PerfValue(n)+"\r\n";
-                Directory.CreateDirectory(Save7());
+                Directory.CreateDirectory(VodkaSaveDir());
                 if(after!=before) { if(before!="") AtomicText(file+".gx-backup", before, false); AtomicText(file, after, false); }
                 try { AtomicText(PerfFile(), perfText, false); }
                 catch { if(after!=before) AtomicText(file, before, false); throw; }
@@ -261,38 +261,38 @@ internal partial class GXLauncher {
             form.ShowDialog(win);
         }
     }
-    string CacheZip073(string digest) {
+    string CachedZip(string digest) {
         if(!IsSha(digest)) throw new IOException("SHA-256 incorrecto. No se instalará.");
         string folder=Path.Combine(root, "GX-Descargas"); Guard(folder);
         Directory.CreateDirectory(folder);
         string part=Path.Combine(folder, digest.ToUpperInvariant()+".part"); Guard(part);
         return part;
     }
-    static int Compare073(string source, string target) {
+    static int CompareTrees(string source, string target) {
         Guard(source); Guard(target); int count=0;
         foreach(string entry in Directory.GetFileSystemEntries(source)) {
             Guard(entry); string other=Path.Combine(target, Path.GetFileName(entry));
-            if(Directory.Exists(entry)) count+=Compare073(entry, other); else if(!Match(other, Hash(entry))) count++;
+            if(Directory.Exists(entry)) count+=CompareTrees(entry, other); else if(!Match(other, Hash(entry))) count++;
         }
         return count;
     }
-    string[] ModesFG75(GraphicsPrefs p) {
+    string[] GenerationModes(GraphicsPrefs p) {
         string engine=Generator(p);
         if(engine=="dlss") {
             if(!Rtx) return new string[]{"off"};
-            if(p.Mfg || Regex.IsMatch(hardware ?? "", @"\bRTX\s*5\d{3}\b", RegexOptions.IgnoreCase)) return mult41;
+            if(p.Mfg || Regex.IsMatch(hardware ?? "", @"\bRTX\s*5\d{3}\b", RegexOptions.IgnoreCase)) return multipliers;
             return RtxFG(hardware) ? generations : new string[]{"off"};
         }
-        if(engine=="xess" && Regex.IsMatch(hardware ?? "", @"\bArc\b", RegexOptions.IgnoreCase)) return mult41;
+        if(engine=="xess" && Regex.IsMatch(hardware ?? "", @"\bArc\b", RegexOptions.IgnoreCase)) return multipliers;
         return generations;
     }
     static bool V74(string v) { return v=="0.7.4" || v=="0.7.5" || v=="0.7.6"; }
     static bool NR73(string v) { return v=="0.7.3" || V74(v); }
-    static string[] Scales75(string v) { return V74(v) ? new string[]{"100%", "75%", "50%", "25%"} : new string[]{"100%", "75%", "50%"}; }
-    static string Scale75(string text) {
-        string v=Val7(text, "neural_rendering_scale");
+    static string[] NrScales(string v) { return V74(v) ? new string[]{"100%", "75%", "50%", "25%"} : new string[]{"100%", "75%", "50%"}; }
+    static string NrScaleText(string text) {
+        string v=IniValue(text, "neural_rendering_scale");
         switch(v) { case "0.25": return "25%"; case "0.5": return "50%"; case "0.75": return "75%"; case "1": return "100%"; }
         return v;
     }
-    string File75() { return Path.Combine(root, "GX-Vodka430.ini"); }
+    string PanelPrefsFile() { return Path.Combine(root, "GX-Vodka430.ini"); }
 }

@@ -115,7 +115,7 @@ internal partial class GXLauncher
         string current;
         // Throws unless the root is located, passes RootOK and the engine matches a reference.
         // current receives the verified label.
-        if (!located || !RootOK(root) || !Verified(k, MotorDir31(k), out current))
+        if (!located || !RootOK(root) || !Verified(k, EngineDir(k), out current))
             throw new IOException("Versión no verificada. Usa mantenimiento original.");
         // For VODKA, a version recorded earlier in versions[0] must still equal the one just
         // verified. Modern and Preview read versions[0], so a change needs a restart.
@@ -167,7 +167,7 @@ internal partial class GXLauncher
         if (p.Upscaler == "xess") p.Upscaler = "auto";
     }
     string Lib(string folder, string file)
-    { return Path.Combine(gpu == "VODKA" ? VodkaDir() : Path.Combine(MotorDir31(gpu), "bin"), folder, file); }
+    { return Path.Combine(gpu == "VODKA" ? VodkaDir() : Path.Combine(EngineDir(gpu), "bin"), folder, file); }
     bool Has(string dir, string file)
     { return File.Exists(Lib(dir, file)); }
     string[] Available()
@@ -201,7 +201,7 @@ internal partial class GXLauncher
     {
         // Validation runs before any value is read, so an invalid profile throws here rather than
         // producing a partial map.
-        var p = Extra(); ValidateExtra(); Check41(p);
+        var p = Extra(); ValidateExtra(); CheckGenerator(p);
         // && binds tighter than ||, so the test means: upscaler not available, or frame generation
         // on while the chosen generator lacks files.
         if (!Allowed(Available(), p.Upscaler) || p.FG != "off" && !HasFG(Generator(p)))
@@ -278,7 +278,7 @@ internal partial class GXLauncher
 
     System.Diagnostics.ProcessStartInfo Prepare(string k, bool shaders)
     {
-        var d = MotorDir31(k);
+        var d = EngineDir(k);
         Guard(GameExe()); if (!File.Exists(GameExe())) throw new IOException("Falta game_scarlett_master.exe en Game.");
         EnsureEngineFolders(d);
         // Every engine subpath is guarded before any folder or file is written or read.
@@ -297,25 +297,25 @@ internal partial class GXLauncher
                 var mode = ShaderArgs();
                 var psi = VodkaProcess("prepare-shaders \"" + Path.Combine(root, "Game") + "\"" + mode);
                 // Only balanced preparation on Ready71 receives the profile environment and
-                // Configure7, and LARP_MNK_BINDINGS is then removed again.
+                // ApplyPlusPrefs, and LARP_MNK_BINDINGS is then removed again.
                 if (Ready71 && mode == " --prepare-mode balanced")
                 {
                     foreach (var kv in Options()) if (kv.Value != null) psi.EnvironmentVariables[kv.Key] = kv.Value;
-                    Configure7(psi); psi.EnvironmentVariables.Remove("LARP_MNK_BINDINGS");
+                    ApplyPlusPrefs(psi); psi.EnvironmentVariables.Remove("LARP_MNK_BINDINGS");
                 }
                 return psi;
             }
             // Before V74, frame_warp "on" in settings.ini cannot be combined with frame
-            // generation. From V74 onward, frame_warp "on" needs WarpReady75 instead.
-            if (Ready71 && !V74(versions[0]) && Extra().FG != "off" && Val7(Read7(Path.Combine(Save7(), "settings.ini")), "frame_warp") == "on")
+            // generation. From V74 onward, frame_warp "on" needs WarpReady instead.
+            if (Ready71 && !V74(versions[0]) && Extra().FG != "off" && IniValue(ReadText(Path.Combine(VodkaSaveDir(), "settings.ini")), "frame_warp") == "on")
                     throw new IOException("Desactiva Frame Warp en VODKA + o la generación de fotogramas en Inicio antes de jugar.");
-            if (Ready71 && V74(versions[0]) && Val7(Read7(Path.Combine(Save7(), "settings.ini")), "frame_warp") == "on" && !WarpReady75())
-                throw new IOException(WarpHint75());
+            if (Ready71 && V74(versions[0]) && IniValue(ReadText(Path.Combine(VodkaSaveDir(), "settings.ini")), "frame_warp") == "on" && !WarpReady())
+                throw new IOException(WarpHint());
             // The profile letter is lowercased into the console switch, so "S" becomes "series-s"
             // and "X" becomes "series-x".
             var p = VodkaProcess("run \"" + GameExe() + "\" --execute --console series-" + Extra().Profile.ToLowerInvariant());
             foreach (var kv in Options()) if (kv.Value != null) p.EnvironmentVariables[kv.Key] = kv.Value;
-            if (Ready7) Configure7(p);
+            if (Ready7) ApplyPlusPrefs(p);
             if (Ready71 && nextDred) p.EnvironmentVariables["LARP_D3D12_DRED"] = "hw";
             return p;
         }
@@ -336,7 +336,7 @@ internal partial class GXLauncher
     }
     void Folder(string k)
     {
-        var d = MotorDir31(k); Guard(d); if (!Directory.Exists(d)) throw new IOException("Motor ausente."); OpenUrl(d);
+        var d = EngineDir(k); Guard(d); if (!Directory.Exists(d)) throw new IOException("Motor ausente."); OpenUrl(d);
     }
     void Original(string k)
     {
@@ -353,7 +353,7 @@ internal partial class GXLauncher
     }
     void Log(string k, bool shader)
     {
-        var l = Path.Combine(MotorDir31(k), "logs");
+        var l = Path.Combine(EngineDir(k), "logs");
         var f = Path.Combine(l, shader ? "GALLERA-shaders.log" : k == "VODKA" ? "GALLERA-vodka.log" : "gx-start.log");
         Guard(f);
         // For non-VODKA engines, play.log wins whenever it exists, even when the shader log was
@@ -365,7 +365,7 @@ internal partial class GXLauncher
     }
     void Diagnose(string k)
     {
-        var d = MotorDir31(k); string label; var present = Verified(k, d, out label);
+        var d = EngineDir(k); string label; var present = Verified(k, d, out label);
         var exe = k == "VODKA" ? Path.Combine(d, "vodka.exe") : Path.Combine(d, "bin", "larp.exe");
         // The report combines the verification result, PE metadata, folder, hardware, screen and
         // game presence.

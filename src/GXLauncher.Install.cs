@@ -29,42 +29,42 @@ internal partial class GXLauncher
         /// </summary>
         public void Verify()
         {
-            Guard(mq.zip);
+            Guard(work.zip);
             // The stream stays open with FileShare.Read until extraction ends, so no other writer
             // can change the ZIP between the size check, the hash and ExtractPackage.
-            using (var zipFile=new FileStream(mq.zip,FileMode.Open,FileAccess.Read,FileShare.Read)) {
+            using (var zipFile=new FileStream(work.zip,FileMode.Open,FileAccess.Read,FileShare.Read)) {
                 if(zipFile.Length>MaxDownload)throw new IOException("ZIP demasiado grande.");
-                string digest=Hash(mq.zip);
+                string digest=Hash(work.zip);
                 // Index 0 asks VodkaZipVersion for a version; other indexes accept only the single
                 // stored digest at knownZip[i] and then report "1.3.1".
-                string known=mq.i==0?VodkaZipVersion(digest):digest==knownZip[mq.i]?"1.3.1":null;
+                string known=work.i==0?VodkaZipVersion(digest):digest==knownZip[work.i]?"1.3.1":null;
                 if(known==null){
                     // An unknown digest is still accepted when it equals the published digest,
                     // ignoring letter case; without a publication it is rejected.
-                    if(mq.p==null||!string.Equals(digest,mq.p.Digest,StringComparison.OrdinalIgnoreCase))
+                    if(work.p==null||!string.Equals(digest,work.p.Digest,StringComparison.OrdinalIgnoreCase))
                         throw new IOException("El ZIP no coincide con un SHA-256 de confianza.");
                 }
-                ExtractPackage(mq.zip,unpack,mq.token,mq.meter);
-                mq.meter.Begin("Validando compatibilidad","");
+                ExtractPackage(work.zip,unpack,work.token,work.meter);
+                work.meter.Begin("Validando compatibilidad","");
                 // Packages may wrap their files in one top folder ("vodka-win64" for VODKA, "Larp"
                 // otherwise); when it is absent the extraction root itself is the source.
-                src=Path.Combine(unpack,mq.k=="VODKA"?"vodka-win64":"Larp");
+                src=Path.Combine(unpack,work.k=="VODKA"?"vodka-win64":"Larp");
                 if(!Directory.Exists(src))src=unpack;
-                if(mq.i==0){
+                if(work.i==0){
                     if(File.Exists(Path.Combine(src,TicketFile)))
                         throw new IOException("ZIP con registro local inesperado.");
                     // Only an unlisted index 0 package must pass the publication checks and layout
                     // check before a ticket is written into the source tree; listed digests skip
                     // this step.
                     if(known==null){
-                        if(!StableVodka(mq.p)||!Future(mq.p.Version))
+                        if(!StableVodka(work.p)||!Future(work.p.Version))
                             throw new IOException("Publicación no compatible.");
                         CheckLayout(src);
-                        mq.mn.IssueTicket(src,mq.p);
+                        work.launcher.IssueTicket(src,work.p);
                     }
                 }
                 // A listed digest supplies the version; otherwise the published version is used.
-                version=Inspect(mq.k,src,known??mq.p.Version);
+                version=Inspect(work.k,src,known??work.p.Version);
             }
         }
         /// <summary>
@@ -73,27 +73,27 @@ internal partial class GXLauncher
         /// </summary>
         public void Install()
         {
-            mq.token.ThrowIfCancellationRequested();
+            work.token.ThrowIfCancellationRequested();
             IdleMotors();
             // Unattended runs recheck the installed version, because it may have changed while the
             // download ran; it must still be verified and lower than the new one.
-            if(mq.unattended){
+            if(work.unattended){
                 string current;
-                if(!Verified(mq.k,mq.dest,out current)||!Higher(version,current))
+                if(!Verified(work.k,work.dest,out current)||!Higher(version,current))
                     throw new IOException("La versión instalada cambió durante la descarga.");
             }
-            if(mq.i==0&&Directory.Exists(mq.mn.Save7()))mq.mn.Snapshot7();
+            if(work.i==0&&Directory.Exists(work.launcher.VodkaSaveDir()))work.launcher.BackupSaves();
             // Preserve fills recovered, a text that RunPayload appends to its success message.
-            if(Directory.Exists(mq.dest))recovered=Preserve(mq.dest,src,mq.i==0,mq.meter);
-            mq.meter.Begin("Instalando y verificando motor","");
+            if(Directory.Exists(work.dest))recovered=Preserve(work.dest,src,work.i==0,work.meter);
+            work.meter.Begin("Instalando y verificando motor","");
             IdleMotors();
             // Index 0 uses SwapChecked, which also receives the expected version; other engines
             // use a plain Swap.
-            if(mq.i==0){
-                SwapChecked(mq.dest,src,old,version,IdleMotors);
+            if(work.i==0){
+                SwapChecked(work.dest,src,old,version,IdleMotors);
                 return;
             }
-            Swap(mq.dest,src,old,IdleMotors);
+            Swap(work.dest,src,old,IdleMotors);
         }
     }
     /// <summary>
@@ -103,7 +103,7 @@ internal partial class GXLauncher
     private async void RunPayload(string k, bool local, bool unattended)
     {
         var w = new UpdateWork { k = k, unattended = unattended };
-        w.mn = this;
+        w.launcher = this;
         if(checking||busy||scanning||!located)return;
         w.i=Array.IndexOf(keys,w.k);
         var p=packages[w.i];
@@ -127,7 +127,7 @@ internal partial class GXLauncher
         // The folder name takes the first 14 of the 32 GUID hex digits, e.g.
         // root\.gx-3f2a9c1b7d4e60; an existing file or folder there aborts the job.
         var temp=Path.Combine(root,".gx-"+id.Substring(0,14));
-        w.dest=MotorDir31(w.k);
+        w.dest=EngineDir(w.k);
         bool result=false,created=false;
         w.meter=new UpdateMeter(this,w.k);
         // An unattended run for an unsupported engine only checks the installed executables and
@@ -135,7 +135,7 @@ internal partial class GXLauncher
         bool ticketOnly=w.unattended&&!supported[w.i];
         try {
             var job=new PayloadWork();
-            job.mq=w;
+            job.work=w;
             IdleMotors();
             Guard(temp);
             if(Directory.Exists(temp)||File.Exists(temp))
@@ -151,7 +151,7 @@ internal partial class GXLauncher
                 w.zip=Preloaded(w.i);
             } else if(!local){
                 if(w.i==0){
-                    w.zip=CacheZip073(w.p.Digest);
+                    w.zip=CachedZip(w.p.Digest);
                     await Task.Run(new Action(w.DownloadCached));
                 } else {
                     w.zip=Path.Combine(temp,"motor.zip");
@@ -297,7 +297,7 @@ internal partial class GXLauncher
         var found=new bool[3];
         sizes=new []{"Midiendo…","Midiendo…","Midiendo…"};
         Refresh();
-        var dirs=Array.ConvertAll(keys,new Converter<string,string>(MotorDir31));
+        var dirs=Array.ConvertAll(keys,new Converter<string,string>(EngineDir));
         var results=new string[3];
         // The supported array is read once before the worker starts, so all three entries come
         // from the same array.
@@ -341,7 +341,7 @@ internal partial class GXLauncher
         if(!Start("Comprobando caché · "+k,true))return;
         try {
             long bytes=0;
-            var d=MotorDir31(k);
+            var d=EngineDir(k);
             var token=stop.Token;
             var list=await Task.Run(delegate {
                 RequireEngine(k);
@@ -377,10 +377,10 @@ internal partial class GXLauncher
     /// </summary>
     private sealed class LaunchCaller {
         public bool offline;
-        public GXLauncher mn;
+        public GXLauncher launcher;
         public string k;
-        public void Verify() => mn.RequireEngine(k);
-        public ProcessStartInfo launch()=>mn.Prepare(k,offline);
+        public void Verify() => launcher.RequireEngine(k);
+        public ProcessStartInfo launch()=>launcher.Prepare(k,offline);
     }
     /// <summary>
     /// Bundles the start info, log path, token and native value needed for Run after Prepare.
@@ -394,7 +394,7 @@ internal partial class GXLauncher
         /// <summary>
         /// The native value is passed to Run for every engine except VODKA, which gets null.
         /// </summary>
-        public int launch()=>state.mn.Run(psi,log,state.offline,token,
+        public int launch()=>state.launcher.Run(psi,log,state.offline,token,
             state.k=="VODKA"?null:native);
     }
 }

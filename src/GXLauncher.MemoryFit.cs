@@ -93,7 +93,7 @@ private static int Estimate076(FitState076 s,uint vendor){
  int scale=pixels<=3686400.0?Round076(Math.Max(0,pixels-2073600.0)*50.0/1612800.0):50+Round076((pixels-3686400.0)*60.0/4608000.0);
  // With Upscaler "auto", the engine and the mode come from the INI text, and an empty or default
  // value falls back by vendor: DLSS for 0x10DE (NVIDIA), FSR otherwise.
- string eng=p.Upscaler=="auto"?Val7(s.Ini??"","upscaler"):p.Upscaler;
+ string eng=p.Upscaler=="auto"?IniValue(s.Ini??"","upscaler"):p.Upscaler;
  if(eng==""||eng=="default"||eng=="auto")eng=vendor==0x10DEu?"dlss":"fsr";
  bool nvidia=vendor==0x10DEu, dlss=nvidia&&eng=="dlss";
  int n=(p.Profile=="X"?570:540)+scale;
@@ -108,7 +108,7 @@ private static int Estimate076(FitState076 s,uint vendor){
   if(p.FG=="off"||gen)n+=25;
  }
  if(dlss){
-  string q=p.Upscaler=="auto"?Val7(s.Ini??"","upscaler_mode"):p.Quality;
+  string q=p.Upscaler=="auto"?IniValue(s.Ini??"","upscaler_mode"):p.Quality;
   if(q==""||q=="default"||q=="auto")q=p.Profile=="S"?"quality":"performance";
   // "native" is downgraded to quality when NativeSize reports false, so it is charged 15 instead
   // of 45.
@@ -119,15 +119,15 @@ private static int Estimate076(FitState076 s,uint vendor){
 }
 
 private FitState076 ReadFit076(){
- string ini=Read7(QuickPath()),pref=Read7(Pref7());
+ string ini=ReadText(QuickPath()),pref=ReadText(PlusPrefsFile());
  GraphicsPrefs p=Clone076(Extra());
- string rr=Val7(pref,"rr");
+ string rr=IniValue(pref,"rr");
  // An "off" preference always wins. An "on" preference counts only with an explicit DLSS upscaler
  // and the DLSS library present; otherwise the INI's ray_reconstruction key decides. The raw texts
  // are kept so WriteFit076 can detect later edits.
- return new FitState076{P=p,Ini=ini,Prefs=pref,ProfileText=Read7(Profile31("VODKA")),
-  RR=rr!="off"&&((rr=="on"&&p.Upscaler=="dlss"&&Has("dlss","nvngx_dlssd.dll"))||Val7(ini,"ray_reconstruction")=="on"),
-  NR=Val7(ini,"neural_rendering")=="on",Warp=Val7(ini,"frame_warp")=="on"};
+ return new FitState076{P=p,Ini=ini,Prefs=pref,ProfileText=ReadText(PortableProfile("VODKA")),
+  RR=rr!="off"&&((rr=="on"&&p.Upscaler=="dlss"&&Has("dlss","nvngx_dlssd.dll"))||IniValue(ini,"ray_reconstruction")=="on"),
+  NR=IniValue(ini,"neural_rendering")=="on",Warp=IniValue(ini,"frame_warp")=="on"};
 }
 
 private static FitState076 Trim076(FitState076 s,Video076 v){
@@ -191,13 +191,13 @@ private void WriteFit076(FitState076 before,FitState076 after,bool restore=false
  if(cur.ProfileText!=before.ProfileText||cur.Ini!=before.Ini||cur.Prefs!=before.Prefs||js.Serialize(cur.P)!=js.Serialize(before.P))
   throw new IOException(GXLang.S("Los ajustes cambiaron. Abre el asistente de nuevo.","Settings changed. Reopen the assistant.","As configurações mudaram. Reabra o assistente."));
  string ini=before.Ini,pref=before.Prefs;
- if(before.NR!=after.NR)ini=Patch7(ini,"neural_rendering",after.NR?"on":"off");
- if(before.Warp!=after.Warp)ini=Patch7(ini,"frame_warp",after.Warp?"on":"off");
- if(before.RR!=after.RR){ini=Patch7(ini,"ray_reconstruction",after.RR?"on":"off");pref=SetQuickPref(pref,"rr",after.RR?"on":"off");}
+ if(before.NR!=after.NR)ini=SetIniValue(ini,"neural_rendering",after.NR?"on":"off");
+ if(before.Warp!=after.Warp)ini=SetIniValue(ini,"frame_warp",after.Warp?"on":"off");
+ if(before.RR!=after.RR){ini=SetIniValue(ini,"ray_reconstruction",after.RR?"on":"off");pref=SetQuickPref(pref,"rr",after.RR?"on":"off");}
  // Restore mode writes back the raw texts held in after, which lets an earlier snapshot be
  // reinstated exactly.
  if(restore){ini=after.Ini;pref=after.Prefs;}
- string ip=QuickPath(),pp=Pref7(),prof=Profile31("VODKA");
+ string ip=QuickPath(),pp=PlusPrefsFile(),prof=PortableProfile("VODKA");
  string[] paths={ip,pp,prof},next={ini,pref,js.Serialize(after.P)};
  // Every path is checked and its old contents captured before the first write, so a linked file
  // aborts the whole operation with nothing changed. A null entry marks a file that did not exist.
@@ -278,7 +278,7 @@ private static readonly string[] Modes062 = {"Auto","1280x720","1280x800","1664x
 
 private static void Tests076(){
  Assert(V74("0.7.6") && NR73("0.7.6") && PerfCount("0.7.6")==7,"Funciones 075 conservadas en 076");
- Assert(!V74("0.7.7") && Allowed(Scales75("0.7.6"),"25%"),"Compatibilidad explicita 076");
+ Assert(!V74("0.7.7") && Allowed(NrScales("0.7.6"),"25%"),"Compatibilidad explicita 076");
  FitState076 s=new FitState076{P=new GraphicsPrefs{Profile="X",Resolution="1920x1080",Upscaler="dlss",Quality="quality",FG="off"}};
  // 570 for profile X, plus 0 for 1080p, plus 15 for DLSS quality, gives 585.
  Assert(Estimate076(s,0x10DEu)==585,"Modelo 076: X 1080p calidad");
@@ -309,7 +309,7 @@ private static void PackageTest076(string temp){
  // untouched.
  trial.root=Path.Combine(temp,"trial076");Write(trial.root,"Game/game_scarlett_master.exe","fixture");
  Package p=trial.VodkaPackage("0.7.6");Assert(StableVodka(p) && p.Version=="0.7.6","Etiqueta y SHA-256 076");
- trial.Colocar4(0,p,old,false,CancellationToken.None);string v;
+ trial.PlaceEngine(0,p,old,false,CancellationToken.None);string v;
  Assert(Verified("VODKA",trial.VodkaDir(),out v) && v=="0.7.6","Instalacion y contrato binario 076");
  string prev=Environment.GetEnvironmentVariable("GX_TEST_075");
  // The migration part runs only when GX_TEST_075 is also set. It installs 0.7.5, seeds a save,
@@ -319,15 +319,15 @@ private static void PackageTest076(string temp){
   GXLauncher s=new GXLauncher();s.root=Path.Combine(temp,"trial075to076");
   Write(s.root,"Game/game_scarlett_master.exe","fixture");Package o=s.VodkaPackage("0.7.5");
   Assert(StableVodka(o) && o.Version=="0.7.5","Etiqueta 075");
-  s.Colocar4(0,o,prev,false,CancellationToken.None);
+  s.PlaceEngine(0,o,prev,false,CancellationToken.None);
   string prevDir=s.VodkaDir(), target=trial.VodkaDir();
   const string saved="data/7952987A/settings.ini", save="data/7952987A/saves/gx-test", pso="cache/pipelines/blobs/01/"+"aaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
   Write(prevDir,saved,"[picture]\r\nframe_warp = off");Write(prevDir,save,"fixture save");Write(prevDir,pso,"pso");
-  Fixture75(prevDir);
+  WriteDigestFixture(prevDir);
   Preserve(prevDir,target,true,null);string bak=Path.Combine(temp,"backup075to076");
   SwapChecked(prevDir,target,bak,"0.7.6",IdleMotors);
   Assert(Verified("VODKA",prevDir,out v) && v=="0.7.6" && Verified("VODKA",bak,out v) && v=="0.7.5","Migracion 075 a 076 y rollback disponible");
-  Assert(File.ReadAllText(Path.Combine(prevDir,save))=="fixture save" && Val7(Read7(Path.Combine(prevDir,saved)),"frame_warp")=="off" && Entry(Path.Combine(prevDir,"cache/shaders/00/"+new string('0',62))) && File.ReadAllText(Path.Combine(prevDir,pso))=="pso","Partida, ajustes, VSH5 y PSO conservados 076");
+  Assert(File.ReadAllText(Path.Combine(prevDir,save))=="fixture save" && IniValue(ReadText(Path.Combine(prevDir,saved)),"frame_warp")=="off" && Entry(Path.Combine(prevDir,"cache/shaders/00/"+new string('0',62))) && File.ReadAllText(Path.Combine(prevDir,pso))=="pso","Partida, ajustes, VSH5 y PSO conservados 076");
   s.hero.Dispose();
  }
  Assert(File.ReadAllText(Path.Combine(trial.root,"Game","game_scarlett_master.exe"))=="fixture","Game intacta 076");trial.hero.Dispose();
@@ -348,7 +348,7 @@ private bool gc(string z){return HasFG(z);}
 private void gd(){Launch(gpu,false);}
 private void ge(){Go(1);}
 private void gf(){Log(gpu,false);}
-private void gm(){if(located&&supported[0])MigratePaths();else Info("Falta una instalación compatible.");}
+private void VodkaPaths(){if(located&&supported[0])MigratePaths();else Info("Falta una instalación compatible.");}
 private void gx(){RequireEngine("VODKA");}
 private void hc(){RequireEngine("VODKA");}
 /// <summary>
@@ -356,8 +356,8 @@ private void hc(){RequireEngine("VODKA");}
 /// </summary>
 private static void hd(GraphicsPrefs x){x.Fps="30";x.Upscaler="dlss";x.Quality="quality";x.FG="2x";}
 private static void ho(){}
-private static void hp(){Rango4("bytes 511-1023/1024",512,513);}
-private static void hq(){Rango4("bytes 512-900/1024",512,389);}
+private static void hp(){RangeTotal("bytes 511-1023/1024",512,513);}
+private static void hq(){RangeTotal("bytes 512-900/1024",512,389);}
 private static void hr(GraphicsPrefs x){x.Profile="S";x.Fps="40";x.Overlay=true;}
 private static void hs(GraphicsPrefs x){x.Fps="60";}
 private static void ht(GraphicsPrefs x){x.Resolution="2560x1440";}
@@ -367,7 +367,7 @@ private static void hu(){}
 private string gp(){return RecentOwn();}
 private static SelfPackage gs(){return FetchSelf();}
 private static void hv(){ParseSelf(new Dictionary<string, object>{{"version","3.3.0"},{"url","https://downloads.example/u.exe"},{"signature","AA=="},{"sha256",new string('1',64)}});}
-private string gt(string k){return MotorDir31(k);}
+private string gt(string k){return EngineDir(k);}
 private static void hw(){}
 private static void hx(){CheckLength(8,10);}
 private string gv(){return RecentOwn();}
@@ -390,10 +390,10 @@ private static readonly NvFile[] NvFiles = {
   new NvFile("streamline","reflex.license.txt","EBF83C07FB3B2939908C3795D887AFDE3161C89A28BA391724EFC784CE1BDABE","bin/x64/reflex.license.txt")
 };
 private static List<string> results = new List<string>();
-private static readonly string[] mult41={"off","2x","3x","4x"};
-private static readonly string[] engines41={"auto","dlss","fsr","xess"};
+private static readonly string[] multipliers={"off","2x","3x","4x"};
+private static readonly string[] generatorEngines={"auto","dlss","fsr","xess"};
 private static readonly string[] PerfKeys={"LARP_DSTORAGE_PRIORITY","LARP_ADAPTIVE_MIP_LIMITS","LARP_CUT_PSO_PRELOAD","LARP_WARM_SIBLINGS","LARP_PROMOTE_BINDINGS","VODKA_BATCH_DETILE","VODKA_SCOPED_BARRIERS"};
-private static readonly string[] Reach75={"1.0","1.5","1.9","2.5","3.0","4.0"}, Workers75={"0","5","6","7","8"};
+private static readonly string[] ReachSteps={"1.0","1.5","1.9","2.5","3.0","4.0"}, WorkerSteps={"0","5","6","7","8"};
 /// <summary>
 /// Uses the newest package only if it is stable and at least 0.7.6. Any failure, including an
 /// unparsable version, falls back to the fixed 0.7.6 package.

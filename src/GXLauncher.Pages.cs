@@ -37,7 +37,7 @@ partial class GXLauncher {
   if(ownReady){T("Actualización disponible",15,313,202,31,15,lilac,true,false,false);string laPatch="Ver "+own.Substring("Actualización disponible · ".Length).Split(new[]{' '},StringSplitOptions.RemoveEmptyEntries)[0];Button(laPatch,14,349,196,43,()=>Go(1),true,16,4,-1);}
   Button(GXLang.S("Idioma · ES","Language · EN","Idioma · PT-BR"),14,514,196,42,()=>Menu(GXLang.Names,v=>{GXLang.Change(Array.IndexOf(GXLang.Names,v));},14,557,false,false),false,15,4,-1);Button("GXApps  ↗",14,574,196,42,()=>OpenUrl("https://portal.example/gxapps/"+GXLang.Query),false,15,4,-1);
   // Shown only when at least one entry of supported is false and no operation is running.
-  if(located&&!busy&&!scanning&&!checking&&Array.IndexOf(supported,false)>=0)Button("Completar instalación",14,440,196,43,PrepararManual4,true,14,4,-1);
+  if(located&&!busy&&!scanning&&!checking&&Array.IndexOf(supported,false)>=0)Button("Completar instalación",14,440,196,43,CompleteInstallManually,true,14,4,-1);
   T("Comunidad",20,632,180,30,16,dim,true);Button("PORTAL.EXAMPLE",14,668,196,44,()=>OpenUrl(Website+GXLang.Query),false,15,4,-1);Button("CANAL OFICIAL",14,723,196,44,()=>OpenUrl(Youtube),false,15,4,-1);
   if(page==0&&Fit076)Button(GXLang.S("Memoria gráfica","Graphics memory","Memória gráfica"),14,397,196,42,(!busy&&!checking&&!scanning)?new Action(VramDialog076):null,false,15,0,-1);
   if(page==0)Home();else if(page==1)Updates();else if(page==2)Tools();else Details();
@@ -67,7 +67,7 @@ partial class GXLauncher {
   // The hero image is scaled to 448 px wide and cropped by the rounded clip. 35% of any extra
   // height is pushed above the top edge. For a 1000×2000 image, mh is 896, the extra is 194 and
   // the top sits at about 42 − 68. In quick mode the content moves up by 94 px.
-  using(GraphicsPath clip=Shape(new RectangleF(245,42,448,702),18)) { GraphicsState s=g.Save();g.SetClip(clip);float mh=448f*hero.Height/hero.Width;g.DrawImage(hero,245,42-(mh-702)*0.35f,448,mh);g.Restore(s);using(Pen pen=new Pen(edge))g.DrawPath(pen,clip);}bool q=QuickRTX&&!preparando4;int shift=q?94:0;
+  using(GraphicsPath clip=Shape(new RectangleF(245,42,448,702),18)) { GraphicsState s=g.Save();g.SetClip(clip);float mh=448f*hero.Height/hero.Width;g.DrawImage(hero,245,42-(mh-702)*0.35f,448,mh);g.Restore(s);using(Pen pen=new Pen(edge))g.DrawPath(pen,clip);}bool q=QuickRTX&&!completingInstall;int shift=q?94:0;
   if(q){
       T("Grand Theft Auto VI",718,8,694,52,38,white,true);
       T("Juego local   "+game+"      |      "+hardware,720,60,695,31,16,dim,false);
@@ -76,7 +76,7 @@ partial class GXLauncher {
       T("Grand Theft Auto VI",718,48,698,60,44,white,true);
       T("Juego local   "+game+"      |      "+hardware,720,107,696,32,17,dim,false);
       // Returns early so that the preparation panel replaces the whole engine selection.
-      if(preparando4){Panel4();return;}
+      if(completingInstall){InstallPanel();return;}
       T("Selecciona tu motor",715,146,350,42,22,white,true);if(!located)Button("Localizar instalación",1194,148,222,34,(!scanning&&!checking)?new Action(Locate):null,true,15,0,-1);
   }
   for(int i=0;i<3;i++){int j=i;Button(names[i]+"  |  "+(i==2?"AMD":i==0?(Radeon7?"AMD β":"RTX"):cards[i]),714+i*237,194-shift,227,68,()=>Select(keys[j]),gpu==keys[i],15,0,i);}
@@ -101,15 +101,15 @@ partial class GXLauncher {
   // Leaving the "dlss" upscaler while Quality is "native" falls back to "quality". Frame
   // generation is reset to "off" when it is not allowed for the new upscaler, outside Advanced
   // mode, or when the upscaler is auto or off.
-  FieldBox(2,"Escalador",p.Upscaler,Available(),s=>{if(s!="dlss"&&p.Quality=="native")p.Quality="quality";p.Upscaler=s;if(Advanced&&!Allowed(ModesFG75(p),p.FG))p.FG="off";if(!Advanced||s=="auto"||s=="off")p.FG="off";},ok);
+  FieldBox(2,"Escalador",p.Upscaler,Available(),s=>{if(s!="dlss"&&p.Quality=="native")p.Quality="quality";p.Upscaler=s;if(Advanced&&!Allowed(GenerationModes(p),p.FG))p.FG="off";if(!Advanced||s=="auto"||s=="off")p.FG="off";},ok);
   FieldBox(3,"Calidad",Effective(p),Dlaa(p)?new[]{"native","quality","balanced","performance"}:qualities,s=>p.Quality=s,ok&&hasUpscale);
-  FieldBox(4,"Generación",p.FG,Advanced?ModesFG75(p):generations,s=>p.FG=s,ok&&hasUpscale&&(Advanced||HasFG(p.Upscaler)));
+  FieldBox(4,"Generación",p.FG,Advanced?GenerationModes(p):generations,s=>p.FG=s,ok&&hasUpscale&&(Advanced||HasFG(p.Upscaler)));
   // The first failing check in this order picks the hint. When every check passes, the estimate
   // from Hint is shown.
   string hint=scanning?"Verificando motores…":!located?"Selecciona la carpeta con Game con el ejecutable del juego.":!ok?"Motor ausente o sin validar. Revisa Herramientas → Detalles.":!Allowed(Modern?ModesGX:resolutions,p.Resolution)?"Elige una resolución compatible con este motor.":!File.Exists(GameExe())?"Falta el ejecutable en Game.":Hint(p);
   T(hint,731,520-shift,670,32,15,dim,false);
   if(Advanced){
-      Buttons41(p,ok,q);
+      AdvancedButtons(p,ok,q);
       if(q)DrawQuick(p,ok);
   }  else if(Modern&&Rtx){
       Button("Estabilidad",731,558,206,40,ok?new Action(Stable):null,false,16,0,-1);
@@ -141,7 +141,7 @@ partial class GXLauncher {
     // Deleting shaders is offered only for supported engines that report existing shaders.
     T(names[i],444,y+6,210,44,29,white,true);T("│   "+cards[i],643,y+6,367,44,23,c,true);Box(445,y+53,910,34,tile,C(0x1D1C32),edge,11,1);T("Espacio ocupado",461,y+53,455,34,17,white,true);T(sizes[i],1016,y+53,332,34,18,white,true,true);Button("Crear shaders",445,y+98,446,41,supported[i]?new Action(()=>Launch(k,true)):null,true,19,0,-1);Button("Borrar shaders",908,y+98,447,41,(supported[i]&&hasShaders[i])?new Action(()=>CleanShaders(k)):null,false,19,2,-1);}
   T("Borrar shaders conserva tus partidas.",268,667,338,53,16,dim);
-  Button("DLSS 5  /  GPU +",615,671,201,44,(Ready7&&PerfCount(versions[0])>0&&!checking&&!scanning)?new Action(Advanced073):null,true,15,0,-1);Button("VODKA +",825,671,268,44,(Ready7&&!checking&&!scanning)?new Action(PlusMenu):null,true,16,0,-1);
+  Button("DLSS 5  /  GPU +",615,671,201,44,(Ready7&&PerfCount(versions[0])>0&&!checking&&!scanning)?new Action(AdvancedDialog):null,true,15,0,-1);Button("VODKA +",825,671,268,44,(Ready7&&!checking&&!scanning)?new Action(PlusMenu):null,true,16,0,-1);
   Button("Detalles avanzados",1113,671,273,44,()=>Go(3),false,16,4,-1);
  }
  void Updates(){
@@ -159,7 +159,7 @@ partial class GXLauncher {
  /// Shows the install root as the subtitle and adds per-engine folder, log, diagnostic and
  /// maintenance actions, each keyed by the engine's key.
  /// </summary>
- void Details(){Header("Detalles avanzados",root);Button("Localizar instalación",1098,57,285,43,(!scanning&&!checking)?new Action(Locate):null,false,16,0,-1);for(int i=0;i<3;i++){string k=keys[i];int y=160+i*126;Box(265,y,1120,114,tile,bg,colors[i],11,1);T(names[i]+"   /   "+cards[i]+"    ·    "+versions[i],287,y+10,1025,34,19,colors[i],true);Button("Carpeta",287,y+54,200,42,()=>Folder(k),false,16,0,-1);Button("Registro",499,y+54,200,42,()=>Log(k,false),false,16,0,-1);Button("Diagnóstico",711,y+54,200,42,()=>Diagnose(k),false,16,0,-1);Button(k=="VODKA"?"VODKA original":"Mantenimiento original",923,y+54,434,42,()=>Original(k),false,16,0,-1);}Button("Rutas de VODKA",265,553,353,46,()=>gm(),false,16,0,-1);Button("Registro de shaders",637,553,353,46,()=>Log("VODKA",true),false,16,0,-1);Button("Volver a shaders",1009,553,376,46,()=>Go(2),true,16,4,-1);
+ void Details(){Header("Detalles avanzados",root);Button("Localizar instalación",1098,57,285,43,(!scanning&&!checking)?new Action(Locate):null,false,16,0,-1);for(int i=0;i<3;i++){string k=keys[i];int y=160+i*126;Box(265,y,1120,114,tile,bg,colors[i],11,1);T(names[i]+"   /   "+cards[i]+"    ·    "+versions[i],287,y+10,1025,34,19,colors[i],true);Button("Carpeta",287,y+54,200,42,()=>Folder(k),false,16,0,-1);Button("Registro",499,y+54,200,42,()=>Log(k,false),false,16,0,-1);Button("Diagnóstico",711,y+54,200,42,()=>Diagnose(k),false,16,0,-1);Button(k=="VODKA"?"VODKA original":"Mantenimiento original",923,y+54,434,42,()=>Original(k),false,16,0,-1);}Button("Rutas de VODKA",265,553,353,46,()=>VodkaPaths(),false,16,0,-1);Button("Registro de shaders",637,553,353,46,()=>Log("VODKA",true),false,16,0,-1);Button("Volver a shaders",1009,553,376,46,()=>Go(2),true,16,4,-1);
   T("VSync independiente pendiente. La generación 2x requiere escalador, componentes compatibles y GPU adecuada.",267,625,1120,37,16,dim);
   T("El monitor sirve de referencia. Para habilitar Calidad y Generación elige un escalador con sus componentes.",267,665,1120,37,16,dim);}
 

@@ -52,7 +52,7 @@ partial class GXLauncher {
    /// Decrypts the same four-field ticket and returns only its package digest in upper case,
    /// throwing if the field count or digest format is wrong.
    /// </summary>
-   static string TicketDigest073(string dir){byte[] raw=ProtectedData.Unprotect(Convert.FromBase64String(Read7(Path.Combine(dir,TicketFile))),purpose,DataProtectionScope.CurrentUser);string[] a=Encoding.UTF8.GetString(raw).Split('|');if(a.Length!=4||!IsSha(a[1]))throw new IOException("Paquete incompatible.");return a[1].ToUpperInvariant();}
+   static string TicketDigest(string dir){byte[] raw=ProtectedData.Unprotect(Convert.FromBase64String(ReadText(Path.Combine(dir,TicketFile))),purpose,DataProtectionScope.CurrentUser);string[] a=Encoding.UTF8.GetString(raw).Split('|');if(a.Length!=4||!IsSha(a[1]))throw new IOException("Paquete incompatible.");return a[1].ToUpperInvariant();}
    /// <summary>
    /// Returns true only when the ticket decrypts for this user, has four fields, and its stored
    /// hashes equal the engine and ui values passed in. Any exception, or a ticket over 16 KiB,
@@ -103,30 +103,30 @@ partial class GXLauncher {
    /// Frame generation "2x" is turned off when no explicit upscaler is chosen. Profiles stored in
    /// the engine folders override these entries afterwards, and profile follows the current key.
    /// </summary>
-   void LoadExtra(){try{Guard(ExtraPath());if(File.Exists(ExtraPath())){if(Reparse(ExtraPath()))throw new IOException("Configuración enlazada");var v=new JavaScriptSerializer().Deserialize<Dictionary<string,GraphicsPrefs>>(File.ReadAllText(ExtraPath()));if(v!=null)extras=v;}}catch{}foreach(string k in new[]{"AMD","NVIDIA","VODKA"}){GraphicsPrefs prev;if(!extras.TryGetValue(k,out prev)||prev==null)extras[k]=new GraphicsPrefs{Profile=profile};}foreach(KeyValuePair<string,GraphicsPrefs> e in extras){GraphicsPrefs g=e.Value;if(g==null)continue;if(g.Profile!="S")g.Profile="X";if(!Fps41(e.Key,g.Fps))g.Fps="30";if(!SavedResolution(e.Key,g.Resolution))g.Resolution="Auto";if(!Allowed(displays,g.Display))g.Display="windowed";if(!SavedQuality(e.Key,g))g.Quality="quality";if(!Valid41(e.Key,g))g.FG="off";if(!Allowed(new[]{"auto","off","dlss","fsr","xess"},g.Upscaler)||(e.Key=="AMD"&&g.Upscaler=="dlss"))g.Upscaler="auto";if(g.FG=="2x"&&(g.Upscaler=="auto"||g.Upscaler=="off"))g.FG="off";}LoadPortableProfiles();profile=Extra().Profile;}
+   void LoadExtra(){try{Guard(ExtraPath());if(File.Exists(ExtraPath())){if(Reparse(ExtraPath()))throw new IOException("Configuración enlazada");var v=new JavaScriptSerializer().Deserialize<Dictionary<string,GraphicsPrefs>>(File.ReadAllText(ExtraPath()));if(v!=null)extras=v;}}catch{}foreach(string k in new[]{"AMD","NVIDIA","VODKA"}){GraphicsPrefs prev;if(!extras.TryGetValue(k,out prev)||prev==null)extras[k]=new GraphicsPrefs{Profile=profile};}foreach(KeyValuePair<string,GraphicsPrefs> e in extras){GraphicsPrefs g=e.Value;if(g==null)continue;if(g.Profile!="S")g.Profile="X";if(!SavedFps(e.Key,g.Fps))g.Fps="30";if(!SavedResolution(e.Key,g.Resolution))g.Resolution="Auto";if(!Allowed(displays,g.Display))g.Display="windowed";if(!SavedQuality(e.Key,g))g.Quality="quality";if(!SavedGeneration(e.Key,g))g.FG="off";if(!Allowed(new[]{"auto","off","dlss","fsr","xess"},g.Upscaler)||(e.Key=="AMD"&&g.Upscaler=="dlss"))g.Upscaler="auto";if(g.FG=="2x"&&(g.Upscaler=="auto"||g.Upscaler=="off"))g.FG="off";}LoadPortableProfiles();profile=Extra().Profile;}
    /// <summary>
    /// The temporary file sits beside the target so File.Replace or File.Move stay on one volume.
    /// The finally block removes the temporary file if the swap never happened.
    /// </summary>
    void AtomicText(string file,string text,bool bom=false){Guard(file);if(File.Exists(file)&&Reparse(file))throw new IOException("Archivo enlazado: "+file);string temp=file+".gx-"+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(temp,text,new UTF8Encoding(bom));if(File.Exists(file))File.Replace(temp,file,null);else File.Move(temp,file);}finally{if(File.Exists(temp))File.Delete(temp);}}
-   string MotorDir31(string k){return k=="VODKA"?VodkaDir():Path.Combine(root,"Larp-"+k);}
+   string EngineDir(string k){return k=="VODKA"?VodkaDir():Path.Combine(root,"Larp-"+k);}
    /// <summary>
    /// Creates the five fixed subfolders, refusing a missing or linked engine folder and any
    /// existing subfolder that is a reparse point.
    /// </summary>
    void EnsureEngineFolders(string dir){Guard(dir);if(!Directory.Exists(dir)||Reparse(dir))throw new IOException("Carpeta del motor ausente o enlazada.");foreach(string d in new[]{"data","cache","profiles","logs","backups"}){string p=Path.Combine(dir,d);Guard(p);if(Directory.Exists(p)&&Reparse(p))throw new IOException("Directorio enlazado: "+p);Directory.CreateDirectory(p);}}
-   string Profile31(string k){return Path.Combine(MotorDir31(k),"profiles","gx-graphics.json");}
+   string PortableProfile(string k){return Path.Combine(EngineDir(k),"profiles","gx-graphics.json");}
    /// <summary>
    /// Unlike LoadExtra, an engine-folder profile that fails any check is skipped whole rather than
    /// repaired. Errors are caught per key, so one bad file does not block the others. Accepted
    /// profiles also refresh the per-vendor fps, overlay and tearing fields.
    /// </summary>
-   void LoadPortableProfiles(){foreach(string k in new[]{"AMD","NVIDIA","VODKA"}){try{string p=Profile31(k);Guard(p);if(!File.Exists(p)||Reparse(p))continue;var g=new JavaScriptSerializer().Deserialize<GraphicsPrefs>(File.ReadAllText(p));if(g==null||!Fps41(k,g.Fps)||!SavedResolution(k,g.Resolution)||!Allowed(displays,g.Display)||!SavedQuality(k,g)||!Valid41(k,g)||!Allowed(new[]{"auto","off","dlss","fsr","xess"},g.Upscaler)||(k=="AMD"&&g.Upscaler=="dlss")||g.Profile!="X"&&g.Profile!="S")continue;if(g.Upscaler=="off"||g.Upscaler=="auto")if(g.FG=="2x")g.FG="off";extras[k]=g;if(k=="AMD"){amdFps=g.Fps;amdOverlay=g.Overlay;amdNoTearing=g.NoTearing;}if(k=="NVIDIA"){nvFps=g.Fps;nvOverlay=g.Overlay;nvNoTearing=g.NoTearing;}}catch{}}}
+   void LoadPortableProfiles(){foreach(string k in new[]{"AMD","NVIDIA","VODKA"}){try{string p=PortableProfile(k);Guard(p);if(!File.Exists(p)||Reparse(p))continue;var g=new JavaScriptSerializer().Deserialize<GraphicsPrefs>(File.ReadAllText(p));if(g==null||!SavedFps(k,g.Fps)||!SavedResolution(k,g.Resolution)||!Allowed(displays,g.Display)||!SavedQuality(k,g)||!SavedGeneration(k,g)||!Allowed(new[]{"auto","off","dlss","fsr","xess"},g.Upscaler)||(k=="AMD"&&g.Upscaler=="dlss")||g.Profile!="X"&&g.Profile!="S")continue;if(g.Upscaler=="off"||g.Upscaler=="auto")if(g.FG=="2x")g.FG="off";extras[k]=g;if(k=="AMD"){amdFps=g.Fps;amdOverlay=g.Overlay;amdNoTearing=g.NoTearing;}if(k=="NVIDIA"){nvFps=g.Fps;nvOverlay=g.Overlay;nvNoTearing=g.NoTearing;}}catch{}}}
    /// <summary>
    /// Copies the per-vendor fields into the current key's entry first. Nothing is written when that
    /// engine folder does not exist yet.
    /// </summary>
-   void SavePortableProfiles(){GraphicsPrefs g=Extra();if(gpu=="AMD"){g.Fps=amdFps;g.Overlay=amdOverlay;g.NoTearing=amdNoTearing;}if(gpu=="NVIDIA"){g.Fps=nvFps;g.Overlay=nvOverlay;g.NoTearing=nvNoTearing;}string dir=MotorDir31(gpu);Guard(dir);if(!Directory.Exists(dir))return;EnsureEngineFolders(dir);AtomicText(Profile31(gpu),new JavaScriptSerializer().Serialize(g));}
+   void SavePortableProfiles(){GraphicsPrefs g=Extra();if(gpu=="AMD"){g.Fps=amdFps;g.Overlay=amdOverlay;g.NoTearing=amdNoTearing;}if(gpu=="NVIDIA"){g.Fps=nvFps;g.Overlay=nvOverlay;g.NoTearing=nvNoTearing;}string dir=EngineDir(gpu);Guard(dir);if(!Directory.Exists(dir))return;EnsureEngineFolders(dir);AtomicText(PortableProfile(gpu),new JavaScriptSerializer().Serialize(g));}
    static string LegacyVodka(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"app.skuza.vodka");}
    string VodkaDir(){return Path.Combine(root,"vodka-win64");}
    bool VodkaReady(){return File.Exists(Path.Combine(VodkaDir(),"vodka-launcher.exe"))&&File.Exists(Path.Combine(VodkaDir(),"vodka.exe"));}

@@ -176,9 +176,9 @@ internal partial class GXLauncher {
                 int code = (int)response.StatusCode;
                 if (code >= 300 && code < 400) { string next = response.Headers["Location"]; if (string.IsNullOrWhiteSpace(next)) throw new Exception("Redirección inválida."); uri = new Uri(uri, next); continue; }
                 // A 206 response counts as partial only when a range was requested. Its total then
-                // comes from Rango4, given Content-Range, the existing length and ContentLength.
+                // comes from RangeTotal, given Content-Range, the existing length and ContentLength.
                 bool partial = resume && existing > 0 && code == 206; long total = response.ContentLength;
-                if (partial) total = Rango4(response.Headers["Content-Range"], existing, total);
+                if (partial) total = RangeTotal(response.Headers["Content-Range"], existing, total);
                 if ((!partial && code != 200) || total > MaxDownload) throw new Exception("Respuesta de descarga no válida.");
                 // A partial response appends to the file. A full response with resume truncates a
                 // stale file, while without resume CreateNew throws if the file already exists.

@@ -4,8 +4,8 @@
  * runs language, GPU routing, config, profile, cache cleaning, ZIP extraction, swap, restore and
  * version checks through Assert and Deny. At the end it writes the collected results beside the
  * executable and returns 0 or 1. TestProgress and RenderTests reuse that instance for progress
- * readings and drawn layouts. Rango4, Base4, Ausente4 and Faltan4 decide what to fetch, Bajar4
- * downloads a package with one resume-aware retry, and Panel4 draws install status.
+ * readings and drawn layouts. RangeTotal, BasePackage, EngineAbsent and AnyEngineAbsent decide what to fetch, DownloadPart
+ * downloads a package with one resume-aware retry, and InstallPanel draws install status.
  */
 using System;
 using System.Collections.Generic;
@@ -62,7 +62,7 @@ static int SelfTest() {
         Write(liveDir,"a.bin","bad");
         // Two differences are expected: a.bin has other contents and b.toml is missing from the
         // live folder.
-        Assert(Compare073(refDir,liveDir)==2,"Detecta shader dañado y auxiliar ausente");
+        Assert(CompareTrees(refDir,liveDir)==2,"Detecta shader dañado y auxiliar ausente");
         // After the swap the live folder holds the reference contents and old073 holds what was
         // live before, which is what the next line checks.
         Swap(liveDir, refDir, Path.Combine(temp,"old073"), delegate { });
@@ -73,7 +73,7 @@ static int SelfTest() {
         Assert(GXLang.Display("Descargando · 0.7.3")=="Baixando · 0.7.3","Progresso PT");
         GXLang.Id = 0;
         Assert(Assembly.GetExecutingAssembly().GetName().Version.ToString()=="4.4.1.0" && IntPtr.Size==8,"Versión 4.4.1.0 y proceso x64");
-        Tests430(); Tests076(); Dialog430(temp); Migration430(Path.Combine(temp,"migration430")); PackageTest073(temp); PackageTest076(temp);
+        TestVodkaPlus(); Tests076(); TestPlusPanel(temp); TestUpgradeKeepsData(Path.Combine(temp,"migration430")); TestVodkaPackage(temp); PackageTest076(temp);
         // The check on a real 0.7.1 archive only runs when GX_TEST_071 names a file; its hash is
         // verified before extraction, and a single vodka-win64 top folder is stepped into before
         // the layout is inspected.
@@ -88,20 +88,20 @@ static int SelfTest() {
         // choosing the Game folder itself must resolve to its parent.
         Assert(!RootOK(temp),"Raíz incorrecta");
         Assert(typeof(string).GetMethod("Split", new Type[] { typeof(char[]), typeof(StringSplitOptions) })!=null,"Split compatible con .NET Framework 4.8");
-        Write(temp,"Game/game_scarlett_master.exe","fixture"); Assert(ResolveRoot411(Path.Combine(temp,"Game"))==temp,"Selección directa de Game");
-        Assert(RootOK(temp),"Primera instalación con Game y sin motores"); Assert(app.Faltan4(),"Detecta componentes ausentes");
+        Write(temp,"Game/game_scarlett_master.exe","fixture"); Assert(ResolveRoot(Path.Combine(temp,"Game"))==temp,"Selección directa de Game");
+        Assert(RootOK(temp),"Primera instalación con Game y sin motores"); Assert(app.AnyEngineAbsent(),"Detecta componentes ausentes");
         // Trace: "bytes 512-1023/1024" with offset 512 gives first 512 = offset, last 1023 =
         // total-1 and length 1024-512 = 512, so 1024 comes back; the next two headers fail on the
         // last byte and on the offset.
-        Assert(Rango4("bytes 512-1023/1024",512,512)==1024,"Reanuda desde el byte correcto");
-        Deny(delegate { Rango4("bytes 0-0/1024",0,1024); },"Rechaza datos superpuestos");
-        Deny(delegate { Rango4("bytes 0-0/1024",1,0); },"Rechaza rango truncado");
-        Assert(StableVodka(Base4(0)) && VodkaZipVersion(Archive070)=="0.7.0" && Base4(0).Version=="0.7.1" && VodkaZipVersion(Base4(0).Digest)=="0.7.1","Referencias históricas 0.7.1 y 0.7.0");
-        for (int c=0;c<3;c++) Assert(Base4(c).Variant==keys[c] && GitHubAssetUrl(Base4(c).Url) && IsSha(Base4(c).Digest),"Canal de instalación " + keys[c]);
+        Assert(RangeTotal("bytes 512-1023/1024",512,512)==1024,"Reanuda desde el byte correcto");
+        Deny(delegate { RangeTotal("bytes 0-0/1024",0,1024); },"Rechaza datos superpuestos");
+        Deny(delegate { RangeTotal("bytes 0-0/1024",1,0); },"Rechaza rango truncado");
+        Assert(StableVodka(BasePackage(0)) && VodkaZipVersion(Archive070)=="0.7.0" && BasePackage(0).Version=="0.7.1" && VodkaZipVersion(BasePackage(0).Digest)=="0.7.1","Referencias históricas 0.7.1 y 0.7.0");
+        for (int c=0;c<3;c++) Assert(BasePackage(c).Variant==keys[c] && GitHubAssetUrl(BasePackage(c).Url) && IsSha(BasePackage(c).Digest),"Canal de instalación " + keys[c]);
         // A variant folder that already holds data must not count as absent; the fixture is
         // removed again so later RootOK checks see empty engine folders.
-        string exist=Write(temp,"Larp-AMD/data/estado","partida"); Assert(!app.Ausente4(2),"Respeta carpeta existente con datos"); File.Delete(exist); Directory.Delete(Path.GetDirectoryName(exist));
-        foreach (string k in keys) Directory.CreateDirectory(app.MotorDir31(k));
+        string exist=Write(temp,"Larp-AMD/data/estado","partida"); Assert(!app.EngineAbsent(2),"Respeta carpeta existente con datos"); File.Delete(exist); Directory.Delete(Path.GetDirectoryName(exist));
+        foreach (string k in keys) Directory.CreateDirectory(app.EngineDir(k));
         Assert(RootOK(temp),"Instalación con espacios");
         Deny(delegate { Write(temp,"Una/Dos/Tres/Cuatro/Quinto/GALLERA Port Larp/carpeta/" + new string('a',80) + "/" + new string('b',80) + ".dll","x"); },"Ruta larga rechazada");
         // The fixture has a comment, another key and frame_rate twice; after SetConfigValue
@@ -120,7 +120,7 @@ static int SelfTest() {
         // back independently of the other two.
         app.extras.Clear(); app.LoadPrefs(); app.LoadExtra(); Assert(app.extras["NVIDIA"].Fps=="40" && app.extras["NVIDIA"].Overlay && app.extras["AMD"].Fps=="60" && app.Extra().Resolution=="2560x1440","Tres perfiles persistentes independientes");
         Deny(delegate { app.Save(app.VodkaDir()); },"Rechazo de escritura sobre directorio");
-        string amd=app.MotorDir31("AMD"); Write(amd,"data/perfil/save.dat","partida"); Write(amd,"options.ini","abc"); app.BackupLarpPrefs(amd);
+        string amd=app.EngineDir("AMD"); Write(amd,"data/perfil/save.dat","partida"); Write(amd,"options.ini","abc"); app.BackupLarpPrefs(amd);
         Assert(Directory.GetFiles(Path.Combine(amd,"backups"),"options.ini",SearchOption.AllDirectories).Length==1,"Respaldo de configuración");
         // Renaming the root and reassigning it checks that the derived paths, environment values
         // and game-dir.txt are computed from the current root, not cached.
@@ -136,7 +136,7 @@ static int SelfTest() {
         Assert(ParseProgress("PROGRESS 64/100")==64 && ParseProgress("PROGRESS 1/3")==33 && ParseProgress("PROGRESS 0/0")==-1 && ParseProgress("PROGRESS 9/8")==-1 && ParseProgress("cache hit 99%")==-1 && Ratio(200,-1)==-1,"Contadores reales e indeterminados");
         app.LarpLine("pipelines: every queued one is made, the title gets its input"); Assert(app.summary.Contains("Cola inicial") && app.percent==-1,"Señal de fin de cola LarpCity sin inventar porcentaje");
         app.ShaderLine("prepared     5/7 shaders (3 cached, 2 newly translated, 1 pipelines, 2 skipped)"); Assert(app.summary.Contains("5 de 7"),"Preparación parcial");
-        string dir=app.MotorDir31("AMD");
+        string dir=app.EngineDir("AMD");
         string h=new string('c',62),h2=new string('d',62);
         // The test shader is 20 bytes: VSH1, four zero bytes, one 0x04 byte, three zero bytes,
         // DXBC and four zero bytes; the file without that header and the copy under shader-replace
@@ -196,7 +196,7 @@ static int SelfTest() {
         Assert(VodkaZipVersion(Archive062.ToLowerInvariant())=="0.6.2" && VodkaZipVersion(knownZip[0])=="0.6.1" && VodkaZipVersion(knownZip[1])==null,"Identificación de paquetes locales de VODKA sin red");
         app.RenderTests(temp);
         Deny(delegate { CheckHash(zip,Archive071); },"SHA-256 incorrecto");
-        Deny(delegate { Rango4("bytes 0-511/1024",0,-1); },"Descarga parcial");
+        Deny(delegate { RangeTotal("bytes 0-511/1024",0,-1); },"Descarga parcial");
         Assert(Ratio(512,1024)==50,"Progreso de descarga por bytes");
         Assert(RtxFG("GPU: NVIDIA GeForce RTX 5070") && !RtxFG("RTX 3070"),"Detección de RTX 5070 para 2×");
         Assert(NvUrl(new Uri(SlUrl)) && !NvUrl(new Uri("http://github.com/")) && !NvUrl(new Uri("https://github.com.example.org/")),"Restricción de origen NVIDIA");
@@ -204,12 +204,12 @@ static int SelfTest() {
         // overriding the dlss and 2x values set just before.
         app.Select("VODKA"); app.Extra().Upscaler="dlss"; app.Extra().FG="2x"; app.Stable();
         Dictionary<string,string> stable=app.Options(); Assert(stable["LARP_UPSCALER"]=="off" && stable["LARP_FRAME_GENERATION"]=="off" && stable["LARP_FRAME_RATE"]=="30","Estabilidad desactiva escalador y generación explícitamente");
-        app.Test330(temp);
-        GXLauncher create410 = new GXLauncher(); create410.Test41(Path.Combine(temp,"Prueba 410"));
+        app.TestSeriesProfiles(temp);
+        GXLauncher create410 = new GXLauncher(); create410.TestAdvancedProfiles(Path.Combine(temp,"Prueba 410"));
         GXLauncher only7 = new GXLauncher(); only7.root=Path.Combine(temp,"backup7");
-        // Save7 gives the save folder and Snapshot7 copies it, so the sample slot must appear with
+        // VodkaSaveDir gives the save folder and BackupSaves copies it, so the sample slot must appear with
         // the same contents in the snapshot.
-        Write(only7.Save7(),"sample/slot.dat","GX7"); string snap=only7.Snapshot7(); Assert(File.ReadAllText(Path.Combine(snap,"sample","slot.dat"))=="GX7","Respaldo VODKA +");
+        Write(only7.VodkaSaveDir(),"sample/slot.dat","GX7"); string snap=only7.BackupSaves(); Assert(File.ReadAllText(Path.Combine(snap,"sample","slot.dat"))=="GX7","Respaldo VODKA +");
         app.TestProgress(temp);
         // hero is disposed here because the test instance is never shown or closed.
         app.hero.Dispose();
@@ -253,7 +253,7 @@ void RenderTests(string temp) {
 /// Accepts only a Content-Range that starts at offset and runs to the last byte of a file no larger
 /// than MaxDownload; &amp;&amp; binds tighter than ||, so a negative length skips the length check.
 /// </summary>
-static long Rango4(string header, long offset, long length) {
+static long RangeTotal(string header, long offset, long length) {
     // A null header becomes an empty string, and the \A and \z anchors reject any extra text
     // around the range.
     Match m=Regex.Match(header ?? "",@"\Abytes (\d+)-(\d+)/(\d+)\z");
@@ -266,7 +266,7 @@ static long Rango4(string header, long offset, long length) {
 /// Index 0 gives the 0.7.1 engine archive with Archive071 as its digest, and indexes 1 and 2 give
 /// 1.3.1 archives with knownZip[i]; each URL is a GitHub release asset built from the file name.
 /// </summary>
-static Package Base4(int i) {
+static Package BasePackage(int i) {
     string name = i==0 ? "vodka-win64.zip" : i==1 ? "larp-v1.3.1-windows-FULL.zip" : "larp-v1.3.1-amd-windows-amd-FULL.zip";
     return new Package { Variant=keys[i], Name=name, Version=i==0?"0.7.1":"1.3.1", Digest=i==0?Archive071:knownZip[i], Url="https://github.com/" + (i==0?"skuza-oss/vodka/releases/download/v0.7.1/":"larpcity/larp/releases/download/v1.3.1/") + name };
 }
@@ -274,17 +274,17 @@ static Package Base4(int i) {
 /// A plain file at the variant path counts as present; only a missing or empty folder counts as
 /// absent, and Guard runs before either check.
 /// </summary>
-bool Ausente4(int i) {
-    string dir=MotorDir31(keys[i]); Guard(dir);
+bool EngineAbsent(int i) {
+    string dir=EngineDir(keys[i]); Guard(dir);
     return !File.Exists(dir) && (!Directory.Exists(dir) || Directory.GetFileSystemEntries(dir).Length==0);
 }
-bool Faltan4() {
+bool AnyEngineAbsent() {
     // True as soon as one variant not marked supported has an absent folder; any exception, such
     // as from Guard, gives false.
-    try { for (int i=0;i<3;i++) if (!supported[i] && Ausente4(i)) return true; } catch { }
+    try { for (int i=0;i<3;i++) if (!supported[i] && EngineAbsent(i)) return true; } catch { }
     return false;
 }
-void Panel4() {
+void InstallPanel() {
     T("Instalación inteligente",716,155,690,47,28,white,true,false,false);
     T("GTA 6 detectado   ·   Game",718,206,680,31,18,lilac,true,false,false);
     for (int i=0;i<3;i++) {
@@ -293,12 +293,12 @@ void Panel4() {
         int y=258+i*101;
         Box(716,y,693,86,tile,C(1513001),colors[i],15,1f);
         T(i==0?"VODKA":"LarpCity  /  "+keys[i],738,y+12,370,32,20,colors[i],true,false,false);
-        T(Path.GetFileName(MotorDir31(keys[i])),738,y+45,330,25,15,dim,false,false,false);
-        T(estados4[i],1065,y+20,320,42,17,white,true,true,false);
+        T(Path.GetFileName(EngineDir(keys[i])),738,y+45,330,25,15,dim,false,false,false);
+        T(installStates[i],1065,y+20,320,42,17,white,true,true,false);
     }
     T("Los ajustes se abrirán al terminar. Puedes cancelar y continuar después.",720,584,673,78,17,dim,false,false,false);
 }
-void Bajar4(Package p, string part, CancellationToken token) {
+void DownloadPart(Package p, string part, CancellationToken token) {
     Guard(part);
     // A partial file that already matches the digest counts as downloaded and needs no network
     // access.

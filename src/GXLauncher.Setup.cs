@@ -1,7 +1,7 @@
 /*
- * Install root discovery and memory (RootOK, ResolveRoot411, PublishRoot, SaveRoot), the update
+ * Install root discovery and memory (RootOK, ResolveRoot, PublishRoot, SaveRoot), the update
  * check against GitHub and the launcher portal (Check), the engine and tool installers
- * (UpdateWork, Preparar4, InstallNR, Audit073), and the signed-key check.
+ * (UpdateWork, CompleteInstall, InstallNR, AuditShaders), and the signed-key check.
  */
 using System;
 using System.Collections.Generic;
@@ -16,12 +16,12 @@ internal partial class GXLauncher
     sealed class RootNote { public string Message; }
     private sealed partial class UpdateWork
     {
-        public void Download() { GXLauncher.Download(p.Url, zip, p.Digest, true, mn.Transfer, token, false); }
-        public void DownloadCached() { mn.Bajar4(p, zip, token); }
+        public void Download() { GXLauncher.Download(p.Url, zip, p.Digest, true, launcher.Transfer, token, false); }
+        public void DownloadCached() { launcher.DownloadPart(p, zip, token); }
     }
 
     static bool RootOK(string r) { try { Guard(r); return !string.IsNullOrEmpty(r) && File.Exists(Path.Combine(r, "Game", "game_scarlett_master.exe")); } catch { return false; } }
-    static string ResolveRoot411(string path) { string t = (path ?? "").TrimEnd('\\', '/'), d = t == "" ? null : Path.GetDirectoryName(t); return d != null && string.Equals(Path.GetFileName(t), "Game", StringComparison.OrdinalIgnoreCase) && RootOK(d) ? d : path; }
+    static string ResolveRoot(string path) { string t = (path ?? "").TrimEnd('\\', '/'), d = t == "" ? null : Path.GetDirectoryName(t); return d != null && string.Equals(Path.GetFileName(t), "Game", StringComparison.OrdinalIgnoreCase) && RootOK(d) ? d : path; }
     static string RootFile() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GX PORTS", "root.txt"); }
     string SaveRoot() { string f = RootFile(); Guard(f); if (located && RootOK(root)) { Directory.CreateDirectory(Path.GetDirectoryName(f)); AtomicText(f, Path.GetFullPath(root), false); } return File.ReadAllText(f).Trim(); }
     bool CheckSavedRoot() { try { return RootOK(File.ReadAllText(RootFile()).Trim()); } catch { return false; } }
@@ -57,36 +57,36 @@ internal partial class GXLauncher
         else if (auto) for (int i = 1; i < 3; i++) {
             Package p = packages[i]; int n = i;
             if (p == null || p.Experimental || !supported[i] || !Ready(i) || File.Exists(Preloaded(i)) || !Start("Descargando · " + keys[i], true)) continue;
-            try { CancellationToken token = stop.Token; string part = CacheZip073(p.Digest), zip = Preloaded(n); await Task.Run(delegate { Bajar4(p, part, token); File.Move(part, zip); }); notice = "LarpCity " + keys[n] + " " + p.Version + " descargado. Pulsa Actualizar para instalarlo."; }
+            try { CancellationToken token = stop.Token; string part = CachedZip(p.Digest), zip = Preloaded(n); await Task.Run(delegate { DownloadPart(p, part, token); File.Move(part, zip); }); notice = "LarpCity " + keys[n] + " " + p.Version + " descargado. Pulsa Actualizar para instalarlo."; }
             catch (OperationCanceledException) { notice = "Descarga cancelada."; return; }
             catch (Exception e) { notice = "LarpCity · descarga detenida. " + e.Message; }
             finally { Finish(); }
         }
     }
 
-    async void PrepararManual4() { await Preparar4(true); }
-    async Task Preparar4(bool manual)
+    async void CompleteInstallManually() { await CompleteInstall(true); }
+    async Task CompleteInstall(bool manual)
     {
         var pend = new List<int>(); var names = new List<string>();
-        try { for (int i = 0; i < 3; i++) if (!supported[i] && (manual || Ausente4(i))) { pend.Add(i); names.Add(keys[i]); } } catch (Exception e) { Info(e.Message); return; }
+        try { for (int i = 0; i < 3; i++) if (!supported[i] && (manual || EngineAbsent(i))) { pend.Add(i); names.Add(keys[i]); } } catch (Exception e) { Info(e.Message); return; }
         if (!located || pend.Count == 0) return;
         if (manual && !Confirm("¿Completar la instalación? Se descargarán y verificarán: " + string.Join(", ", names.ToArray()) + ".\nLas carpetas sin verificar se sustituyen conservando partidas y datos; la anterior se guarda en GX-Motor-Backups.")) return;
         if (!Start("Completar instalación", true)) return;
-        intentos4.Add(root); preparando4 = true; page = 0; int ok = 0;
-        for (int i = 0; i < 3; i++) estados4[i] = pend.Contains(i) ? "Pendiente" : "Verificado";
+        installAttempts.Add(root); completingInstall = true; page = 0; int ok = 0;
+        for (int i = 0; i < 3; i++) installStates[i] = pend.Contains(i) ? "Pendiente" : "Verificado";
         try {
             CancellationToken token = stop.Token;
             foreach (int n in pend) {
-                token.ThrowIfCancellationRequested(); estados4[n] = "Descargando"; Refresh();
+                token.ThrowIfCancellationRequested(); installStates[n] = "Descargando"; Refresh();
                 try {
-                    await Task.Run(delegate { Package p = n == 0 ? hy() : Base4(n); string zip = CacheZip073(p.Digest); Bajar4(p, zip, token); estados4[n] = "Instalando"; Colocar4(n, p, zip, manual, token); });
-                    estados4[n] = "Instalado"; ok++;
+                    await Task.Run(delegate { Package p = n == 0 ? hy() : BasePackage(n); string zip = CachedZip(p.Digest); DownloadPart(p, zip, token); installStates[n] = "Instalando"; PlaceEngine(n, p, zip, manual, token); });
+                    installStates[n] = "Instalado"; ok++;
                 } catch (OperationCanceledException) { throw; }
-                catch (Exception e) { estados4[n] = "Error · " + e.Message; }
+                catch (Exception e) { installStates[n] = "Error · " + e.Message; }
             }
             notice = ok == pend.Count ? "Instalación completada." : "Instalación incompleta. Revisa Detalles avanzados.";
         } catch (OperationCanceledException) { notice = "Instalación cancelada. Puedes continuar después."; }
-        finally { preparando4 = false; Finish(); }
+        finally { completingInstall = false; Finish(); }
         if (ok > 0) LoadRoot(root);
     }
 
@@ -117,22 +117,22 @@ internal partial class GXLauncher
         finally { percent = -1; Finish(); if (made) try { Directory.Delete(temp, true); } catch { notice = "Revisa la carpeta temporal " + temp; } }
     }
 
-    async void Audit073()
+    async void AuditShaders()
     {
         if (!Start("Verificando shaders · VODKA", true)) return;
         string dir = VodkaDir(), live = Path.Combine(dir, "shader-replace"), id = Guid.NewGuid().ToString("N").Substring(0, 12), temp = Path.Combine(root, ".gx73-" + id); bool made = false;
         try {
             CancellationToken token = stop.Token; IdleMotors(); Guard(temp); Guard(live);
-            string digest = TicketDigest073(dir), version = versions[0];
+            string digest = TicketDigest(dir), version = versions[0];
             Package p = new Package { Variant = "VODKA", Version = version, Name = "vodka-win64.zip", Digest = digest, Url = "https://github.com/skuza-oss/vodka/releases/download/v" + version + "/vodka-win64.zip" };
             if (Directory.Exists(temp)) throw new IOException("Carpeta temporal ocupada.");
             Directory.CreateDirectory(temp); made = true;
             string reference = Path.Combine(temp, "vodka-win64", "shader-replace");
             int bad = await Task.Run(delegate {
-                string zip = CacheZip073(digest); Bajar4(p, zip, token); ExtractPackage(zip, temp, token, new UpdateMeter(this, "VODKA"));
+                string zip = CachedZip(digest); DownloadPart(p, zip, token); ExtractPackage(zip, temp, token, new UpdateMeter(this, "VODKA"));
                 if (!Directory.Exists(reference)) reference = Path.Combine(temp, "shader-replace");
                 if (!Directory.Exists(reference)) throw new IOException("El paquete oficial no contiene shader-replace.");
-                return Compare073(reference, live);
+                return CompareTrees(reference, live);
             });
             if (bad == 0) { notice = "Shaders de VODKA " + version + " verificados."; return; }
             if (!Confirm(bad + " archivos de shader-replace faltan o difieren del paquete oficial de VODKA " + version + ".\n¿Restaurarlos? La carpeta actual se guardará en backups.")) return;

@@ -17,11 +17,11 @@ internal partial class GXLauncher
     bool nvNoTearing = true, amdNoTearing = true, vodkaAuto, safeSavedRoot;
     string[] versions = { "Sin instalación", "Sin instalación", "Sin instalación" };
     bool[] supported = new bool[3], hasShaders = new bool[3];
-    string[] remote = { "", "", "" }, sizes = { "—", "—", "—" }, estados4 = { "", "", "" };
+    string[] remote = { "", "", "" }, sizes = { "—", "—", "—" }, installStates = { "", "", "" };
     Package[] packages = new Package[3];
     Dictionary<string, GraphicsPrefs> extras = new Dictionary<string, GraphicsPrefs>();
     string lastAttempt = "";
-    HashSet<string> intentos4 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    HashSet<string> installAttempts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     readonly object discoveryLock = new object();
     List<HitBox> hits = new List<HitBox>();
     int hover = -1, focus = -1, sel = -1;
@@ -39,14 +39,14 @@ internal partial class GXLauncher
 
     private sealed partial class PayloadWork
     {
-        public UpdateWork mq;
+        public UpdateWork work;
         public string src, version, old, recovered, unpack;
     }
 
     private sealed partial class UpdateWork
     {
         public string k, zip, dest; public bool unattended; public int i; public Package p;
-        public GXLauncher mn; public CancellationToken token; public UpdateMeter meter;
+        public GXLauncher launcher; public CancellationToken token; public UpdateMeter meter;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -217,13 +217,13 @@ internal partial class GXLauncher
         finally { Directory.Delete(LocalTree(old), true); if (Directory.Exists(local)) Directory.Delete(LocalTree(local), true); }
     }
 
-    void Test41(string temp)
+    void TestAdvancedProfiles(string temp)
     {
         root = temp; gpu = "VODKA"; supported[0] = true; versions[0] = "0.7.0"; hardware = "RTX 3070 Ti";
         Write(VodkaDir(), "dlss/nvngx_dlss.dll", "fixture");
         foreach (NvFile item in NvFiles) if (item.Folder == "streamline") Write(VodkaDir(), "streamline/" + item.Name, "test");
         GraphicsPrefs n = Extra();
-        Max41(n);
+        MaxSmoothness(n);
         Assert(Preview(n) == "1120×624 → 1920×1080" && n.Mfg && n.Profile == "S", "Perfil de la captura en RTX 3070 Ti");
         SavePortableProfiles(); n.FG = "off"; LoadPortableProfiles();
         n = Extra();
@@ -241,7 +241,7 @@ internal partial class GXLauncher
         n.Mfg = false;
         Deny(delegate { Options(); }, "RTX 30 sin MFG");
         hardware = "RTX 4070"; Deny(delegate { Options(); }, "RTX 40 sin MFG para 3×");
-        hardware = "RTX 5070"; Max41(n); n.FG = "4x"; n.Fps = "auto";
+        hardware = "RTX 5070"; MaxSmoothness(n); n.FG = "4x"; n.Fps = "auto";
         Dictionary<string, string> rtx50 = Options();
         Assert(rtx50["LARP_FRAME_GENERATION"] == "4x" && rtx50["LARP_FRAME_RATE"] == null && !rtx50.ContainsKey("LARP_MFG_UNLOCKER"), "RTX 50 nativa y límite Auto");
         n.Fps = "20"; n.Generator = "fsr"; Deny(delegate { Options(); }, "FSR no admite 4×");
@@ -251,10 +251,10 @@ internal partial class GXLauncher
         foreach (string item in new[] { "libxess_fg.dll", "libxell.dll" }) Write(VodkaDir(), "xess/" + item, "test");
         Assert(Options()["LARP_XESS_FG"] == "2" && !Options().ContainsKey("LARP_MFG_UNLOCKER"), "XeSS independiente sin MFG");
         n.FG = "3x"; Deny(delegate { Options(); }, "XeSS 3× en NVIDIA");
-        Assert(!Valid41("AMD", n) && !Valid41("NVIDIA", n) && !Fps41("AMD", "20"), "LarpCity conserva límites");
+        Assert(!SavedGeneration("AMD", n) && !SavedGeneration("NVIDIA", n) && !SavedFps("AMD", "20"), "LarpCity conserva límites");
     }
 
-    void Test330(string temp)
+    void TestSeriesProfiles(string temp)
     {
         gpu = "VODKA"; supported[0] = true; versions[0] = "0.6.2";
         hardware = "GPU: NVIDIA GeForce RTX 5070"; hz = 59;
@@ -270,10 +270,10 @@ internal partial class GXLauncher
         p.Profile = "S"; p.Resolution = "3440x1440"; Assert(!Dlaa(p), "Resolución panorámica fuera de la lista Series S");
         Deny(delegate { Options(); }, "3440 × 1440 no se envía a VODKA 0.6.2");
         versions[0] = "0.7.0"; Assert(Options()["LARP_RESOLUTION"] == "3440x1440", "VODKA 0.7.0 panorámico");
-        string camera = Patch7("[picture]\nfirst_person = off\nfirst_person_fov = 80\n", "first_person_fov", "95");
-        Assert(Val7(camera, "first_person_fov") == "95" && Val7(camera, "first_person") == "off", "FOV conserva el modo de cámara");
-        AtomicText(Pref7(), "prepare=balanced\r\npad=native", false);
-        ProcessStartInfo info = new ProcessStartInfo(); Configure7(info);
+        string camera = SetIniValue("[picture]\nfirst_person = off\nfirst_person_fov = 80\n", "first_person_fov", "95");
+        Assert(IniValue(camera, "first_person_fov") == "95" && IniValue(camera, "first_person") == "off", "FOV conserva el modo de cámara");
+        AtomicText(PlusPrefsFile(), "prepare=balanced\r\npad=native", false);
+        ProcessStartInfo info = new ProcessStartInfo(); ApplyPlusPrefs(info);
         Assert(ShaderArgs() == " --prepare-mode balanced" && info.EnvironmentVariables["LARP_DS_SDL"] == "0", "Shaders y mando 0.7");
         hardware = "AMD Radeon RX 7800 XT"; Assert(Radeon7, "Detección AMD");
         hardware = "RTX 5070"; versions[0] = "0.6.2";
@@ -330,7 +330,7 @@ internal partial class GXLauncher
         screen = "Monitor 1   2560 × 1440   ·   59 Hz";
         RenderTests(temp);
     }
-    static void PackageTest073(string temp)
+    static void TestVodkaPackage(string temp)
     {
         string package = Environment.GetEnvironmentVariable("GX_TEST_075");
         if (string.IsNullOrEmpty(package)) return;
@@ -340,7 +340,7 @@ internal partial class GXLauncher
         Write(sut.root, "Game/game_scarlett_master.exe", "fixture");
         Package stable = sut.VodkaPackage("0.7.5");
         Assert(StableVodka(stable) && stable.Version == "0.7.5", "Etiqueta y SHA-256 oficiales");
-        sut.Colocar4(0, stable, package, false, CancellationToken.None);
+        sut.PlaceEngine(0, stable, package, false, CancellationToken.None);
         string registered; Assert(Verified("VODKA", sut.VodkaDir(), out registered) && registered == "0.7.5", "Instalación limpia y registro local 0.7.5");
         string oldPackage = Environment.GetEnvironmentVariable("GX_TEST_071");
         if (!string.IsNullOrEmpty(oldPackage))

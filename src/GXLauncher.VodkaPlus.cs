@@ -1,11 +1,11 @@
 /*
  * Turns saved preferences into launch environment variables, finds, copies or downloads a
  * hash-checked runtime library, and offers two editors for the same settings: a modal panel
- * (Menu75) and an inline quick row (DrawQuick with WriteQuick). Both editors read the settings.ini
- * profile under Save7() and the separate prefs file from File75(). Before writing, they compare
+ * (PlusPanel) and an inline quick row (DrawQuick with WriteQuick). Both editors read the settings.ini
+ * profile under VodkaSaveDir() and the separate prefs file from PanelPrefsFile(). Before writing, they compare
  * what is on disk with what they first read. The quick row caches both texts in quickIni and
  * quickPrefs and reloads them only when the stamp kept in quickStamp changes; WriteQuick clears
- * that stamp after writing so the next ReadQuick reloads. Tests430, Migration430 and Dialog430
+ * that stamp after writing so the next ReadQuick reloads. TestVodkaPlus, TestUpgradeKeepsData and TestPlusPanel
  * drive these helpers with fixtures and Assert.
  */
 using System;
@@ -28,22 +28,22 @@ partial class GXLauncher
 {
     /// <summary>
     /// Moves three prefs into the launch environment. The workers and rain variables are removed
-    /// first, so a reused ProcessStartInfo cannot keep an earlier value. Tests430 relies on this:
+    /// first, so a reused ProcessStartInfo cannot keep an earlier value. TestVodkaPlus relies on this:
     /// one instance runs through every worker value, then "subrender_workers=9\nrain_fix=on" with
     /// play false, and both variables are expected to be null.
     /// </summary>
-    static void Apply75(ProcessStartInfo ps, string prefs, bool play)
+    static void ApplyPanelPrefs(ProcessStartInfo ps, string prefs, bool play)
     {
         System.Collections.Specialized.StringDictionary e = ps.EnvironmentVariables;
-        string w = Val7(prefs, "subrender_workers");
+        string w = IniValue(prefs, "subrender_workers");
         e.Remove("LARP_SUBRENDER_WORKERS");
-        // "0" is what the quick row stores for Auto, so Auto, like any value outside Workers75,
+        // "0" is what the quick row stores for Auto, so Auto, like any value outside WorkerSteps,
         // leaves the variable unset.
-        if (w != "0" && Allowed(Workers75, w)) e["LARP_SUBRENDER_WORKERS"] = w;
+        if (w != "0" && Allowed(WorkerSteps, w)) e["LARP_SUBRENDER_WORKERS"] = w;
         e.Remove("LARP_RAIN_FIX");
         // Rain is only exported when play is true, even if prefs say on.
-        if (play && Val7(prefs, "rain_fix") == "on") e["LARP_RAIN_FIX"] = "1";
-        if (Val7(prefs, "heap_direct") == "on") e["LARP_HEAP_DIRECT"] = "1";
+        if (play && IniValue(prefs, "rain_fix") == "on") e["LARP_RAIN_FIX"] = "1";
+        if (IniValue(prefs, "heap_direct") == "on") e["LARP_HEAP_DIRECT"] = "1";
     }
 
     /// <summary>
@@ -114,33 +114,33 @@ partial class GXLauncher
 
     /// <summary>
     /// The upscaler must be one of the three listed values. Frame generation must be "off" or
-    /// resolve to "dlss", where Generator "auto" takes the upscaler's value. Per Tests430, Upscaler
+    /// resolve to "dlss", where Generator "auto" takes the upscaler's value. Per TestVodkaPlus, Upscaler
     /// dlss with Generator auto passes for every FG, and Generator fsr or xess passes only when FG
     /// is "off". Null prefs return false.
     /// </summary>
-    static bool ProfileWarp75(GraphicsPrefs p)
+    static bool ProfileWarp(GraphicsPrefs p)
     {
         if (p == null || !Allowed(new[] { "dlss", "fsr", "xess" }, p.Upscaler)) return false;
         return p.FG == "off" || (p.Generator == "auto" ? p.Upscaler : p.Generator) == "dlss";
     }
 
     /// <summary>
-    /// Readiness for enabling warp: Rtx, an extras profile under "VODKA" that ProfileWarp75
+    /// Readiness for enabling warp: Rtx, an extras profile under "VODKA" that ProfileWarp
     /// accepts, and a hash-verified runtime in the install folder. Both editors check this before
     /// saving warp settings.
     /// </summary>
-    bool WarpReady75()
+    bool WarpReady()
     {
         GraphicsPrefs p;
-        return Rtx && extras.TryGetValue("VODKA", out p) && ProfileWarp75(p)
+        return Rtx && extras.TryGetValue("VODKA", out p) && ProfileWarp(p)
             && FindLate(VodkaDir()) != null;
     }
 
     /// <summary>
-    /// Shown on the panel, and used as the exception message when warp is requested but WarpReady75
-    /// fails. Tests430 checks the opening words for each of the three language ids.
+    /// Shown on the panel, and used as the exception message when warp is requested but WarpReady
+    /// fails. TestVodkaPlus checks the opening words for each of the three language ids.
     /// </summary>
-    static string WarpHint75()
+    static string WarpHint()
     {
         return GXLang.S("Frame Warp requiere RTX, runtime 310.7 y escalador activo. Usa generación DLSS o desactiva la generación. Ajusta en VODKA +.",
             "Frame Warp needs RTX, runtime 310.7 and an active upscaler. Use DLSS generation or turn generation off. Configure in VODKA +.",
@@ -171,13 +171,13 @@ partial class GXLauncher
     /// Modal panel over the same profile and prefs as the quick row. Both texts are read once when
     /// it opens (before, prefs) and compared again on Save. Controls are built by four local
     /// factory lambdas, and Save writes only the text that changed. probe, when given, is called
-    /// once the dialog is shown, which is how Dialog430 drives the panel; a successful Save then
+    /// once the dialog is shown, which is how TestPlusPanel drives the panel; a successful Save then
     /// closes the dialog.
     /// </summary>
-    void Menu75(Form owner, Action<Form> probe = null)
+    void PlusPanel(Form owner, Action<Form> probe = null)
     {
-        string dir = VodkaDir(), ini = Path.Combine(Save7(), "settings.ini");
-        string before = Read7(ini), prefs = Read7(File75());
+        string dir = VodkaDir(), ini = Path.Combine(VodkaSaveDir(), "settings.ini");
+        string before = ReadText(ini), prefs = ReadText(PanelPrefsFile());
         using (Form dialog = new Form { Text = "IXNOMEX   /   VODKA " + versions[0], BackColor = bg, ForeColor = white,
             Font = new Font("Segoe UI", 10), ClientSize = new Size(566, 566), StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
@@ -197,7 +197,7 @@ partial class GXLauncher
                 return box;
             };
             // Selects the item equal to current; a missing or unknown value selects fallback
-            // instead. For example, an unset frame_warp_reach selects Reach75[2].
+            // instead. For example, an unset frame_warp_reach selects ReachSteps[2].
             Func<string[], string, int, int, ComboBox> Choice = (items, current, top, fallback) =>
             {
                 ComboBox box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(294, top), Width = 254, BackColor = bg, ForeColor = white };
@@ -213,29 +213,29 @@ partial class GXLauncher
                 dialog.Controls.Add(button);
                 return button;
             };
-            string oldRain = Val7(before, "rain_fix");
+            string oldRain = IniValue(before, "rain_fix");
             // An explicit "on" in the profile checks the box. An explicit "off" unchecks it
             // regardless of prefs. With neither, the prefs value decides. QuickRain uses the same
             // rule.
-            CheckBox rain = Toggle("Rain Fix · " + GXLang.T("Experimental"), 10, oldRain == "on" || (oldRain != "off" && Val7(prefs, "rain_fix") == "on"));
+            CheckBox rain = Toggle("Rain Fix · " + GXLang.T("Experimental"), 10, oldRain == "on" || (oldRain != "off" && IniValue(prefs, "rain_fix") == "on"));
             Head(GXLang.S("Recupera la lluvia en modo libre. Respeta las misiones.", "Restores free-roam rain. Mission weather is unchanged.", "Restaura a chuva no modo livre. Mantém o clima das missões."), 43, 30);
             Head("Subrender Workers", 79, 27);
-            ComboBox workers = Choice(Workers75, Val7(prefs, "subrender_workers"), 74, 0);
+            ComboBox workers = Choice(WorkerSteps, IniValue(prefs, "subrender_workers"), 74, 0);
             Head(GXLang.S("En automático, VODKA elige los hilos de renderizado.", "Auto lets VODKA choose the rendering thread count.", "No automático, o VODKA escolhe o número de threads."), 109, 27);
-            CheckBox heap = Toggle(GXLang.S("Carga directa a GPU · experimental", "Direct GPU upload · experimental", "Envio direto à GPU · experimental"), 135, Val7(prefs, "heap_direct") == "on");
+            CheckBox heap = Toggle(GXLang.S("Carga directa a GPU · experimental", "Direct GPU upload · experimental", "Envio direto à GPU · experimental"), 135, IniValue(prefs, "heap_direct") == "on");
             Head("NVIDIA Reflex", 182, 27);
             string[] modes = { "default", "off", "on", "boost" };
-            ComboBox reflex = Choice(modes, Val7(before, "reflex"), 177, 0);
+            ComboBox reflex = Choice(modes, IniValue(before, "reflex"), 177, 0);
             // Reflex is selectable when Rtx is set or the hardware string matches the pattern
             // case-insensitively; a null hardware string counts as empty.
             reflex.Enabled = Rtx || System.Text.RegularExpressions.Regex.IsMatch(hardware ?? "", "NVIDIA", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            CheckBox warp = Toggle("NVIDIA Reflex 2 Frame Warp", 215, Val7(before, "frame_warp") == "on");
-            ComboBox reach = Choice(Reach75, Val7(before, "frame_warp_reach"), 216, 2);
-            // Only the display text gains a degree sign. Save reads Reach75 by index, so the sign
+            CheckBox warp = Toggle("NVIDIA Reflex 2 Frame Warp", 215, IniValue(before, "frame_warp") == "on");
+            ComboBox reach = Choice(ReachSteps, IniValue(before, "frame_warp_reach"), 216, 2);
+            // Only the display text gains a degree sign. Save reads ReachSteps by index, so the sign
             // never reaches the file.
-            for (int i = 0; i < Reach75.Length; i++) reach.Items[i] = Reach75[i] + "°";
+            for (int i = 0; i < ReachSteps.Length; i++) reach.Items[i] = ReachSteps[i] + "°";
             Head(GXLang.S("Experimental. Alcance en grados. Por encima de 1.9° pueden aparecer bordes borrosos.", "Experimental. Reach in degrees. Above 1.9° the edges may blur.", "Experimental. Alcance em graus. Acima de 1.9° as bordas podem ficar borradas."), 253, 43);
-            Head(WarpHint75(), 300, 66);
+            Head(WarpHint(), 300, 66);
             Label status = Head("", 370, 34);
 
             Button install = Button(GXLang.S("Instalar / actualizar runtime", "Install / update runtime", "Instalar / atualizar runtime"), 18, 405);
@@ -250,7 +250,7 @@ partial class GXLauncher
             // already checked even without Rtx, so it can still be cleared. reach follows the box.
             refresh = delegate
             {
-                bool lit = warp.Checked || ProfileWarp75(Extra());
+                bool lit = warp.Checked || ProfileWarp(Extra());
                 warp.Enabled = Rtx || warp.Checked;
                 reach.Enabled = warp.Checked; reach.BackColor = bg; reach.ForeColor = warp.Checked ? white : Color.FromArgb(132, 128, 154);
                 install.Enabled = !checking;
@@ -275,16 +275,16 @@ partial class GXLauncher
                     if (busy) return;
                     // An empty task means nothing is written; Save then only closes the dialog.
                     string task = workers.Enabled ? "VODKA" : "";
-                    string fix = Val7(before, "rain_fix");
+                    string fix = IniValue(before, "rain_fix");
                     // Keeps the exact original text when reflex, frame_warp, frame_warp_reach and
                     // rain_fix all equal what was read, so an untouched panel writes nothing.
-                    // Otherwise all four keys are passed through Patch7, even if only the reach changed.
-                    string profile = task == "" ? "" : (Val7(before, "reflex") == modes[reflex.SelectedIndex] && Val7(before, "frame_warp") == (warp.Checked ? "on" : "off") && Val7(before, "frame_warp_reach") == Reach75[reach.SelectedIndex] && fix == (rain.Checked ? "on" : "off") ? before : Patch7(Patch7(Patch7(Patch7(before, "reflex", modes[reflex.SelectedIndex]), "frame_warp", warp.Checked ? "on" : "off"), "frame_warp_reach", Reach75[reach.SelectedIndex]), "rain_fix", rain.Checked ? "on" : "off"));
+                    // Otherwise all four keys are passed through SetIniValue, even if only the reach changed.
+                    string profile = task == "" ? "" : (IniValue(before, "reflex") == modes[reflex.SelectedIndex] && IniValue(before, "frame_warp") == (warp.Checked ? "on" : "off") && IniValue(before, "frame_warp_reach") == ReachSteps[reach.SelectedIndex] && fix == (rain.Checked ? "on" : "off") ? before : SetIniValue(SetIniValue(SetIniValue(SetIniValue(before, "reflex", modes[reflex.SelectedIndex]), "frame_warp", warp.Checked ? "on" : "off"), "frame_warp_reach", ReachSteps[reach.SelectedIndex]), "rain_fix", rain.Checked ? "on" : "off"));
                     // The rain box writes its state into prefs, as into the profile above, so the
                     // profile's old value no longer wins. SetPrefOn then receives the plain
                     // checkbox state for rain_fix.
                     string preferences = !workers.Enabled ? ""
-                        : SetPrefOn(SetQuickPref(SetQuickPref(SetQuickPref(prefs, "rain_fix", rain.Checked ? "on" : "off"), "heap_direct", heap.Checked ? "on" : "off"), "subrender_workers", Workers75[workers.SelectedIndex]), "rain_fix", rain.Checked);
+                        : SetPrefOn(SetQuickPref(SetQuickPref(SetQuickPref(prefs, "rain_fix", rain.Checked ? "on" : "off"), "heap_direct", heap.Checked ? "on" : "off"), "subrender_workers", WorkerSteps[workers.SelectedIndex]), "rain_fix", rain.Checked);
                     // Retries IO and access errors every 100 ms for up to 5 seconds. The warp and
                     // changed-settings checks below also throw IOException, so they are retried as
                     // well. When the deadline passes, its own message reaches notice through the
@@ -299,12 +299,12 @@ partial class GXLauncher
                             string current;
                             // Each file is reread fresh along with a generation value, which is
                             // handed back to AtomicText with the corresponding write.
-                            string content = Solid7(ini, out generation);
-                            current = QuarantineIni7(content, generation);
+                            string content = ReadUnchanged(ini, out generation);
+                            current = RefuseDamaged(content, generation);
                             long prefGeneration;
-                            string prefCurrent = Solid7(File75(), out prefGeneration);
-                            SameText7(prefs, prefCurrent);
-                            if (task != "" && warp.Checked && !WarpReady75()) throw new IOException(WarpHint75());
+                            string prefCurrent = ReadUnchanged(PanelPrefsFile(), out prefGeneration);
+                            RequireSameText(prefs, prefCurrent);
+                            if (task != "" && warp.Checked && !WarpReady()) throw new IOException(WarpHint());
                             // The disk text is accepted if it is still the original or already
                             // equals the new profile, so a retry after the profile write succeeded
                             // but the prefs write failed goes on.
@@ -312,7 +312,7 @@ partial class GXLauncher
                             // The profile is written before prefs, and each only when it differs
                             // from disk.
                             if (task != "" && profile != current) AtomicText(ini, profile, false, generation);
-                            if (task != "" && preferences != prefCurrent) AtomicText(File75(), preferences, false, prefGeneration);
+                            if (task != "" && preferences != prefCurrent) AtomicText(PanelPrefsFile(), preferences, false, prefGeneration);
                             nextDred = dred.Checked;
                             if (probe != null) { dialog.Close(); return; }
                             notice = ""; dialog.DialogResult = DialogResult.OK; dialog.Close();
@@ -337,10 +337,10 @@ partial class GXLauncher
     /// <summary>
     /// The hash is taken over the whole 192-byte buffer while the 16-byte header sits at offset 32,
     /// so it covers 32 zero bytes followed by the 160-byte body. The body is then moved to offset 0
-    /// and the 32-byte hash written after it. Migration430 expects Entry to accept the result, and
+    /// and the 32-byte hash written after it. TestUpgradeKeepsData expects Entry to accept the result, and
     /// to reject it once byte 25 of the body changes.
     /// </summary>
-    static string Fixture75(string dir)
+    static string WriteDigestFixture(string dir)
     {
         string shader = Write(dir, "cache/shaders/00/" + new string('0', 62), "");
         byte[] bytes = new byte[192];
@@ -359,7 +359,7 @@ partial class GXLauncher
     /// asserts then expect that state, subrender_workers "6" in prefs and rain_fix on in
     /// settings.ini. GXLang.Id is restored in finally.
     /// </summary>
-    static void Dialog430(string temp)
+    static void TestPlusPanel(string temp)
     {
         if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
         int previous = GXLang.Id;
@@ -373,7 +373,7 @@ partial class GXLauncher
                 window.hardware = "AMD Radeon RX 7900"; window.versions[0] = "0.7.5"; window.supported[0] = true;
                 Directory.CreateDirectory(window.root); bool disabled = false;
                 using (Form owner = new Form())
-                    window.Menu75(owner, delegate(Form dialog)
+                    window.PlusPanel(owner, delegate(Form dialog)
                     {
                         CheckBox[] ordinary = dialog.Controls.OfType<CheckBox>().OrderBy(c => c.Top).ToArray();
                         ComboBox[] choices = dialog.Controls.OfType<ComboBox>().OrderBy(c => c.Top).ToArray();
@@ -381,8 +381,8 @@ partial class GXLauncher
                         ordinary[0].Checked = true; choices[0].SelectedIndex = 2;
                         dialog.Controls.OfType<Button>().First(b => b.Text == GXLang.T("Guardar")).PerformClick();
                     });
-                Assert(disabled && Val7(Read7(window.File75()), "subrender_workers") == "6"
-                    && Val7(Read7(Path.Combine(window.Save7(), "settings.ini")), "rain_fix") == "on", "Panel Windows " + language);
+                Assert(disabled && IniValue(ReadText(window.PanelPrefsFile()), "subrender_workers") == "6"
+                    && IniValue(ReadText(Path.Combine(window.VodkaSaveDir(), "settings.ini")), "rain_fix") == "on", "Panel Windows " + language);
                 window.hero.Dispose();
             }
         }
@@ -390,15 +390,15 @@ partial class GXLauncher
     }
 
     /// <summary>
-    /// Always checks Entry on the Fixture75 file before and after one bit flips. The install part
+    /// Always checks Entry on the WriteDigestFixture file before and after one bit flips. The install part
     /// runs only when both environment variables are non-empty. It installs each package into its
-    /// own root with Colocar4 and confirms its version with Verified. It then seeds the old folder
+    /// own root with PlaceEngine and confirms its version with Verified. It then seeds the old folder
     /// with a profile, a pipeline blob and a shader fixture, runs Preserve and SwapChecked, and
     /// asserts that the caches, the profile, its copy under previous73 and the game file survive.
     /// </summary>
-    static void Migration430(string temp)
+    static void TestUpgradeKeepsData(string temp)
     {
-        string generated = Fixture75(temp);
+        string generated = WriteDigestFixture(temp);
         Assert(Entry(generated), "VSH5 BLAKE3");
         byte[] changed = File.ReadAllBytes(generated); changed[25] ^= 1;
         File.WriteAllBytes(generated, changed);
@@ -416,57 +416,57 @@ partial class GXLauncher
                 Url = "https://github.com/jalnolin-oss/vodka/releases/download/v" + version + "/vodka-win64.zip",
                 Digest = item == older ? "6FC2091E7F894448AE57934873C2848472AA63996B9678FF5EB25769FBB61047"
                 : "7470B853D01D175240AA90221274B3F174489D6C28A905CFE10DA053B3536607" };
-            item.Colocar4(0, selected, item == older ? legacy : current, false, CancellationToken.None);
+            item.PlaceEngine(0, selected, item == older ? legacy : current, false, CancellationToken.None);
             string installed; Assert(Verified("VODKA", item.VodkaDir(), out installed) && installed == version, "ZIP " + version);
         }
         string activeOld = older.VodkaDir(), activeNew = newer.VodkaDir();
         string previous = Path.Combine(temp, "previous73");
         string profile = "data/7952987A/settings.ini", blob = "cache/pipelines/blobs/01/" + new string('a', 30);
-        Write(activeOld, profile, "[picture]\r\nreflex = boost"); Write(activeOld, blob, "pso"); Fixture75(activeOld);
+        Write(activeOld, profile, "[picture]\r\nreflex = boost"); Write(activeOld, blob, "pso"); WriteDigestFixture(activeOld);
         Preserve(activeOld, activeNew, true, null); SwapChecked(activeOld, activeNew, previous, "0.7.5", IdleMotors);
         Assert(Entry(Path.Combine(activeOld, "cache/shaders/00/" + new string('0', 62))) && File.ReadAllText(Path.Combine(activeOld, blob)) == "pso", "Caché VSH5 y PSO");
-        Assert(Val7(Read7(Path.Combine(activeOld, profile)), "reflex") == "boost" && File.Exists(Path.Combine(previous, profile)) && File.ReadAllText(older.GameExe()) == "fixture", "Perfil, respaldo y Game");
+        Assert(IniValue(ReadText(Path.Combine(activeOld, profile)), "reflex") == "boost" && File.Exists(Path.Combine(previous, profile)) && File.ReadAllText(older.GameExe()) == "fixture", "Perfil, respaldo y Game");
     }
 
     /// <summary>
-    /// Checks version gating, the runtime URL check, Patch7, Apply75, ProfileWarp75 and hint
-    /// languages. The INI loop patches each Reach75 value into one text in turn and confirms the
+    /// Checks version gating, the runtime URL check, SetIniValue, ApplyPanelPrefs, ProfileWarp and hint
+    /// languages. The INI loop patches each ReachSteps value into one text in turn and confirms the
     /// other keys stay intact.
     /// </summary>
-    static void Tests430()
+    static void TestVodkaPlus()
     {
         Assert(Higher(OwnVersion, "4.2.1"), "4.2.1 → 4.4.1");
         Assert(GitHubAssetUrl(LateUrl) && !GitHubAssetUrl(LateUrl + "x"), "Origen exacto de Latewarp");
         Assert(!V74("0.7.3") && V74("0.7.4") && V74("0.7.5"), "Compatibilidad 074/075");
         Assert(NrFolder("RTX 5070", "0.7.5") == "dlss" && NrFolder("RTX 3080", "0.7.4") == "dlss-nr-compat", "NR 074/075");
-        Assert(!Allowed(Scales75("0.7.3"), "25%") && Allowed(Scales75("0.7.5"), "25%") && Scale75("neural_rendering_scale = 0.25") == "25%", "Escala neuronal");
+        Assert(!Allowed(NrScales("0.7.3"), "25%") && Allowed(NrScales("0.7.5"), "25%") && NrScaleText("neural_rendering_scale = 0.25") == "25%", "Escala neuronal");
         string generated = "[picture]\r\nother = keep\r\nframe_warp = off\r\n";
-        foreach (string key in new[] { "frame_warp", "reflex", "rain_fix" }) generated = Patch7(generated, key, "on");
-        foreach (string value in Reach75)
+        foreach (string key in new[] { "frame_warp", "reflex", "rain_fix" }) generated = SetIniValue(generated, key, "on");
+        foreach (string value in ReachSteps)
         {
-            generated = Patch7(generated, "frame_warp_reach", value);
-            Assert(Val7(generated, "frame_warp_reach") == value && Val7(generated, "other") == "keep"
-                && Val7(generated, "rain_fix") == "on" && Val7(generated, "frame_warp") == "on", "INI " + value);
+            generated = SetIniValue(generated, "frame_warp_reach", value);
+            Assert(IniValue(generated, "frame_warp_reach") == value && IniValue(generated, "other") == "keep"
+                && IniValue(generated, "rain_fix") == "on" && IniValue(generated, "frame_warp") == "on", "INI " + value);
         }
         ProcessStartInfo environment = new ProcessStartInfo();
-        foreach (string worker in Workers75)
+        foreach (string worker in WorkerSteps)
         {
-            Apply75(environment, "subrender_workers=" + worker + "\nrain_fix=on", true);
+            ApplyPanelPrefs(environment, "subrender_workers=" + worker + "\nrain_fix=on", true);
             Assert(environment.EnvironmentVariables["LARP_SUBRENDER_WORKERS"] == (worker == "0" ? null : worker)
                 && environment.EnvironmentVariables["LARP_RAIN_FIX"] == "1", "Workers " + worker);
         }
-        Apply75(environment, "subrender_workers=9\nrain_fix=on", false);
+        ApplyPanelPrefs(environment, "subrender_workers=9\nrain_fix=on", false);
         Assert(environment.EnvironmentVariables["LARP_SUBRENDER_WORKERS"] == null
             && environment.EnvironmentVariables["LARP_RAIN_FIX"] == null, "Preparación sin lluvia");
-        foreach (string fg in mult41)
+        foreach (string fg in multipliers)
         {
             GraphicsPrefs p = new GraphicsPrefs { Upscaler = "dlss", FG = fg, Generator = "auto" };
-            Assert(ProfileWarp75(p), "Warp DLSS " + fg); p.Generator = "fsr";
-            Assert(ProfileWarp75(p) == (fg == "off"), "Warp FSR " + fg); p.Generator = "xess";
-            Assert(ProfileWarp75(p) == (fg == "off"), "Warp XeSS " + fg);
+            Assert(ProfileWarp(p), "Warp DLSS " + fg); p.Generator = "fsr";
+            Assert(ProfileWarp(p) == (fg == "off"), "Warp FSR " + fg); p.Generator = "xess";
+            Assert(ProfileWarp(p) == (fg == "off"), "Warp XeSS " + fg);
         }
         int language = GXLang.Id;
-        for (int i = 0; i < 3; i++) { GXLang.Id = i; Assert(WarpHint75().StartsWith(new[] { "Frame Warp requiere", "Frame Warp needs", "Frame Warp exige" }[i]), "Idioma " + i); }
+        for (int i = 0; i < 3; i++) { GXLang.Id = i; Assert(WarpHint().StartsWith(new[] { "Frame Warp requiere", "Frame Warp needs", "Frame Warp exige" }[i]), "Idioma " + i); }
         GXLang.Id = language;
     }
 
@@ -486,11 +486,11 @@ partial class GXLauncher
     /// </summary>
     void DecodeQuick()
     {
-        warpOn = Val7(quickIni, "frame_warp") == "on";
-        reachValue = Val7(quickIni, "frame_warp_reach"); if (!Allowed(Reach75, reachValue)) reachValue = "1.9";
+        warpOn = IniValue(quickIni, "frame_warp") == "on";
+        reachValue = IniValue(quickIni, "frame_warp_reach"); if (!Allowed(ReachSteps, reachValue)) reachValue = "1.9";
         rainOn = QuickRain();
-        workersValue = Val7(quickPrefs, "subrender_workers");
-        if (!Allowed(Workers75, workersValue) || workersValue == "0") workersValue = "Auto";
+        workersValue = IniValue(quickPrefs, "subrender_workers");
+        if (!Allowed(WorkerSteps, workersValue) || workersValue == "0") workersValue = "Auto";
     }
 
     /// <summary>
@@ -500,7 +500,7 @@ partial class GXLauncher
     string QuickHint()
     {
         if (!quickInstalled) return GXLang.S("Instala el runtime para usar Reflex 2 Frame Warp.", "Install the runtime to use Reflex 2 Frame Warp.", "Instale o runtime para usar o Reflex 2 Frame Warp.");
-        if (!ProfileWarp75(Extra())) return GXLang.S("Frame Warp requiere un escalador activo y generación DLSS o desactivada.", "Frame Warp needs active upscaling and DLSS generation or generation off.", "Frame Warp exige escalonador ativo e geração DLSS ou desativada.");
+        if (!ProfileWarp(Extra())) return GXLang.S("Frame Warp requiere un escalador activo y generación DLSS o desactivada.", "Frame Warp needs active upscaling and DLSS generation or generation off.", "Frame Warp exige escalonador ativo e geração DLSS ou desativada.");
         if (warpOn) return GXLang.S("Reflex 2 y Frame Warp activos  ·  Alcance ", "Reflex 2 and Frame Warp active  ·  Reach ", "Reflex 2 e Frame Warp ativos  ·  Alcance ") + reachValue + "°";
         return GXLang.S("Reflex 2 y Frame Warp están vinculados. Actívalos para ajustar el alcance.", "Reflex 2 and Frame Warp are linked. Enable them to adjust reach.", "Reflex 2 e Frame Warp estão vinculados. Ative para ajustar o alcance.");
     }
@@ -511,10 +511,10 @@ partial class GXLauncher
         // The key joins the folder, the language id and the stamps of the profile, the prefs and
         // all three runtime locations. Any edit, install or language switch therefore forces a
         // reload; otherwise the method returns without reading.
-        string key = dir + "|" + GXLang.Id + "|" + string.Join("|", new[] { QuickPath(), File75(), LatePath(dir), Path.Combine(dir, "streamline", LateName), Path.Combine(dir, LateName) }.Select(StampRTX));
+        string key = dir + "|" + GXLang.Id + "|" + string.Join("|", new[] { QuickPath(), PanelPrefsFile(), LatePath(dir), Path.Combine(dir, "streamline", LateName), Path.Combine(dir, LateName) }.Select(StampRTX));
         if (quickStamp == key) return;
-        quickIni = Read7(QuickPath());
-        quickPrefs = Read7(File75());
+        quickIni = ReadText(QuickPath());
+        quickPrefs = ReadText(PanelPrefsFile());
         quickInstalled = FindLate(dir) != null;
         // Maps runtime state to a button label: verified is installed, an older version is update,
         // unverified is repair, and anything else is install. Each LateState call searches again.
@@ -535,8 +535,8 @@ partial class GXLauncher
 
     bool QuickRain()
     {
-        string s = Val7(quickIni, "rain_fix");
-        return s == "on" || (s != "off" && Val7(quickPrefs, "rain_fix") == "on");
+        string s = IniValue(quickIni, "rain_fix");
+        return s == "on" || (s != "off" && IniValue(quickPrefs, "rain_fix") == "on");
     }
 
     /// <summary>
@@ -555,19 +555,19 @@ partial class GXLauncher
     {
         if (!QuickRTX || busy || scanning || checking) return;
         IdleMotors();
-        string file = QuickPath(), before = Read7(file), beforePrefs = Read7(File75());
+        string file = QuickPath(), before = ReadText(file), beforePrefs = ReadText(PanelPrefsFile());
         if (before != quickIni || beforePrefs != quickPrefs) throw new IOException(GXLang.T("Los ajustes cambiaron. Vuelve a abrir VODKA +."));
         bool workers = key == "subrender_workers", rain = key == "rain_fix", reachKey = key == "frame_warp_reach";
         // Workers and reach must be list members. Any other key must be rain_fix or frame_warp,
         // with value on or off.
-        if (workers ? !Allowed(Workers75, value) : reachKey ? !Allowed(Reach75, value) : (!rain && key != "frame_warp") || (value != "off" && value != "on")) throw new ArgumentException(key);
-        // Turning warp off is never blocked; turning it on or changing reach requires WarpReady75.
-        if ((reachKey || (key == "frame_warp" && value == "on")) && !WarpReady75()) throw new IOException(WarpHint75());
-        string profile = workers ? before : Patch7(before, key, value), preferences = workers || rain ? SetQuickPref(beforePrefs, key, value) : beforePrefs;
+        if (workers ? !Allowed(WorkerSteps, value) : reachKey ? !Allowed(ReachSteps, value) : (!rain && key != "frame_warp") || (value != "off" && value != "on")) throw new ArgumentException(key);
+        // Turning warp off is never blocked; turning it on or changing reach requires WarpReady.
+        if ((reachKey || (key == "frame_warp" && value == "on")) && !WarpReady()) throw new IOException(WarpHint());
+        string profile = workers ? before : SetIniValue(before, key, value), preferences = workers || rain ? SetQuickPref(beforePrefs, key, value) : beforePrefs;
         // The old profile is copied to a .gx-backup beside it before being overwritten, unless it
         // was empty.
-        if (profile != before) { Directory.CreateDirectory(Save7()); if (before != "") AtomicText(file + ".gx-backup", before, false); AtomicText(file, profile, false); }
-        try { if (preferences != beforePrefs) AtomicText(File75(), preferences, false); }
+        if (profile != before) { Directory.CreateDirectory(VodkaSaveDir()); if (before != "") AtomicText(file + ".gx-backup", before, false); AtomicText(file, profile, false); }
+        try { if (preferences != beforePrefs) AtomicText(PanelPrefsFile(), preferences, false); }
         catch { if (profile != before) AtomicText(file, before, false); throw; }
         // Clearing quickStamp forces a reload even when the stamps did not change, for example
         // after a rewrite of the same length within one timestamp tick.
@@ -611,7 +611,7 @@ partial class GXLauncher
         catch (Exception)
         { quickStamp = null; interactive = false; quickIni = quickPrefs = ""; DecodeQuick(); quickInstalled = false; quickRuntime = GXLang.S("Error de lectura", "Read error", "Erro de leitura"); }
         T("VODKA +", 732, 460, 148, 40, 18, lilac, true, false, false);
-        bool warp = warpOn, lit = quickInstalled && ProfileWarp75(p);
+        bool warp = warpOn, lit = quickInstalled && ProfileWarp(p);
         // Reflex 2 and Frame Warp share one action that toggles frame_warp. It stays available
         // while warp is on, so warp can be switched off, and otherwise only when the runtime and
         // the profile allow warp. warp is captured at draw time.
@@ -623,10 +623,10 @@ partial class GXLauncher
         // Reach is offered only when warp is on and allowed. The degree sign is trimmed from the
         // picked item before it is written.
         Button(GXLang.S("Alcance Frame Warp", "Frame Warp Reach", "Alcance Frame Warp") + " · " + warpReach + "° ▾", 1186, 508, 214, 42,
-            interactive && lit && warp ? (Action)delegate { Menu(Reach75.Select(x => x + "°").ToArray(), delegate(string v) { WriteQuick("frame_warp_reach", v.TrimEnd('°')); }, 1186, 550, false, true); } : null, false, 14, 0);
+            interactive && lit && warp ? (Action)delegate { Menu(ReachSteps.Select(x => x + "°").ToArray(), delegate(string v) { WriteQuick("frame_warp_reach", v.TrimEnd('°')); }, 1186, 550, false, true); } : null, false, 14, 0);
         string quickWorkers = this.workersValue;
         Button("Reflex 2 · " + quickRuntime, 731, 558, 218, 40, interactive ? RuntimeQuick : (Action)null, quickInstalled, 14, 0);
-        // Auto is written as "0", which DecodeQuick shows as Auto and Apply75 leaves unset.
+        // Auto is written as "0", which DecodeQuick shows as Auto and ApplyPanelPrefs leaves unset.
         Button("Subrender Workers · " + quickWorkers + " ▾", 957, 558, 227, 40,
             interactive ? (Action)delegate { Menu(new[] { "Auto", "5", "6", "7", "8" }, delegate(string v) { WriteQuick("subrender_workers", v == "Auto" ? "0" : v); }, 957, 598, false, true); } : null, false, 14, 0);
     }
@@ -643,7 +643,7 @@ partial class GXLauncher
     static IntPtr Slot076(IntPtr obj, int slot) { return Marshal.ReadIntPtr(Marshal.ReadIntPtr(obj), slot * IntPtr.Size); }
 
     /// <summary>
-    /// The same settings.ini that Menu75 edits, so both editors share one profile.
+    /// The same settings.ini that PlusPanel edits, so both editors share one profile.
     /// </summary>
-    string QuickPath() { return Path.Combine(Save7(), "settings.ini"); }
+    string QuickPath() { return Path.Combine(VodkaSaveDir(), "settings.ini"); }
 }

@@ -138,17 +138,17 @@ internal partial class GXLauncher
         psi.EnvironmentVariables["LARP_STREAMLINE_DIR"] = Path.Combine(d, "streamline");
         psi.EnvironmentVariables["LARP_FSR_PATH"] = Path.Combine(d, "fsr");
         if (File.Exists(LocalBindings())) psi.EnvironmentVariables["LARP_MNK_BINDINGS"] = LocalBindings();
-        Apply75(psi, Read7(File75()), arguments.StartsWith("run"));
-        SetPerf(psi, versions[0], Read7(PerfFile()));
+        ApplyPanelPrefs(psi, ReadText(PanelPrefsFile()), arguments.StartsWith("run"));
+        SetPerf(psi, versions[0], ReadText(PerfFile()));
         psi.EnvironmentVariables["LARP_DATA_DIR"] = Path.Combine(d, "data");
         psi.EnvironmentVariables["LARP_CACHE_DIR"] = Path.Combine(d, "cache");
         psi.EnvironmentVariables["LARP_PIPELINE_CACHE_DIR"] = Path.Combine(d, "cache", "pipelines");
         return psi;
     }
-    void PrepareMotor(string k, bool offline) { new LaunchCaller { k = k, offline = offline, mn = this }.Verify(); }
-    ProcessStartInfo MotorStartInfo(string k, bool offline) { return new LaunchCaller { k = k, offline = offline, mn = this }.launch(); }
+    void PrepareMotor(string k, bool offline) { new LaunchCaller { k = k, offline = offline, launcher = this }.Verify(); }
+    ProcessStartInfo MotorStartInfo(string k, bool offline) { return new LaunchCaller { k = k, offline = offline, launcher = this }.launch(); }
     int RunMotor(string k, bool offline, ProcessStartInfo psi, string log, string native, CancellationToken token)
-    { return new LaunchValue { state = new LaunchCaller { k = k, offline = offline, mn = this }, psi = psi, log = log, native = native, token = token }.launch(); }
+    { return new LaunchValue { state = new LaunchCaller { k = k, offline = offline, launcher = this }, psi = psi, log = log, native = native, token = token }.launch(); }
     /// <summary>
     /// Starts the engine, copies its output into log line by line and waits for it; a cancellation
     /// ends the process. For LarpCity, native is its play.log, set aside first so that only a new
@@ -194,7 +194,7 @@ internal partial class GXLauncher
     }
     static void Copy(string from, string to, CancellationToken token) { MigrateTree(from, to, token, delegate { }, IdleMotors); }
     static void Verify(string from, string to, CancellationToken token)
-    { token.ThrowIfCancellationRequested(); if (Compare073(from, to) != 0) throw new IOException("La copia de los datos de VODKA no coincide con el original."); }
+    { token.ThrowIfCancellationRequested(); if (CompareTrees(from, to) != 0) throw new IOException("La copia de los datos de VODKA no coincide con el original."); }
     /// <summary>Copies VODKA's per-user data from AppData into the portable folder under root.</summary>
     static void Migrate(string root)
     { Copy(Path.Combine(LegacyVodka(), "data"), Path.Combine(root, "vodka-win64", "data"), CancellationToken.None); }
@@ -214,7 +214,7 @@ internal partial class GXLauncher
     void ValidateExtra()
     {
         GraphicsPrefs g = Extra();
-        if (!Fps41(gpu, g.Fps) || !(Modern ? Allowed(ModesGX, g.Resolution) : SavedResolution(gpu, g.Resolution)) || !Allowed(displays, g.Display) || !SavedQuality(gpu, g) || !Valid41(gpu, g) || !Allowed(Upscalers(), g.Upscaler) || g.Profile != "X" && g.Profile != "S")
+        if (!SavedFps(gpu, g.Fps) || !(Modern ? Allowed(ModesGX, g.Resolution) : SavedResolution(gpu, g.Resolution)) || !Allowed(displays, g.Display) || !SavedQuality(gpu, g) || !SavedGeneration(gpu, g) || !Allowed(Upscalers(), g.Upscaler) || g.Profile != "X" && g.Profile != "S")
             throw new IOException("Perfil gráfico no válido para " + gpu + ". Revisa la configuración en Inicio.");
     }
     /// <summary>Writes the three engines' graphics preferences to file.</summary>
@@ -230,20 +230,20 @@ internal partial class GXLauncher
     }
 
     /// <summary>A file's write time and length, or -1 when it is absent.</summary>
-    static long Generation7(string path) { FileInfo f = new FileInfo(path); return f.Exists ? f.LastWriteTimeUtc.Ticks + f.Length : -1; }
-    static string Solid7(string path, out long generation)
+    static long FileGeneration(string path) { FileInfo f = new FileInfo(path); return f.Exists ? f.LastWriteTimeUtc.Ticks + f.Length : -1; }
+    static string ReadUnchanged(string path, out long generation)
     {
-        Guard(path); generation = Generation7(path); string text = Read7(path);
-        if (Generation7(path) != generation) throw new IOException("El archivo cambió durante la lectura: " + Path.GetFileName(path));
+        Guard(path); generation = FileGeneration(path); string text = ReadText(path);
+        if (FileGeneration(path) != generation) throw new IOException("El archivo cambió durante la lectura: " + Path.GetFileName(path));
         return text;
     }
     /// <summary>Refuses a settings text that holds NUL characters, as a damaged file does.</summary>
-    static string QuarantineIni7(string content, long generation)
+    static string RefuseDamaged(string content, long generation)
     { if (content.IndexOf('\0') >= 0) throw new IOException("settings.ini dañado (" + generation + "). Restaura una copia en VODKA +."); return content; }
-    static void SameText7(string expected, string current)
+    static void RequireSameText(string expected, string current)
     { if (expected != current) throw new IOException(GXLang.S("Los ajustes cambiaron. Vuelve a abrir VODKA +.", "Settings changed. Reopen VODKA +.", "As configurações mudaram. Reabra o VODKA +.")); }
-    static string SetPrefOn(string text, string key, bool on) { return on && Val7(text, key) == "" ? SetQuickPref(text, key, "on") : text; }
+    static string SetPrefOn(string text, string key, bool on) { return on && IniValue(text, key) == "" ? SetQuickPref(text, key, "on") : text; }
     /// <summary>Writes only while the file is still at the generation it was read at.</summary>
     void AtomicText(string file, string text, bool bom, long generation)
-    { if (Generation7(file) != generation) throw new IOException("El archivo cambió: " + Path.GetFileName(file)); AtomicText(file, text, bom); }
+    { if (FileGeneration(file) != generation) throw new IOException("El archivo cambió: " + Path.GetFileName(file)); AtomicText(file, text, bom); }
 }

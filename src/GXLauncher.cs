@@ -82,7 +82,7 @@ partial class GXLauncher
     CancellationTokenSource measuring;
     volatile WorkReading reading;
     bool cacheFailed, pipelineFailed, zeroPipelines, zeroShaders;
-    bool preparando4;
+    bool completingInstall;
     string quickStamp; bool quickInstalled;
     bool warpOn, rainOn;
     List<Video076> videoCache;
@@ -161,33 +161,33 @@ partial class GXLauncher
     string[] ModesGX { get { return !Ready7 ? Modes062 : Modes062.Concat(new[]{"3440x1440"}).ToArray(); } }
     bool Ready7 { get { return supported[0] && Future(versions[0]) && new Version(versions[0])>=new Version(0,7,0); } }
     bool Radeon7 { get { return Ready7 && !Rtx && Regex.IsMatch(hardware??"",@"\bRX\s*[679]\d{3}\b",RegexOptions.IgnoreCase); } }
-    string Save7() { return Path.Combine(VodkaDir(),"data","7952987A"); }
-    string Pref7() { return Path.Combine(root,"GX-VodkaPlus.ini"); }
-    static string Read7(string path) { Guard(path); return File.Exists(path)?File.ReadAllText(path):""; }
-    static string Val7(string text,string key) { var ms=Regex.Matches(text,@"(?im)^[ \t]*"+Regex.Escape(key)+@"\s*=[ \t]*([^#;\r\n]*)"); return ms.Count==0?"":ms[ms.Count-1].Groups[1].Value.Trim(); }
-    static string Patch7(string text,string key,string value) {
+    string VodkaSaveDir() { return Path.Combine(VodkaDir(),"data","7952987A"); }
+    string PlusPrefsFile() { return Path.Combine(root,"GX-VodkaPlus.ini"); }
+    static string ReadText(string path) { Guard(path); return File.Exists(path)?File.ReadAllText(path):""; }
+    static string IniValue(string text,string key) { var ms=Regex.Matches(text,@"(?im)^[ \t]*"+Regex.Escape(key)+@"\s*=[ \t]*([^#;\r\n]*)"); return ms.Count==0?"":ms[ms.Count-1].Groups[1].Value.Trim(); }
+    static string SetIniValue(string text,string key,string value) {
         string t=Regex.Replace(text,@"(?im)^[ \t]*"+Regex.Escape(key)+@"[ \t]*=[^\r\n]*(?:\r?\n|$)","");
         if(value=="default")return t; string sec=key=="reflection_quality"?"untested":"picture",line=key+" = "+value+"\r\n";var m=Regex.Match(t,@"(?im)^\["+sec+@"\][ \t]*\r?\n");
         return m.Success?t.Insert(m.Index+m.Length,line):t+"\r\n["+sec+"]\r\n"+line;
     }
-    string ShaderArgs() { string p=Ready7?Val7(Read7(Pref7()),"prepare"):""; return p=="fast"?"":(p=="balanced"?" --prepare-mode balanced":" --pipelines"); }
+    string ShaderArgs() { string p=Ready7?IniValue(ReadText(PlusPrefsFile()),"prepare"):""; return p=="fast"?"":(p=="balanced"?" --prepare-mode balanced":" --pipelines"); }
     void RadeonProfile() { var p=Extra(); p.FG="off"; if(p.Upscaler!="off") p.Upscaler=Allowed(Available(),"fsr")?"fsr":"off"; notice="Radeon experimental · "+p.Upscaler.ToUpperInvariant()+" · sin generación"; }
-    void Configure7(ProcessStartInfo ps) {
-        var env=ps.EnvironmentVariables;string pref=Read7(Pref7()),pad=Val7(pref,"pad");
+    void ApplyPlusPrefs(ProcessStartInfo ps) {
+        var env=ps.EnvironmentVariables;string pref=ReadText(PlusPrefsFile()),pad=IniValue(pref,"pad");
         if(pad=="native" || pad=="sdl"){ env["LARP_DUALSENSE"]=pad=="native"?"native":"auto"; env["LARP_DS_SDL"]=pad=="native"?"0":"1"; }
         if(Radeon7){ env.Remove("LARP_DLSS_PATH"); env.Remove("LARP_STREAMLINE_DIR"); env["LARP_RR"]="0"; env["LARP_REFLEX"]="0"; return; }
-        string rr=Val7(pref,"rr"); if(rr=="off")env["LARP_RR"]="0";
+        string rr=IniValue(pref,"rr"); if(rr=="off")env["LARP_RR"]="0";
         else if(rr=="on" && Rtx && Extra().Upscaler=="dlss" && Has("dlss","nvngx_dlssd.dll"))env["LARP_RR"]="1";
     }
-    string Copies7() { string p=Path.Combine(root,"GX-Partidas"); Guard(p); Directory.CreateDirectory(p); return p; }
-    string Snapshot7() { IdleMotors(); string save=Save7(); Guard(save); if(!Directory.Exists(save)||Directory.GetFileSystemEntries(save).Length==0)return null; string dest=Path.Combine(Copies7(),"Vodka-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,6)); MigrateTree(save,dest,CancellationToken.None,n=>{},IdleMotors,null,""); return dest; }
-    void Restore7() {
-        using (var fb=new FolderBrowserDialog { Description=GXLang.T("Elige un respaldo Vodka-… o una carpeta 7952987A"),SelectedPath=Copies7(),ShowNewFolderButton=false }) {
-            if(fb.ShowDialog()!=DialogResult.OK)return; string backup=fb.SelectedPath,save=Save7();Guard(backup);Guard(save);
+    string SaveBackupsDir() { string p=Path.Combine(root,"GX-Partidas"); Guard(p); Directory.CreateDirectory(p); return p; }
+    string BackupSaves() { IdleMotors(); string save=VodkaSaveDir(); Guard(save); if(!Directory.Exists(save)||Directory.GetFileSystemEntries(save).Length==0)return null; string dest=Path.Combine(SaveBackupsDir(),"Vodka-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,6)); MigrateTree(save,dest,CancellationToken.None,n=>{},IdleMotors,null,""); return dest; }
+    void RestoreSaves() {
+        using (var fb=new FolderBrowserDialog { Description=GXLang.T("Elige un respaldo Vodka-… o una carpeta 7952987A"),SelectedPath=SaveBackupsDir(),ShowNewFolderButton=false }) {
+            if(fb.ShowDialog()!=DialogResult.OK)return; string backup=fb.SelectedPath,save=VodkaSaveDir();Guard(backup);Guard(save);
             if(!Regex.IsMatch(Path.GetFileName(backup),@"^(Vodka-\d{8}-\d{6}-[a-f0-9]{6}|7952987A)$") || Directory.GetFileSystemEntries(backup).Length==0) throw new IOException("Selecciona la carpeta completa del respaldo.");
             if(Path.GetFullPath(backup).TrimEnd(Path.DirectorySeparatorChar).Equals(Path.GetFullPath(save).TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase))throw new IOException("Elige un respaldo distinto de la carpeta activa.");
             if(!Confirm("¿Restaurar partida y ajustes desde "+backup+"?\nLa copia actual se conservará en GX-Partidas."))return;
-            IdleMotors(); Directory.CreateDirectory(Path.GetDirectoryName(save)); string replacement=save+"-"+Guid.NewGuid().ToString("N");MigrateTree(backup,replacement,CancellationToken.None,n=>{},IdleMotors,null,"");string old=Path.Combine(Copies7(),"Vodka-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,6));IdleMotors();bool had=Directory.Exists(save);if(had)Directory.Move(save,old);
+            IdleMotors(); Directory.CreateDirectory(Path.GetDirectoryName(save)); string replacement=save+"-"+Guid.NewGuid().ToString("N");MigrateTree(backup,replacement,CancellationToken.None,n=>{},IdleMotors,null,"");string old=Path.Combine(SaveBackupsDir(),"Vodka-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,6));IdleMotors();bool had=Directory.Exists(save);if(had)Directory.Move(save,old);
             try{Directory.Move(replacement,save);}catch{if(had)Directory.Move(old,save);throw;}Info("Restauración terminada." + (had?"\nCopia anterior en "+old:""));
         }
     }

@@ -111,7 +111,7 @@ public class InstallationTests
     public void GameFolderResolvesToRootAndEnginesAreChecked()
     {
         string root; Gx.Located(out root);
-        Assert.Equal(root, Gx.Call(null, "ResolveRoot411", Path.Combine(root, "Game")));
+        Assert.Equal(root, Gx.Call(null, "ResolveRoot", Path.Combine(root, "Game")));
         Assert.True((bool)Gx.Call(null, "RootOK", root));
         Assert.False((bool)Gx.Call(null, "RootOK", Path.Combine(root, "Game")));
         // A LarpCity build that matches its own BUILD.txt is read, but only the pinned 1.3.1 engine passes.
@@ -192,12 +192,12 @@ public class ToolsTests
     public void SaveBackupIsRestoredAndTheReplacedSavesKept()
     {
         string root; object app = Gx.Located(out root);
-        string slot = Gx.Write((string)Gx.Call(app, "Save7"), "saves/slot.dat", "GX7");
-        string copy = (string)Gx.Call(app, "Snapshot7");
+        string slot = Gx.Write((string)Gx.Call(app, "VodkaSaveDir"), "saves/slot.dat", "GX7");
+        string copy = (string)Gx.Call(app, "BackupSaves");
         Assert.StartsWith(Path.Combine(root, "GX-Partidas", "Vodka-"), copy);
         File.WriteAllText(slot, "later");
         // The user picks the backup in the folder dialog and answers yes.
-        Gx.Answering(() => Gx.Call(app, "Restore7"), copy);
+        Gx.Answering(() => Gx.Call(app, "RestoreSaves"), copy);
         Assert.Equal("GX7", File.ReadAllText(slot));
         Assert.Contains(Directory.GetDirectories(Path.Combine(root, "GX-Partidas")), d => File.Exists(Path.Combine(d, "saves", "slot.dat")) && File.ReadAllText(Path.Combine(d, "saves", "slot.dat")) == "later");
     }
@@ -206,13 +206,13 @@ public class ToolsTests
     public void GpuDiagnosisIsSetForTheNextGameFromTheVodkaPlusPanel()
     {
         string root; object app = Gx.Located(out root);
-        string ini = Gx.Write((string)Gx.Call(app, "Save7"), "settings.ini", "[picture]\r\nrain_fix = off\r\n");
+        string ini = Gx.Write((string)Gx.Call(app, "VodkaSaveDir"), "settings.ini", "[picture]\r\nrain_fix = off\r\n");
         // A profile that allows Frame Warp, with warp left off and no runtime: saving other settings needs no warp.
         Gx.Set(app, "gpu", "VODKA"); Gx.Field(Gx.Call(app, "Extra"), "Upscaler", "dlss");
         foreach (bool tick in new[] { true, false }) {
             bool shown = false; int calls = 0;
             // Toggles by height: rain first, the GPU diagnosis last; the first list is the workers; Guardar is the right-hand button at the bottom.
-            Gx.Call(app, "Menu75", new System.Windows.Forms.Form(), (Action<System.Windows.Forms.Form>)(dialog => {
+            Gx.Call(app, "PlusPanel", new System.Windows.Forms.Form(), (Action<System.Windows.Forms.Form>)(dialog => {
                 if (calls++ > 0) return;
                 var boxes = dialog.Controls.OfType<System.Windows.Forms.CheckBox>().OrderBy(c => c.Top).ToArray();
                 shown = boxes.Last().Checked; boxes.Last().Checked = tick; boxes[0].Checked = tick;
@@ -223,7 +223,7 @@ public class ToolsTests
             Assert.Equal(1, calls);
             Assert.Equal(!tick, shown);
             Assert.Equal(tick, Gx.Get(app, "nextDred"));
-            string rain = tick ? "on" : "off", prefs = File.ReadAllText((string)Gx.Call(app, "File75"));
+            string rain = tick ? "on" : "off", prefs = File.ReadAllText((string)Gx.Call(app, "PanelPrefsFile"));
             Assert.Contains("rain_fix = " + rain, File.ReadAllText(ini));
             Assert.Contains("rain_fix=" + rain, prefs); Assert.Contains("subrender_workers=6", prefs);
         }
@@ -300,14 +300,14 @@ public class MemoryTests
     {
         string root; object app = Gx.Located(out root);
         Gx.Set(app, "gpu", "VODKA"); ((bool[])Gx.Get(app, "supported"))[0] = true; ((string[])Gx.Get(app, "versions"))[0] = "0.7.6";
-        string ini = Gx.Write((string)Gx.Call(app, "Save7"), "settings.ini", "[picture]\r\nneural_rendering = on\r\nframe_warp = on\r\nray_reconstruction = on\r\n");
+        string ini = Gx.Write((string)Gx.Call(app, "VodkaSaveDir"), "settings.ini", "[picture]\r\nneural_rendering = on\r\nframe_warp = on\r\nray_reconstruction = on\r\n");
         object prefs = Gx.Call(app, "Extra"); Gx.Field(prefs, "Resolution", "2560x1440"); Gx.Field(prefs, "Upscaler", "dlss"); Gx.Field(prefs, "FG", "2x");
         object before = Gx.Call(app, "ReadFit076"), video = Gx.Make("Video076");
         Gx.Field(video, "Vendor", 0x10DEu); Gx.Field(video, "Bytes", 8589934592UL);
         object after = Gx.Call(null, "Trim076", before, video);
         Assert.Contains("DLSS 5 → OFF", (string)Gx.Call(null, "FitChanges076", before, after));
         Gx.Call(app, "WriteFit076", before, after, false);
-        Assert.Equal("off", Gx.Call(null, "Val7", File.ReadAllText(ini), "neural_rendering"));
+        Assert.Equal("off", Gx.Call(null, "IniValue", File.ReadAllText(ini), "neural_rendering"));
         Assert.True(File.Exists(ini + ".gx-vram-backup"));
     }
 }
@@ -345,8 +345,8 @@ public class RuleTests
         string file = Path.GetTempFileName(); File.WriteAllText(file, "abc");
         Assert.ThrowsAny<IOException>(() => Gx.Call(null, "CheckHash", file, new string('0', 64)));
         Gx.Call(null, "CheckHash", file, "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad");
-        Assert.Equal(1024L, Gx.Call(null, "Rango4", "bytes 512-1023/1024", 512L, 512L));
-        Assert.ThrowsAny<IOException>(() => Gx.Call(null, "Rango4", "bytes 0-511/1024", 0L, -1L));
+        Assert.Equal(1024L, Gx.Call(null, "RangeTotal", "bytes 512-1023/1024", 512L, 512L));
+        Assert.ThrowsAny<IOException>(() => Gx.Call(null, "RangeTotal", "bytes 0-511/1024", 0L, -1L));
     }
 
     [Fact]
@@ -379,9 +379,9 @@ public class RuleTests
     [Fact]
     public void IniPatchingReplacesOneKeyAndKeepsTheRest()
     {
-        string text = (string)Gx.Call(null, "Patch7", "[picture]\r\nother = keep\r\nframe_warp = off\r\n", "frame_warp", "on");
-        Assert.Equal("on", Gx.Call(null, "Val7", text, "frame_warp")); Assert.Equal("keep", Gx.Call(null, "Val7", text, "other"));
-        Assert.Equal("", Gx.Call(null, "Val7", (string)Gx.Call(null, "Patch7", text, "frame_warp", "default"), "frame_warp"));
+        string text = (string)Gx.Call(null, "SetIniValue", "[picture]\r\nother = keep\r\nframe_warp = off\r\n", "frame_warp", "on");
+        Assert.Equal("on", Gx.Call(null, "IniValue", text, "frame_warp")); Assert.Equal("keep", Gx.Call(null, "IniValue", text, "other"));
+        Assert.Equal("", Gx.Call(null, "IniValue", (string)Gx.Call(null, "SetIniValue", text, "frame_warp", "default"), "frame_warp"));
         string ini = Path.GetTempFileName(); File.WriteAllText(ini, "# keep\r\nframe_rate=40\r\nframe_rate=30\r\n");
         Gx.Call(null, "SetConfigValue", ini, "frame_rate", "60");
         Assert.Equal("# keep\r\nframe_rate=60\r\n", File.ReadAllText(ini));
@@ -397,13 +397,13 @@ public class OnlineTests
     {
         object work = Gx.Make("UpdateWork"), job = Gx.Make("PayloadWork");
         int i = Array.IndexOf(new[] { "VODKA", "NVIDIA", "AMD" }, k);
-        Gx.Field(work, "k", k); Gx.Field(work, "i", i); Gx.Field(work, "p", package); Gx.Field(work, "mn", app);
-        Gx.Field(work, "token", CancellationToken.None); Gx.Field(work, "dest", Gx.Call(app, "MotorDir31", k));
+        Gx.Field(work, "k", k); Gx.Field(work, "i", i); Gx.Field(work, "p", package); Gx.Field(work, "launcher", app);
+        Gx.Field(work, "token", CancellationToken.None); Gx.Field(work, "dest", Gx.Call(app, "EngineDir", k));
         Gx.Field(work, "meter", Gx.Make("UpdateMeter", app, k));
-        Gx.Field(work, "zip", zip ?? Gx.Call(app, "CacheZip073", Gx.Field(package, "Digest")));
+        Gx.Field(work, "zip", zip ?? Gx.Call(app, "CachedZip", Gx.Field(package, "Digest")));
         if (zip == null) work.GetType().GetMethod("DownloadCached").Invoke(work, null);
         string temp = Path.Combine((string)Gx.Get(app, "root"), ".gx-test" + k);
-        Gx.Field(job, "mq", work); Gx.Field(job, "unpack", Path.Combine(temp, "u")); Directory.CreateDirectory(Path.Combine(temp, "u"));
+        Gx.Field(job, "work", work); Gx.Field(job, "unpack", Path.Combine(temp, "u")); Directory.CreateDirectory(Path.Combine(temp, "u"));
         Gx.Field(job, "old", Path.Combine(temp, "old"));
         job.GetType().GetMethod("Verify").Invoke(job, null); job.GetType().GetMethod("Install").Invoke(job, null);
         return Gx.Field(job, "version");
