@@ -333,44 +333,16 @@ private static void PackageTest076(string temp){
  Assert(File.ReadAllText(Path.Combine(trial.root,"Game","game_scarlett_master.exe"))=="fixture","Game intacta 076");trial.hero.Dispose();
 }
 
-/// <summary>
-/// With several screens it advances the monitor index before refreshing the monitor info; otherwise
-/// it shows a note instead.
-/// </summary>
-private void fv(){if(Screen.AllScreens.Length>1){monitor++;MonitorInfo();}else{MonitorInfo();Info(screen+"\nReferencia de cadencia. La salida la controla el motor.");}}
-private void fw(){Change(delegate(GraphicsPrefs x){x.Overlay=!x.Overlay;});}
-private void fx(){Change(delegate(GraphicsPrefs x){x.NoTearing=!x.NoTearing;});}
-private void fy(){Change(delegate(GraphicsPrefs x){x.VSync=!x.VSync;});}
-private void fz(){Change(delegate(GraphicsPrefs x){x.NoTearing=!x.NoTearing;});}
-private void ga(){ApplyNvidia(true);}
-private void gb(){ApplyNvidia(false);}
-private bool gc(string z){return HasFG(z);}
-private void gd(){Launch(gpu,false);}
-private void ge(){Go(1);}
-private void gf(){Log(gpu,false);}
 private void VodkaPaths(){if(located&&supported[0])MigratePaths();else Info("Falta una instalación compatible.");}
-private void gx(){RequireEngine("VODKA");}
-private void hc(){RequireEngine("VODKA");}
 /// <summary>
 /// Preset: 30 fps, DLSS quality and 2x frame generation.
 /// </summary>
-private static void hd(GraphicsPrefs x){x.Fps="30";x.Upscaler="dlss";x.Quality="quality";x.FG="2x";}
-private static void ho(){}
-private static void hp(){RangeTotal("bytes 511-1023/1024",512,513);}
-private static void hq(){RangeTotal("bytes 512-900/1024",512,389);}
-private static void hr(GraphicsPrefs x){x.Profile="S";x.Fps="40";x.Overlay=true;}
-private static void hs(GraphicsPrefs x){x.Fps="60";}
-private static void ht(GraphicsPrefs x){x.Resolution="2560x1440";}
+private static void DlssTwoXPreset(GraphicsPrefs x){x.Fps="30";x.Upscaler="dlss";x.Quality="quality";x.FG="2x";}
+private static void SeriesSPreset(GraphicsPrefs x){x.Profile="S";x.Fps="40";x.Overlay=true;}
+private static void Fps60Preset(GraphicsPrefs x){x.Fps="60";}
+private static void Resolution1440Preset(GraphicsPrefs x){x.Resolution="2560x1440";}
 private static readonly byte[] purpose=Encoding.ASCII.GetBytes("IXNOMEX/VODKA/stable/1");
-private static void hu(){}
 
-private string gp(){return RecentOwn();}
-private static SelfPackage gs(){return FetchSelf();}
-private static void hv(){ParseSelf(new Dictionary<string, object>{{"version","3.3.0"},{"url","https://downloads.example/u.exe"},{"signature","AA=="},{"sha256",new string('1',64)}});}
-private string gt(string k){return EngineDir(k);}
-private static void hw(){}
-private static void hx(){CheckLength(8,10);}
-private string gv(){return RecentOwn();}
 private static readonly string[] resolutions={"Auto","1280x720","1920x1080","1920x1200","2560x1440","3440x1440","3840x2160"};
 private static readonly string[] displays={"windowed","borderless"};
 private static readonly string[] qualities={"quality","balanced","performance"};
@@ -398,5 +370,5 @@ private static readonly string[] ReachSteps={"1.0","1.5","1.9","2.5","3.0","4.0"
 /// Uses the newest package only if it is stable and at least 0.7.6. Any failure, including an
 /// unparsable version, falls back to the fixed 0.7.6 package.
 /// </summary>
-private Package hy() { try { Package p=RecentVodka(); if(StableVodka(p) && new Version(p.Version)>=new Version(0,7,6))return p; } catch(Exception) {} return VodkaPackage("0.7.6"); }
+private Package VodkaInstallPackage() { try { Package p=RecentVodka(); if(StableVodka(p) && new Version(p.Version)>=new Version(0,7,6))return p; } catch(Exception) {} return VodkaPackage("0.7.6"); }
 }

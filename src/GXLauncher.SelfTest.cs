@@ -113,9 +113,9 @@ static int SelfTest() {
         // may change.
         Deny(delegate { Migrate(temp); },"Migración con conflicto"); Assert(File.ReadAllText(legacy)=="original" && File.ReadAllText(Path.Combine(migrated,"save"))=="original","Migración conserva ambas copias");
         TestMigration(temp);
-        app.LoadExtra(); app.Change(hr); app.Select("AMD");
-        app.Change(hs); app.Select("VODKA");
-        app.Change(ht);
+        app.LoadExtra(); app.Change(SeriesSPreset); app.Select("AMD");
+        app.Change(Fps60Preset); app.Select("VODKA");
+        app.Change(Resolution1440Preset);
         // Clearing extras and reloading proves each variant profile was written to disk and read
         // back independently of the other two.
         app.extras.Clear(); app.LoadPrefs(); app.LoadExtra(); Assert(app.extras["NVIDIA"].Fps=="40" && app.extras["NVIDIA"].Overlay && app.extras["AMD"].Fps=="60" && app.Extra().Resolution=="2560x1440","Tres perfiles persistentes independientes");

@@ -79,7 +79,7 @@ internal partial class GXLauncher
             foreach (int n in pend) {
                 token.ThrowIfCancellationRequested(); installStates[n] = "Descargando"; Refresh();
                 try {
-                    await Task.Run(delegate { Package p = n == 0 ? hy() : BasePackage(n); string zip = CachedZip(p.Digest); DownloadPart(p, zip, token); installStates[n] = "Instalando"; PlaceEngine(n, p, zip, manual, token); });
+                    await Task.Run(delegate { Package p = n == 0 ? VodkaInstallPackage() : BasePackage(n); string zip = CachedZip(p.Digest); DownloadPart(p, zip, token); installStates[n] = "Instalando"; PlaceEngine(n, p, zip, manual, token); });
                     installStates[n] = "Instalado"; ok++;
                 } catch (OperationCanceledException) { throw; }
                 catch (Exception e) { installStates[n] = "Error · " + e.Message; }

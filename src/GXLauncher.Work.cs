@@ -223,7 +223,7 @@ internal partial class GXLauncher
     async void SetupNvidia()
     {
         if (!Start("Preparando DLSS y 2×", true)) return;
-        try { if (await InstallNv(true, false)) Change(hd); }
+        try { if (await InstallNv(true, false)) Change(DlssTwoXPreset); }
         catch (OperationCanceledException) { notice = "Descarga cancelada."; }
         catch (Exception e) { Info(e.Message); }
         finally { Finish(); }
