@@ -114,7 +114,7 @@ internal partial class GXLauncher {
   notice = located ? "" : "No se encontró la instalación. Usa Localizar instalación.";
   if (located) {
    LoadPrefs(); LoadExtra();
-   foreach (string key in keys) gpuSync(key);
+   foreach (string key in keys) SyncVendorPrefs(key);
    try {
     Guard(AutoPath());
     LoadMode(File.Exists(AutoPath()) ? File.ReadAllText(AutoPath()).Trim() : "");

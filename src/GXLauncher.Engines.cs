@@ -154,7 +154,7 @@ internal partial class GXLauncher
         if (!IsDisposed) Post(() => { if (root == path) { LoadCurrent(); Show(g.Message); } });
     }
 
-    void gpuSync(string k)
+    void SyncVendorPrefs(string k)
     {
         // The dictionary lookup happens before the VODKA check, so the key must exist in extras
         // even for VODKA.
@@ -462,9 +462,9 @@ internal partial class GXLauncher
     {
         if(!Prompt("GALLERA PORTS no altera archivos del juego ni NVIDIA. Fluida cambia solo el perfil de "+gpu+" a 30 FPS y generación de fotogramas; Nativa usa 30 Hz, DLSS Auto y FG desactivado. Los ajustes del juego se cambian dentro del juego.","Antes de continuar")) return;
         Lock(true);
-        // The preset only changes the in-memory profile. sel=-1 and gpuSync run before LoadCurrent
+        // The preset only changes the in-memory profile. sel=-1 and SyncVendorPrefs run before LoadCurrent
         // so the form shows the new values, and saving is left to Guardar.
-        try { await Task.Run(()=>Preset(extras[gpu],fluid)); sel=-1; gpuSync(gpu); LoadCurrent();
+        try { await Task.Run(()=>Preset(extras[gpu],fluid)); sel=-1; SyncVendorPrefs(gpu); LoadCurrent();
           Show("Perfil de "+gpu+" listo. Pulsa Guardar para aplicarlo y jugar."); }
         catch(Exception e) { Info(e.Message); } finally { Lock(false); }
     }

@@ -2,7 +2,7 @@
  * Holds the launcher's Windows Forms pieces and the small data types they pass around. The main
  * window forwards painting to the owning launcher and maps mouse and keyboard input, through the
  * launcher's offset and scale, onto its list of hit boxes, whose actions it fires. UpdateMeter
- * throttles file and byte counts into the launcher's shared progress reading. Digest071 checks a
+ * throttles file and byte counts into the launcher's shared progress reading. Blake3 checks a
  * file against a 32-byte tree digest stored at its end. MemoryView estimates graphics memory for
  * the current settings and proposes trimmed ones. MemoryPanel shows it through MemoryArt, asks for
  * a second press before writing settings, and remembers the prior state so the change can be
@@ -164,7 +164,7 @@ internal partial class GXLauncher
     /// </summary>
     public string At(string dir) { return Path.Combine(dir,Folder,Name); }
   }
-  static class Digest071 {
+  static class Blake3 {
     static readonly uint[] iv={0x6A09E667,0xBB67AE85,0x3C6EF372,0xA54FF53A,0x510E527F,0x9B05688C,0x1F83D9AB,0x5BE0CD19};
     static readonly int[] perm={2,6,3,10,7,0,4,13,1,11,12,5,9,14,15,8};
     /// <summary>

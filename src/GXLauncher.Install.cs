@@ -380,7 +380,7 @@ internal partial class GXLauncher
         public GXLauncher launcher;
         public string k;
         public void Verify() => launcher.RequireEngine(k);
-        public ProcessStartInfo launch()=>launcher.Prepare(k,offline);
+        public ProcessStartInfo StartInfo()=>launcher.Prepare(k,offline);
     }
     /// <summary>
     /// Bundles the start info, log path, token and native value needed for Run after Prepare.
@@ -394,7 +394,7 @@ internal partial class GXLauncher
         /// <summary>
         /// The native value is passed to Run for every engine except VODKA, which gets null.
         /// </summary>
-        public int launch()=>state.launcher.Run(psi,log,state.offline,token,
+        public int Run()=>state.launcher.Run(psi,log,state.offline,token,
             state.k=="VODKA"?null:native);
     }
 }

@@ -307,7 +307,7 @@ internal partial class GXLauncher
         Assert(ReuseShaders(oldShaders, newShaders, null) == 1 && File.Exists(Path.Combine(newShaders, cacheEntry)) && !Directory.Exists(Path.Combine(newShaders, "cache", "pipelines")) && ReuseShaders(oldShaders, newShaders, null) == 0, "Recuperación selectiva de shaders sin duplicados ni pipelines");
         string packageVersion;
         Assert(VodkaPair(Engine071, Launcher071, out packageVersion) && packageVersion == "0.7.1" && !VodkaPair(Engine070, Launcher071, out packageVersion), "Pareja 0.7.1 y mezcla rechazada");
-        Assert(BitConverter.ToString(Digest071.Hash32(new byte[4100])).Replace("-", "").ToLowerInvariant() == "b32c285b60c6dcb9f78c3d7b5dcea398e7cd1719cd5eccd1e739a3cc00e8a926", "BLAKE3 de cinco bloques de datos frente a b3sum");
+        Assert(BitConverter.ToString(Blake3.Hash32(new byte[4100])).Replace("-", "").ToLowerInvariant() == "b32c285b60c6dcb9f78c3d7b5dcea398e7cd1719cd5eccd1e739a3cc00e8a926", "BLAKE3 de cinco bloques de datos frente a b3sum");
         string vshCache = "cache/shaders/00/" + new string('0', 62), vsh = Write(oldShaders, vshCache, "");
         File.WriteAllBytes(vsh, Convert.FromBase64String("VlNIMgAAAAAEAAAARFhCQwAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAoEvFaWfmcBztON7tuJ0+IRhffYykJAakj0X3lLxRH7g=="));
         Assert(Entry(vsh) && ReuseShaders(oldShaders, newShaders, null) == 1 && Entry(Path.Combine(newShaders, vshCache)), "VSH2 verificado con resumen externo y migrado");

@@ -345,7 +345,7 @@ partial class GXLauncher
         string shader = Write(dir, "cache/shaders/00/" + new string('0', 62), "");
         byte[] bytes = new byte[192];
         Array.Copy(Encoding.ASCII.GetBytes("VSH5\0\0\0\0\x04\0\0\0DXBC"), 0, bytes, 32, 16);
-        byte[] hash = Digest071.Hash32(bytes);
+        byte[] hash = Blake3.Hash32(bytes);
         Array.Copy(bytes, 32, bytes, 0, 160);
         Array.Copy(hash, 0, bytes, 160, 32);
         File.WriteAllBytes(shader, bytes);

@@ -43,7 +43,7 @@ internal partial class GXLauncher
     /// <summary>
     /// A cache entry lives in cache/shaders/xx/ with a 62-digit name. VSH1 entries are a 16-byte
     /// header ending in DXBC followed by the length stored at byte 8; later formats end in a
-    /// Digest071 tree digest over the entry id and the body.
+    /// Blake3 tree digest over the entry id and the body.
     /// </summary>
     static bool Entry(string file)
     {
@@ -53,7 +53,7 @@ internal partial class GXLauncher
                 byte[] head = reader.ReadBytes(16);
                 if (head.Length < 16 || Encoding.ASCII.GetString(head, 0, 3) != "VSH" || Encoding.ASCII.GetString(head, 12, 4) != "DXBC") return false;
                 if (head[3] == (byte)'1') return reader.BaseStream.Length == 16 + BitConverter.ToUInt32(head, 8);
-                return Digest071.Check(file, reader);
+                return Blake3.Check(file, reader);
             }
         } catch (Exception) { return false; }
     }
@@ -146,9 +146,9 @@ internal partial class GXLauncher
         return psi;
     }
     void PrepareMotor(string k, bool offline) { new LaunchCaller { k = k, offline = offline, launcher = this }.Verify(); }
-    ProcessStartInfo MotorStartInfo(string k, bool offline) { return new LaunchCaller { k = k, offline = offline, launcher = this }.launch(); }
+    ProcessStartInfo MotorStartInfo(string k, bool offline) { return new LaunchCaller { k = k, offline = offline, launcher = this }.StartInfo(); }
     int RunMotor(string k, bool offline, ProcessStartInfo psi, string log, string native, CancellationToken token)
-    { return new LaunchValue { state = new LaunchCaller { k = k, offline = offline, launcher = this }, psi = psi, log = log, native = native, token = token }.launch(); }
+    { return new LaunchValue { state = new LaunchCaller { k = k, offline = offline, launcher = this }, psi = psi, log = log, native = native, token = token }.Run(); }
     /// <summary>
     /// Starts the engine, copies its output into log line by line and waits for it; a cancellation
     /// ends the process. For LarpCity, native is its play.log, set aside first so that only a new
