@@ -36,7 +36,7 @@ internal partial class GXLauncher
     public Window(GXLauncher app)
     {
       a=app;
-      Text="GX PORTS   /   Launcher  4.4.1";
+      Text="GX PORTS   /   Launcher  "+OwnVersion;
       DoubleBuffered=ResizeRedraw=true;
       AutoScaleMode=AutoScaleMode.None;
       BackColor=bg;

@@ -27,7 +27,7 @@ partial class GXLauncher {
   // here is restored at the end of Draw to undo the transforms.
   g=graphics;hits.Clear();scale=Math.Min(width/1440f,height/810f);ox=(width-1440*scale)/2;oy=(height-810*scale)/2;g.Clear(bg);GraphicsState state=g.Save();g.TranslateTransform(ox,oy);g.ScaleTransform(scale,scale);g.SmoothingMode=SmoothingMode.AntiAlias;g.TextRenderingHint=TextRenderingHint.AntiAliasGridFit;g.InterpolationMode=InterpolationMode.HighQualityBicubic;
   Box(0,0,224,809,C(0x17162B),C(0x0D0C1C),C(0x37304E),3,1);using(LinearGradientBrush line=new LinearGradientBrush(new Rectangle(0,300,224,300),C(0x6726B1),C(0x111020),220f)) g.FillPolygon(line,new[]{new Point(0,308),new Point(220,540),new Point(0,415)});
-  T("G",23,21,55,62,51,white,true,false,true);T("X",60,21,55,62,51,lilac,true,false,true);T("PORTS",103,28,119,52,27,white,true,false,true);T("Launcher  /  4.4.1",72,78,150,25,15,dim,false);
+  T("G",23,21,55,62,51,white,true,false,true);T("X",60,21,55,62,51,lilac,true,false,true);T("PORTS",103,28,119,52,27,white,true,false,true);T("Launcher  /  "+OwnVersion,72,78,150,25,15,dim,false);
   // p copies i so that each lambda captures its own index. Page 3 (Details) highlights the third
   // button, because Details is entered from Tools.
   string[] pages={"Inicio","Actualizaciones","Herramientas"};for(int i=0;i<3;i++){int p=i;Button(pages[i],14,130+i*57,196,46,()=>Go(p),page==i||(page==3&&i==2),16,4,-1);}
@@ -43,7 +43,7 @@ partial class GXLauncher {
   if(page==0)Home();else if(page==1)Updates();else if(page==2)Tools();else Details();
   // While busy, the progress display replaces the footer. Off the home page, notice is shown even
   // when it is empty.
-  if(busy)Progress();else{T(notice!=""||page!=0?notice:(QuickRTX?QuickHint():"F9   Panel del motor     ·     F10   Opciones avanzadas"),250,758,920,40,15,lilac,true);T("GX PORTS    /    v4.4.1",1200,758,215,40,14,dim,false,true);}
+  if(busy)Progress();else{T(notice!=""||page!=0?notice:(QuickRTX?QuickHint():"F9   Panel del motor     ·     F10   Opciones avanzadas"),250,758,920,40,15,lilac,true);T("GX PORTS    /    v"+OwnVersion,1200,758,215,40,14,dim,false,true);}
   g.Restore(state);
  }
  /// <summary>
@@ -149,7 +149,7 @@ partial class GXLauncher {
   // One row per engine, every 128 px. Online updates are gated by Ready(i), and a local ZIP needs
   // a located installation while idle.
   for(int i=0;i<3;i++){int y=159+i*128;string k=keys[i];Box(265,y,1124,114,tile,C(0x171629),colors[i],15,1);T(names[i]+"   /   "+cards[i],286,y+10,562,35,21,colors[i],true);T("Instalado   "+versions[i],286,y+45,573,28,16,white,false);T(remote[i],286,y+74,585,30,16,dim,false);Button("Actualizar",884,y+17,231,40,Ready(i)?new Action(()=>RunPayload(k,false,false)):null,true,16,0,-1);Button("ZIP local",1127,y+17,237,40,(located&&!checking&&!scanning)?new Action(()=>RunPayload(k,true,false)):null,false,16,0,-1);Button("Novedades  ↗",884,y+65,231,36,()=>OpenUrl(k=="VODKA"?VodkaReleases:Releases),false,15,4,-1);Button("Mantenimiento",1127,y+65,237,36,()=>Original(k),false,15,0,-1);}
-  Box(265,548,1124,77,tile,bg,edge,11,1);T("GX PORTS  4.4.1",287,554,450,30,20,white,true);T(own,287,584,780,33,16,dim,false);if(ownReady)Button("Actualizar GX",1090,564,270,44,new Action(SelfUpdate),true,16,0,-1);
+  Box(265,548,1124,77,tile,bg,edge,11,1);T("GX PORTS  "+OwnVersion,287,554,450,30,20,white,true);T(own,287,584,780,33,16,dim,false);if(ownReady)Button("Actualizar GX",1090,564,270,44,new Action(SelfUpdate),true,16,0,-1);
   // Triggers a fresh check against root. It is disabled while a check or scan is running.
   Button(checking?"Consultando…":"Buscar actualizaciones",266,649,520,53,(!checking&&!scanning)?new Action(()=>LoadRoot(root)):null,true,18,0,-1);
   Button(vodkaAuto?"VODKA · automático":"VODKA · avisar",805,649,281,53,(located&&!checking&&!scanning)?new Action(ChangeVodkaAuto):null,vodkaAuto,16,0,-1);

@@ -23,7 +23,7 @@ internal partial class GXLauncher
             if (!NvUrl(address)) throw new IOException("Origen de NVIDIA no autorizado.");
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
             request.AllowAutoRedirect = false;
-            request.UserAgent = "IXNOMEX-Launcher/4.4.1";
+            request.UserAgent = "IXNOMEX-Launcher/" + OwnVersion;
             request.Timeout = request.ReadWriteTimeout = 30000;
             using (CancellationTokenRegistration registration = token.Register(request.Abort))
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
