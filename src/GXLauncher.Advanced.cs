@@ -59,7 +59,7 @@ internal partial class GXLauncher {
         list.Add("Estabilidad"); list.Add("VODKA original");
         int px=quick ? 1192 : 1154; Button("Perfiles · VODKA ▾", px, 558, 1400-px, 40, ok ? new Action(delegate(){ Menu(list.ToArray(), ApplyProfile, px, 598, false, false); }) : null, true, 16);
     }
-    void PlaceEngine(int i, Package p, string zip, bool reparar, System.Threading.CancellationToken token) {
+    void PlaceEngine(int i, Package p, string zip, bool repair, CancellationToken token) {
     string variant=keys[i];
     string old=EngineDir(variant); string id=Guid.NewGuid().ToString("N");
     string tmp=Path.Combine(root, ".gx4-"+id.Substring(0,10));
@@ -72,8 +72,7 @@ internal partial class GXLauncher {
     UpdateMeter meter=new UpdateMeter(this, variant);
     try {
         string extract=Path.Combine(tmp, "u"); Directory.CreateDirectory(extract);
-        var zh=File.Open(zip, FileMode.Open, FileAccess.Read, FileShare.Read);
-        using(zh){meter.Begin("Comprobando SHA-256", "");CheckHash(zip, p.Digest);
+        using(File.Open(zip, FileMode.Open, FileAccess.Read, FileShare.Read)){meter.Begin("Comprobando SHA-256", "");CheckHash(zip, p.Digest);
         ExtractPackage(zip, extract, token, meter);}
         string src=Path.Combine(extract, i==0 ? "vodka-win64" : "Larp");
         if(!Directory.Exists(src)) src=extract;
@@ -87,7 +86,7 @@ internal partial class GXLauncher {
         IdleMotors(); token.ThrowIfCancellationRequested();
         bool existing=EngineAbsent(i);
         if(!existing) {
-            if(!reparar || Verified(variant, old, out installed)) throw new IOException("Se conservó la instalación existente.");
+            if(!repair || Verified(variant, old, out installed)) throw new IOException("Se conservó la instalación existente.");
             if(i==0 && Directory.Exists(VodkaSaveDir()))BackupSaves();
             Preserve(old, src, i==0, meter);
         }
@@ -96,7 +95,7 @@ internal partial class GXLauncher {
             if(!File.Exists(Path.Combine(src, "options.ini"))) SetConfigValue(Path.Combine(src, "options.ini"), "frame_rate", i==1 ? nvFps : amdFps); }
         string backup=Path.Combine(BackupFolder(root, "GX-Motor-Backups"), variant+"-"+id);
         token.ThrowIfCancellationRequested(); IdleMotors();
-        if(!reparar && !EngineAbsent(i))throw new IOException("El destino cambió.");
+        if(!repair && !EngineAbsent(i))throw new IOException("El destino cambió.");
         meter.Begin("Instalando", "");
         if(i==0)SwapChecked(old,src,backup,pending,new Action(IdleMotors));else Swap(old,src,backup,new Action(IdleMotors));
     } finally { if(Directory.Exists(tmp))Directory.Delete(LocalTree(tmp),true); }
@@ -145,7 +144,7 @@ internal partial class GXLauncher {
         }
         return count;
     }
-    static void ExtractNR(string archive, string output, string folder, System.Threading.CancellationToken token) {
+    static void ExtractNR(string archive, string output, string folder, CancellationToken token) {
         Guard(archive); Guard(output);
         using(var stream=File.OpenRead(archive)) {
             CheckLength(stream.Length, SizeNR); CheckHash(archive, ArchiveNR);

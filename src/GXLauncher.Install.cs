@@ -328,7 +328,7 @@ internal partial class GXLauncher
         }
         // The field is cleared only if no later call has replaced it, so a newer token is not
         // lost.
-        if((object)measuring==(object)cts)
+        if(measuring==cts)
             measuring=null;
         cts.Dispose();
     }
@@ -386,7 +386,7 @@ internal partial class GXLauncher
     /// Bundles the start info, log path, token and native value needed for Run after Prepare.
     /// </summary>
     private sealed class LaunchValue {
-        public GXLauncher.LaunchCaller state;
+        public LaunchCaller state;
         public CancellationToken token;
         public ProcessStartInfo psi;
         public string log;

@@ -34,7 +34,7 @@ partial class GXLauncher {
   // Relies on own starting with the "Actualización disponible · " prefix whenever ownReady is set.
   // The label takes the first space-separated word after that prefix, so "… · 4.5.0 beta" becomes
   // "Ver 4.5.0".
-  if(ownReady){T("Actualización disponible",15,313,202,31,15,lilac,true,false,false);string laPatch="Ver "+own.Substring("Actualización disponible · ".Length).Split(new[]{' '},StringSplitOptions.RemoveEmptyEntries)[0];Button(laPatch,14,349,196,43,()=>Go(1),true,16,4,-1);}
+  if(ownReady){T("Actualización disponible",15,313,202,31,15,lilac,true,false,false);string label="Ver "+own.Substring("Actualización disponible · ".Length).Split(new[]{' '},StringSplitOptions.RemoveEmptyEntries)[0];Button(label,14,349,196,43,()=>Go(1),true,16,4,-1);}
   Button(GXLang.S("Idioma · ES","Language · EN","Idioma · PT-BR"),14,514,196,42,()=>Menu(GXLang.Names,v=>{GXLang.Change(Array.IndexOf(GXLang.Names,v));},14,557,false,false),false,15,4,-1);Button("GXApps  ↗",14,574,196,42,()=>OpenUrl("https://portal.example/gxapps/"+GXLang.Query),false,15,4,-1);
   // Shown only when at least one entry of supported is false and no operation is running.
   if(located&&!busy&&!scanning&&!checking&&Array.IndexOf(supported,false)>=0)Button("Completar instalación",14,440,196,43,CompleteInstallManually,true,14,4,-1);
