@@ -205,11 +205,11 @@ static int SelfTest() {
         app.Select("VODKA"); app.Extra().Upscaler="dlss"; app.Extra().FG="2x"; app.Stable();
         Dictionary<string,string> stable=app.Options(); Assert(stable["LARP_UPSCALER"]=="off" && stable["LARP_FRAME_GENERATION"]=="off" && stable["LARP_FRAME_RATE"]=="30","Estabilidad desactiva escalador y generación explícitamente");
         app.TestSeriesProfiles(temp);
-        GXLauncher create410 = new GXLauncher(); create410.TestAdvancedProfiles(Path.Combine(temp,"Prueba 410"));
-        GXLauncher only7 = new GXLauncher(); only7.root=Path.Combine(temp,"backup7");
+        GXLauncher advanced = new GXLauncher(); advanced.TestAdvancedProfiles(Path.Combine(temp,"Prueba 410"));
+        GXLauncher plus = new GXLauncher(); plus.root=Path.Combine(temp,"backup7");
         // VodkaSaveDir gives the save folder and BackupSaves copies it, so the sample slot must appear with
         // the same contents in the snapshot.
-        Write(only7.VodkaSaveDir(),"sample/slot.dat","GX7"); string snap=only7.BackupSaves(); Assert(File.ReadAllText(Path.Combine(snap,"sample","slot.dat"))=="GX7","Respaldo VODKA +");
+        Write(plus.VodkaSaveDir(),"sample/slot.dat","GX7"); string snap=plus.BackupSaves(); Assert(File.ReadAllText(Path.Combine(snap,"sample","slot.dat"))=="GX7","Respaldo VODKA +");
         app.TestProgress(temp);
         // hero is disposed here because the test instance is never shown or closed.
         app.hero.Dispose();
